@@ -1,0 +1,9 @@
+using Gartetix.Services.Recording;
+
+namespace Gartetix.Capture.Engine;
+
+/// <summary>
+/// A fault surfaced mid-recording by one pipeline (§6.7). The engine tears the take down on any
+/// of these.
+/// </summary>
+public sealed record TakeFault(TakeFaultKind Kind, RecordingTrack? Track, string Detail);

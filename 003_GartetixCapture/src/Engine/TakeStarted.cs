@@ -1,0 +1,6 @@
+using Gartetix.Services.Recording;
+
+namespace Gartetix.Capture.Engine;
+
+/// <summary>Observable start of a take (§6.7).</summary>
+public sealed record TakeStarted(long VideoStartTicks, IReadOnlyList<RecordingTrack> LostAtStart);

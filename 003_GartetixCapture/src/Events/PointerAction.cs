@@ -1,0 +1,3 @@
+namespace Gartetix.Capture.Events;
+
+public enum PointerAction { Press, Release }
