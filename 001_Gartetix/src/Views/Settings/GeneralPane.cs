@@ -1,3 +1,9 @@
+using Gartetix.Localization;
+using Gartetix.UI.DesignSystem;
+using Gartetix.Utilities;
+using System.Windows;
+using System.Windows.Controls;
+
 namespace Gartetix.Views.Settings;
 
 /// Settings → General: launch behaviour, momentary cues, and how the shell presents itself.

@@ -1,3 +1,12 @@
+using Gartetix.Localization;
+using Gartetix.UI.DesignSystem;
+using Gartetix.Utilities;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+
 namespace Gartetix.Views.Settings;
 
 /// Settings → Recording: countdown, desktop cleanup — and the permissions a recording leans on.

@@ -1,3 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
 namespace Gartetix.Views.Settings;
 
 /// A content control that builds its content on a queued dispatcher item and follows model
