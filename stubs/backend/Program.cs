@@ -155,6 +155,16 @@ userApi.MapPut("/current_team", (TeamBody body) =>
     return Ok(message: $"Switched to {team.Name}.");
 });
 
+// The agreement to how the program records (its Setup step), kept per account.
+var consentVersion = 0;
+userApi.MapGet("/recording-consent", () => Ok(new { version = consentVersion }));
+userApi.MapPost("/recording-consent", (ConsentBody body) =>
+{
+    if (body.Version < 1) return Invalid("version", "The version must be 1 or more.");
+    consentVersion = Math.Max(consentVersion, body.Version);
+    return Ok(message: "Agreement recorded.");
+});
+
 // Where a recording would go: the asked team when the user may record there, else a team they may.
 userApi.MapGet("/recording-target", (string? team_id, string? project_id) =>
 {
@@ -508,6 +518,7 @@ static string ToBase36(long value)
 record RefreshBody(string? Device, string? CurrentToken);
 record RevokeBody(string? RefreshToken);
 record TeamBody(string? TeamId);
+record ConsentBody(int Version);
 record StartBody(int Version, string? RecordingType, string? RecordingTypeDetails, string? Environment, string? Os,
     string? AppVersion, string? ProjectId, bool MicrophoneEnabled, bool CameraEnabled, bool SystemAudioEnabled);
 record FailureBody(string? ErrorMessage, string? ErrorPhase, string? LogData, string? AppVersion, string? Os);

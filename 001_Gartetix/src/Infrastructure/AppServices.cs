@@ -1,3 +1,6 @@
+using Gartetix.Services.Authentication;
+using Gartetix.Services.Diagnostics;
+using Gartetix.Utilities;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Gartetix.Infrastructure;
@@ -27,6 +30,10 @@ public static class AppServices
     /// <summary>Singletons: each service here is the one the rest of the app also reaches through its Instance.</summary>
     private static IServiceCollection Register(IServiceCollection services)
     {
+        services.AddSingleton(_ => AuthService.Instance);
+        services.AddSingleton<IProblemReporter>(sp => new ProblemReporter(sp.GetRequiredService<AuthService>(),
+            Path.Combine(Configuration.GetAppDataFolderPath(), "logs"),
+            Path.Combine(Configuration.GetAppDataFolderPath(), "reports")));
         return services;
     }
 }

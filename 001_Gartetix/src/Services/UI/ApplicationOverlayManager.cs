@@ -7,7 +7,7 @@ using Gartetix.Services.Recording;
 using Gartetix.Services.WindowManagement;
 using Gartetix.Utilities;
 using Gartetix.Windows.Core.Models.API;
-using Gartetix.Windows.Services.API;
+using Gartetix.Services.API;
 using Windows.Graphics;
 using Gartetix.Views.FloatingToolbar.WPF;
 using System.Drawing;

@@ -4,7 +4,7 @@ using Windows.Graphics;
 using Gartetix.Utilities;
 using Gartetix.Views.FloatingToolbar.WPF;
 using Gartetix.Services.Recording;
-using Gartetix.Windows.Services.API;
+using Gartetix.Services.API;
 using Gartetix.Core.Models.WindowManagement;
 
 namespace Gartetix.Services.UI

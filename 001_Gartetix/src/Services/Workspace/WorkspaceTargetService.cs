@@ -6,7 +6,6 @@ using Gartetix.Services.API;
 using Gartetix.Services.Authentication;
 using Gartetix.Utilities;
 using Gartetix.Windows.Core.Models.API;
-using Gartetix.Windows.Services.API;
 
 namespace Gartetix.Services.Workspace;
 

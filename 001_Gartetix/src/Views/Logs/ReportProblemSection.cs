@@ -8,10 +8,11 @@ using Gartetix.Features.Setup;
 using Gartetix.Localization;
 using Gartetix.Services.API;
 using Gartetix.Services.Authentication;
+using Gartetix.Services.Diagnostics;
+using Gartetix.Infrastructure;
 using Gartetix.UI.DesignSystem;
 using Gartetix.Utilities;
 using Gartetix.Views.Settings;
-using Gartetix.Windows.Services.API;
 
 namespace Gartetix.Views.Logs;
 
@@ -118,8 +119,8 @@ public sealed class ReportProblemSection : ContentControl
 
         try
         {
-            var team = await UserAPIService.Instance.GetCurrentUserTeamAsync();
-            var logId = await LogUploadAPIService.Instance.UploadLogBundleAsync(team.PublicId, description, logs);
+            // The reporter looks up the team, zips the redacted logs and sends them.
+            var logId = await AppServices.GetRequiredService<IProblemReporter>().SendAsync(description, logs);
             // An id that already has the reference prefix is used as it is; anything else is
             // converted.
             var reference = logId.StartsWith("CLV-", StringComparison.OrdinalIgnoreCase) ? logId : MakeReference(logId);

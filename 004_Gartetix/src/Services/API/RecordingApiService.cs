@@ -821,9 +821,11 @@ public class RecordingApiService : ApiClient
                     // A throwaway Progress<double> stands in when the caller passes none, so the
                     // upload always goes through the same content type. Data moves in 80 KB
                     // buffers.
+                    // The content must leave the stream open: disposing the request would otherwise
+                    // close the file before the next attempt rewinds it.
                     var streamContent = progress != null
-                        ? new ProgressStreamContent(fileStream, progress, bufferSize: 80 * 1024)
-                        : new ProgressStreamContent(fileStream, new Progress<double>(), bufferSize: 80 * 1024);
+                        ? new ProgressStreamContent(fileStream, progress, bufferSize: 80 * 1024, disposeStream: false)
+                        : new ProgressStreamContent(fileStream, new Progress<double>(), bufferSize: 80 * 1024, disposeStream: false);
 
                     streamContent.Headers.ContentType = new MediaTypeHeaderValue(contentType);
 

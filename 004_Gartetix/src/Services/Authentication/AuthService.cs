@@ -10,7 +10,7 @@ namespace Gartetix.Services.Authentication;
 /// Holds the sign-in in memory and mirrors it to the secret store. Also drives the browser sign-in
 /// through SignInState and caches server token checks.
 /// </summary>
-public class AuthService
+public partial class AuthService
 {
     private AuthToken? _currentToken;
     private CurrentUserTeam? _currentTeam;

@@ -30,12 +30,15 @@ public static class SystemDetails
         // Every read of the machine happens here; an unreadable file or unset variable reaches
         // Collect as null and ends up as "unknown" or a fallback, so building a report never
         // throws for a missing file.
+        // On Windows there is no os-release: the same keys are filled from the OS version.
         return Collect(
             platform,
             languageTag,
             Environment.GetEnvironmentVariable,
-            ReadOsRelease(),
-            KernelRelease(),
+            OperatingSystem.IsWindows()
+                ? $"NAME=Windows\nID=windows\nVERSION_ID={Environment.OSVersion.Version}\nPRETTY_NAME={RuntimeInformation.OSDescription}"
+                : ReadOsRelease(),
+            OperatingSystem.IsWindows() ? Environment.OSVersion.Version.ToString() : KernelRelease(),
             RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant());
     }
 
