@@ -320,7 +320,7 @@ public sealed class RecordingUploadManager : IUploadManager
                 default:
                     ShowProblem(
                         job,
-                        IsServerRefusal(failure) ? UploadCardPhase.Refused : UploadCardPhase.Failed,
+                        IsServerRefusal(failure) ? UploadCardPhase.Rejected : UploadCardPhase.Failed,
                         FailureReason(failure),
                         S.Upload_Title_Failed);
                     break;

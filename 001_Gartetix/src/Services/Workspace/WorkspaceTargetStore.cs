@@ -335,10 +335,10 @@ public sealed class WorkspaceTargetStore
         // Only a transition out of a recording state counts as a recording ending; an Idle-to-Idle
         // report or a change from some other state must not retire a target.
         bool wasRecording = e.PreviousState is
-            Core.Enums.RecordingState.Starting
-            or Core.Enums.RecordingState.Active
+            Core.Enums.RecordingState.Preparing
+            or Core.Enums.RecordingState.Recording
             or Core.Enums.RecordingState.Paused
-            or Core.Enums.RecordingState.Stopping;
+            or Core.Enums.RecordingState.Completing or Core.Enums.RecordingState.Uploading;
 
         if (!wasRecording)
             return;

@@ -1,4 +1,3 @@
-using Gartetix.Core.Models.Domain;
 using Gartetix.Services.Authentication;
 using Gartetix.Utilities;
 using System.Net;

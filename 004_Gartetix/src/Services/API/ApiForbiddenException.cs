@@ -1,7 +1,7 @@
 using System.Net;
 using System.Net.Http;
 using System.Text.Json;
-using Gartetix.Core.Localization;
+using Gartetix.Localization;
 
 namespace Gartetix.Services.API;
 

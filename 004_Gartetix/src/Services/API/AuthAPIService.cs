@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using Gartetix.Core.Models.API;
+using Gartetix.Windows.Core.Models.API;
 using Gartetix.Services.Authentication;
 using Gartetix.Utilities;
 

@@ -3,7 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using Gartetix.Core.Models.API;
+using Gartetix.Windows.Core.Models.API;
 using Gartetix.Services.Authentication;
 using Gartetix.Utilities;
 

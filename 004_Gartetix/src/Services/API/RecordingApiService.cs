@@ -8,9 +8,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using Gartetix.Core.Models.API;
+using Gartetix.Windows.Core.Models.API;
 using Gartetix.Services.Authentication;
-using Gartetix.Services.Utilities;
 using Gartetix.Utilities;
 
 namespace Gartetix.Services.API;
@@ -51,6 +50,20 @@ public class RecordingApiService : ApiClient
         public bool IsValid => !string.IsNullOrEmpty(UploadUrl) && 
                               !string.IsNullOrEmpty(FilePath) && 
                               !string.IsNullOrEmpty(ExpiresAt);
+    }
+
+    /// <summary>
+    /// The single-file upload targets in API form; Audio, Events and Thumbnail are always present.
+    /// </summary>
+    public class UploadUrls
+    {
+        [JsonPropertyName("video")] public UploadUrlInfo? Video { get; set; }
+        [JsonPropertyName("audio")] public UploadUrlInfo Audio { get; set; } = new();
+        [JsonPropertyName("events")] public UploadUrlInfo Events { get; set; } = new();
+        [JsonPropertyName("normalized_events")] public UploadUrlInfo? NormalizedEvents { get; set; }
+        [JsonPropertyName("segments_manifest")] public UploadUrlInfo? SegmentsManifest { get; set; }
+        [JsonPropertyName("thumbnail")] public UploadUrlInfo Thumbnail { get; set; } = new();
+        [JsonPropertyName("ai_inference_video")] public UploadUrlInfo? AiInferenceVideo { get; set; }
     }
 
     public class StartRecordingRequest

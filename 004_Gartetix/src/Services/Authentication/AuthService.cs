@@ -1,4 +1,4 @@
-using Gartetix.Core.Models.API;
+using Gartetix.Windows.Core.Models.API;
 using Gartetix.Core.Models.Authentication;
 using Gartetix.Core.Platform;
 using Gartetix.Utilities;

@@ -57,7 +57,7 @@ public sealed class RecordingSessionCenter
 	/// <summary>True while a completed recording is still uploading.</summary>
 	public bool HasActiveUpload
 	{
-		// Sessions in Kept or Uploaded are members but do not count as an active upload.
+		// Sessions in Kept are members but do not count as an active upload.
 		get { lock (_sync) { return _uploads.Any(u => u.Phase == RecordingPhase.Uploading); } }
 	}
 
@@ -117,9 +117,9 @@ public sealed class RecordingSessionCenter
 		RecordingSnapshot? snapshot = null;
 		lock (_sync)
 		{
-			// Uploaded stays in the set; only Done removes a session, so a tracked upload that
-			// never reaches Done is never removed.
-			if (phase is RecordingPhase.Uploading or RecordingPhase.Uploaded)
+			// Only Done removes a session, so a tracked upload that never reaches Done is never
+			// removed.
+			if (phase is RecordingPhase.Uploading)
 			{
 				_uploads.Add(session);
 			}
@@ -135,7 +135,7 @@ public sealed class RecordingSessionCenter
 				// Begin can claim it, and observers get an empty snapshot.
 				if (!phase.IsLive()) { _current = null; }
 				snapshot = phase.IsLive()
-					? new RecordingSnapshot(phase, session.RecordingId, session.Clock, session.Interruption, session.Operation)
+					? new RecordingSnapshot(phase, session.RecordingId, session.Clock, session.Interruption)
 					: new RecordingSnapshot();
 				Live = snapshot;
 			}

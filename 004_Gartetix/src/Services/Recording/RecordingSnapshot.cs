@@ -8,6 +8,5 @@ namespace Gartetix.Services.Recording
         RecordingPhase? Phase = null,
         string? RecordingId = null,
         RecordingClock Clock = default,
-        string? Interruption = null,
-        RecordingOperation? Operation = null);
+        string? Interruption = null);
 }

@@ -1,3 +1,4 @@
+using Gartetix.Core.Enums;
 using Gartetix.Core.Models.Events;
 using System;
 using System.Collections.Generic;
@@ -13,6 +14,9 @@ namespace Gartetix.Core.Models.Recording
         public ViewportDimensions ViewportDimensions { get; set; } = new ViewportDimensions();
         public string RecordingType { get; set; } = string.Empty;
         public string RecordingTypeDetails { get; set; } = string.Empty;
+        public RecordingState State { get; set; }
+        public nint WindowHandle { get; set; }
+        public UploadUrls? UploadUrls { get; set; }
         public DateTime StartTime { get; set; }
         public TimeSpan TotalPausedDuration { get; set; }
         /// <summary>
