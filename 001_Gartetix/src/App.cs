@@ -139,6 +139,9 @@ public partial class App : Application
     {
         Logger.Info("=== WPF APPLICATION STARTED ===");
 
+        // Recording and upload phases reach the tray, the cards and the panes on this thread.
+        RecordingSessionCenter.Dispatcher = new Gartetix.Core.Platform.WpfUiDispatcher();
+
         // Flip WPF to dark/light live when the user's theme mode setting or the system
         // theme changes. Harmless before sign-in — there are no UI surfaces yet.
         ThemeManager.Start();

@@ -9,7 +9,7 @@ namespace Gartetix.Infrastructure;
 /// The app's one service provider. Built by App at start; code that runs before that (or in a
 /// test) sees <see cref="TryGetService{T}"/> return null instead of building half a graph.
 /// </summary>
-public static class AppServices
+public static partial class AppServices
 {
     private static readonly object Sync = new();
     private static ServiceProvider? _provider;
@@ -34,6 +34,10 @@ public static class AppServices
         services.AddSingleton<IProblemReporter>(sp => new ProblemReporter(sp.GetRequiredService<AuthService>(),
             Path.Combine(Configuration.GetAppDataFolderPath(), "logs"),
             Path.Combine(Configuration.GetAppDataFolderPath(), "reports")));
+        RegisterRecording(services);
         return services;
     }
+
+    /// <summary>The recording services (AppServices.Recording.cs); a part of the program that isn't built yet registers nothing.</summary>
+    static partial void RegisterRecording(IServiceCollection services);
 }

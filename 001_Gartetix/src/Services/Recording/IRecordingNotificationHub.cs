@@ -3,6 +3,19 @@ using Gartetix.Core.Enums;
 namespace Gartetix.Services.Recording;
 
 /// <summary>
+/// Where recording state, faults and upload progress are published for listeners;
+/// <see cref="RecordingNotificationHub"/> is the one implementation.
+/// </summary>
+public interface IRecordingNotificationHub
+{
+    event EventHandler<RecordingStateChangedEventArgs>? StateChanged;
+
+    void PublishStateChanged(RecordingState previousState, RecordingState currentState, string? recordingId, string? statusMessage = null);
+    void PublishFault(Exception exception, string operation);
+    void PublishUploadProgress(double progress, string status);
+}
+
+/// <summary>
 /// Immutable, so Current can hand out the same instance without copying it under the lock.
 /// </summary>
 public sealed record RecordingStatusSnapshot(

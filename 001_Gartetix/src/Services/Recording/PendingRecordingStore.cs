@@ -305,6 +305,12 @@ namespace Gartetix.Services.Recording
                      Save(manifest);
                      break;
 
+                  case PendingRecordingState.Uploading:
+                     // The process that was uploading it has gone, so the upload is waiting again.
+                     manifest.State = PendingRecordingState.Failed;
+                     Save(manifest);
+                     break;
+
                   case PendingRecordingState.Unrecoverable:
                      // Example: created on day 0, removed at the first launch after day 7.
                      if (nowUtc - manifest.CreatedAtUtc > UnrecoverableRetention)

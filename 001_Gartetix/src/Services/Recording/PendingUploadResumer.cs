@@ -70,7 +70,7 @@ namespace Gartetix.Services.Recording
                      : null;
                   Logger.Info("[PENDING] Resuming {RecordingId} ({State})", manifest.RecordingId, manifest.State);
                   // Not awaited; uploads run side by side.
-                  uploads.UploadAsync(entry, RecordingSessionCenter.Shared.TrackUpload(), failureReason: issue);
+                  uploads.UploadAsync(entry, RecordingSessionCenter.Shared.TrackUpload(), null, issue);
                }
             }
             catch (Exception ex)
@@ -124,7 +124,7 @@ namespace Gartetix.Services.Recording
          RecordingFailureReporter.Report(auth,
             new Core.Models.Recording.RecordingSession { RecordingId = manifest.RecordingId, TeamId = manifest.TeamId },
             new InvalidOperationException("The app exited during the recording and the video could not be recovered."),
-            "app_exit", transcriptionExpected: true);
+            "app_exit", usesV2: true);
       }
    }
 }

@@ -42,7 +42,9 @@ namespace Gartetix.Services.Recording
             }
 
             Logger.Info("Calling v2 start recording API for team: {TeamId}", teamIdToUse);
-            var response = await apiService.StartRecordingV2Async(teamIdToUse, recordingType, recordingTypeDetails);
+            var response = await apiService.StartRecordingV2Async(teamIdToUse, recordingType, recordingTypeDetails,
+                WorkspaceTargetStore.Instance.RequestedProjectId, RecordingCapturePreferences.IsMicrophoneEnabled,
+                RecordingCapturePreferences.IsCameraEnabled, RecordingCapturePreferences.ShouldCaptureSystemAudio);
 
             // Server is the source of truth for which team the recording lands in: it re-validates
             // the request target at request time, can fall back to the seat's home team, and may

@@ -213,7 +213,7 @@ public sealed class RecordingUploadManager : IUploadManager
 
                 // Held only for the length of one attempt. While the upload waits for a decision,
                 // the power request is released.
-                using (PowerRequest.Acquire("Uploading a Gartetix recording"))
+                using (PowerRequest.Acquire("Uploading a Gartetix recording", keepDisplayOn: false))
                 {
                     try
                     {
@@ -842,8 +842,8 @@ public sealed class RecordingUploadManager : IUploadManager
             _authService,
             new RecordingSession { RecordingId = manifest.RecordingId, TeamId = manifest.TeamId },
             failure,
-            context: "upload",
-            useSavedRecordingText: true);
+            "upload",
+            usesV2: true);
     }
 
     // ──────────────────────────────────────────────────────────────────────
