@@ -77,10 +77,10 @@ public sealed class AreaSelector {
             }
         }
         if (RecordingTargetPreference.Area is { } remembered) {
-            var display = Displays.WithStableId(displays, remembered.Display);
+            var display = Displays.WithStableId(displays, remembered.DisplayId);
             // A remembered area is restored only if its display still exists and fully contains
             // it; otherwise the overlays start with a plain scrim.
-            if (display?.Bounds.Contains(remembered.Rect) == true) SetSelection(remembered.Rect, display);
+            if (display?.Bounds.Contains(remembered.Pixels) == true) SetSelection(remembered.Pixels, display);
             else Redraw();
         } else Redraw();
         ShowHint(pointer);
