@@ -15,6 +15,7 @@ using Gartetix.ViewModels;
 using Gartetix.Views;
 using Gartetix.Views.Launcher;
 using Gartetix.Views.WindowManagers;
+using Gartetix.Views.Workspace;
 using Microsoft.Extensions.DependencyInjection;
 using Gartetix.Utilities;
 using Gartetix.Windows.AppShell;
@@ -150,7 +151,7 @@ public partial class App : Application
         try
         {
             var coldStart = new StartupColdStart(
-                wireViewModelEvents: () =>
+                BindMainViewModel: () =>
                 {
                     // Resolved inside the cold start callback so the view model exists before its
                     // events are subscribed; both quit paths end in OnQuit, which guards against a
@@ -159,15 +160,15 @@ public partial class App : Application
                     _mainViewModel.OnShowFloatingToolbarRequested += ShowLauncher;
                     _mainViewModel.OnQuitRequested += OnQuit;
                 },
-                initializeTrayServices: () =>
+                InitializeSystemTray: () =>
                 {
                     _systemTrayService = SystemTrayService.Instance;
                     _systemTrayService.Initialize();
                     _systemTrayService.OnQuitRequested += OnQuit;
                     JumpListService.Install();
                 },
-                initializeTaskbarLauncher: InitializeTaskbarLauncher,
-                checkForProtocolActivation: CheckForProtocolActivationWithResult);
+                InitializeTaskbarLauncher: InitializeTaskbarLauncher,
+                CheckForProtocolActivationWithResult: CheckForProtocolActivationWithResult);
             // The result reports whether a protocol URL was handled during cold start; the
             // branches below use it so a link activation is never overridden by the post-launch
             // flow or a jump list task.
@@ -456,11 +457,11 @@ public partial class App : Application
             if (manager.HasLiveRecording)
             {
                 // Confirming is the one way an unfinished recording gets stopped.
-                if (!QuitQuestionWindow.Ask(
+                if (LightChoiceDialog.Ask(
                         RecordingStrings.QuitWhileRecordingTitle,
                         RecordingStrings.QuitWhileRecordingBody,
-                        RecordingStrings.ButtonStopAndQuit,
-                        RecordingStrings.ButtonKeepRecording))
+                        [RecordingStrings.ButtonStopAndQuit, RecordingStrings.ButtonKeepRecording],
+                        cancelIndex: 1) != 0)
                 {
                     return;
                 }
@@ -472,11 +473,11 @@ public partial class App : Application
                 await manager.StopAndKeepForExitAsync();
             }
             else if (RecordingSessionCenter.Shared.HasActiveUpload &&
-                     !QuitQuestionWindow.Ask(
+                     LightChoiceDialog.Ask(
                          RecordingStrings.QuitWhileUploadingTitle,
                          RecordingStrings.QuitWhileUploadingBody,
-                         RecordingStrings.ButtonQuit,
-                         RecordingStrings.ButtonKeepUploading))
+                         [RecordingStrings.ButtonQuit, RecordingStrings.ButtonKeepUploading],
+                         cancelIndex: 1) != 0)
             {
                 return;
             }
