@@ -300,7 +300,7 @@ public sealed class AreaSelector {
         // H.264 video is 4:2:0: even dimensions only
         var evenRect = new Rectangle(selection.X, selection.Y, selection.Width & ~1, selection.Height & ~1);
         RecordingTargetPreference.Area = (evenRect, Displays.StableId(display));
-        RecordingTargetPreference.Mode = CaptureMode.Area;
+        RecordingTargetPreference.Mode = Features.Recording.CaptureMode.Area;
         var onStart = _onStart;
         // Overlays and preferences are settled before the start callback runs, so the handler and
         // stored preference are copied first; End clears both.

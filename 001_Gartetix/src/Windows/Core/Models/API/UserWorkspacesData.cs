@@ -24,4 +24,7 @@ public class UserWorkspace
     [JsonPropertyName("public_id")] public string PublicId { get; set; } = string.Empty;
     [JsonPropertyName("name")] public string? Name { get; set; }
     [JsonPropertyName("is_recordable")] public bool IsRecordable { get; set; }
+
+    /// <summary>The team the user is working in, when the server marks it.</summary>
+    [JsonPropertyName("is_current")] public bool IsCurrent { get; set; }
 }
