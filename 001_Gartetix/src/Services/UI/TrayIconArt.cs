@@ -241,7 +241,7 @@ namespace Gartetix.Services.UI
         // three in one frozen group.
         private static Geometry? _mark;
 
-        private static Geometry BuildMark()
+        internal static Geometry BuildMark()
         {
             Geometry Parse(string d)
             {

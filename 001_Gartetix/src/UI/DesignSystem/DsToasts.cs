@@ -111,7 +111,7 @@ public static class DsToasts
                                     string? actionTitle = null, Action? action = null, Action? closed = null)
     {
         // One floating toast at a time: a new one replaces the previous one.
-        _floating?.Dismiss(instant: true);
+        _floating?.Close();
 
         var toast = Make(title, message, kind, actionTitle, action, closed, hud: true);
         var window = new HudWindow { Title = title, HudContent = toast, KeepEdge = HudEdge.Bottom };
@@ -119,7 +119,7 @@ public static class DsToasts
         // its successor.
         _floating = window; window.Closed += (_, _) => { if (_floating == window) _floating = null; };
 
-        void Close() { if (window.IsVisible) window.Dismiss(instant: true); }
+        void Close() { if (window.IsVisible) window.Close(); }
         toast.CloseRequested += (_, _) => Close();
         Arm(toast, hasAction: action is not null, close: Close);
 

@@ -71,7 +71,7 @@ public sealed class AdvancedPane : SettingsPane
                 Ui.HudButton(S.Settings_Advanced_ShowLogs, () => Reveal(LogsFolder))),
 
             Ui.HudRow(DsIcon.Folder, S.Settings_Advanced_Recordings, summary, reveal,
-                help: S.Settings_Info_LocalRecordings),
+                info: S.Settings_Info_LocalRecordings),
 
             Ui.HudRow(DsIcon.Sliders, S.Settings_Advanced_Setup,
                 S.Settings_Advanced_Setup_Subtitle,

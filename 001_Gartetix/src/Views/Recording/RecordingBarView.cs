@@ -313,7 +313,7 @@ internal sealed class RecordingBarView : System.Windows.Controls.ContentControl
         row.Children.Add(icon);
         var copy = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
         copy.Children.Add(HudParts.Text(issue.Title, "Gartetix.Text.Caption", "Gartetix.Brush.Hud.Fg",
-            fontWeight: issue.Detail is null ? FontWeights.Normal : FontWeights.SemiBold));
+            weight: issue.Detail is null ? FontWeights.Normal : FontWeights.SemiBold));
         if (issue.Detail is not null)
             copy.Children.Add(HudParts.Text(issue.Detail, "Gartetix.Text.Caption", "Gartetix.Brush.Hud.Fg2"));
         Grid.SetColumn(copy, 1);
@@ -375,7 +375,7 @@ internal sealed class RecordingBarView : System.Windows.Controls.ContentControl
         icon.Margin = new Thickness(0, 1, 8, 0);
         head.Children.Add(icon);
         var copy = new StackPanel();
-        copy.Children.Add(HudParts.Text(issue.Title, "Gartetix.Text.Caption", "Gartetix.Brush.Hud.Fg", fontWeight: FontWeights.SemiBold));
+        copy.Children.Add(HudParts.Text(issue.Title, "Gartetix.Text.Caption", "Gartetix.Brush.Hud.Fg", weight: FontWeights.SemiBold));
         _interruptionBody = HudParts.Text(S.Bar_Interruption_Kept(HudParts.Clock(_model.Seconds)), "Gartetix.Text.Caption", "Gartetix.Brush.Hud.Fg2");
         copy.Children.Add(_interruptionBody);
         Grid.SetColumn(copy, 1);

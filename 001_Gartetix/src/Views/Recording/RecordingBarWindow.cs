@@ -47,7 +47,7 @@ internal sealed class RecordingBarConfirmWindow : HudWindow
         IsMovableByBackground = false;
 
         _keep = HudParts.Button("Gartetix.Hud.Button.Outline",
-            HudParts.WithKey(S.Bar_KeepRecording, "Enter"), () => _model.OnDismissConfirmation());
+            HudParts.WithKey(S.Bar_KeepRecording, "Enter", false), () => _model.OnDismissConfirmation());
         AutomationProperties.SetName(_keep, S.Bar_KeepRecording);
         // Keep is both default and cancel, so Enter and Escape each dismiss the prompt and only a
         // deliberate click on the second button carries out the action.

@@ -234,7 +234,7 @@ public static class Ui
     /// dividers, and an optional footer under the card. Rows must be
     /// HUD-chromed (<see cref="HudRowChrome{T}"/>) — every row owns its own padding.
     /// </summary>
-    public static StackPanel HudSection(string? title, string? footer, params UIElement[] rows)
+    public static StackPanel HudSection(string? title = null, string? footer = null, params UIElement[] rows)
     {
         var panel = new StackPanel();
 

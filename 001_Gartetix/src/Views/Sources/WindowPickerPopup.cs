@@ -43,13 +43,13 @@ public static class WindowPickerPopup
         };
         AutomationProperties.SetName(panel, S.Picker_Title);
 
-        view.BackRequested += () => panel.Dismiss(restoreFocus: true);
+        view.BackRequested += () => panel.Dismiss();
         // The result is set before dismissing, so the Closed handler that follows cannot overwrite
         // the chosen window with null.
         view.WindowChosen += window =>
         {
             tcs.TrySetResult(window);
-            panel.Dismiss(restoreFocus: true);
+            panel.Dismiss();
         };
 
         // The done link returns the current window of the shared source.
@@ -58,7 +58,7 @@ public static class WindowPickerPopup
             // This may be null when the shared source has no current window, and it may be a
             // fallback that the user never chose.
             tcs.TrySetResult(WindowSource.Shared.Window);
-            panel.Dismiss(restoreFocus: true);
+            panel.Dismiss();
         };
 
         // Closing without anything chosen, for example because it is moved over and

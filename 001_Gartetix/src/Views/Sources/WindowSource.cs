@@ -160,7 +160,7 @@ public sealed class WindowSource
 
                 // Highlight it only when the highlight is not already on it.
                 if (WindowHighlight.Shared.Target?.Handle != kept.Handle)
-                    WindowHighlight.Shared.Select(kept, outlined: false, over: _launcher);
+                    WindowHighlight.Shared.Select(kept, false, _launcher);
 
                 return;
             }

@@ -135,7 +135,7 @@ public sealed class UploadCardStack
         // gone.
         e.CloseTimer?.Stop();
         model.PropertyChanged -= OnModelChanged;
-        e.Window?.Dismiss(animate: true);
+        e.Window?.Dismiss();
         QueueLayout();
     }
 

@@ -1,0 +1,68 @@
+namespace Gartetix.UI.DesignSystem;
+
+/// <summary>
+/// The design system's icons. Each name is drawn by <see cref="IconGeometry"/> on a 24-unit grid;
+/// None draws nothing.
+/// </summary>
+public enum DsIcon
+{
+    None,
+    Display,
+    Window,
+    Area,
+    Phone,
+    ChevronDown,
+    ChevronRight,
+    ChevronLeft,
+    More,
+    Check,
+    Mic,
+    MicOff,
+    Camera,
+    Speaker,
+    Settings,
+    Help,
+    Search,
+    Close,
+    Pause,
+    Play,
+    Restart,
+    Trash,
+    Notes,
+    Grip,
+    Warning,
+    AlertCircle,
+    Clock,
+    Lock,
+    External,
+    Link,
+    Upload,
+    EyeOff,
+    InfoMark,
+    ExclamationMark,
+    StopSquare,
+    InfoCircle,
+    CheckCircle,
+    ErrorOctagon,
+    User,
+    Keyboard,
+    Gear,
+    RecordCircle,
+    Refresh,
+    Sliders,
+    Folder,
+    Power,
+    Bell,
+    Timer,
+    Users,
+    Wrench,
+    PanelBottom,
+    Globe,
+
+    // Names some views use that have no drawing of their own: each is the same value as the
+    // nearest drawn icon, so it draws that glyph.
+    Alert = Warning,
+    Microphone = Mic,
+    Video = Camera,
+    VideoCamera = Camera,
+}
