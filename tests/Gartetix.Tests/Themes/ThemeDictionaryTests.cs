@@ -55,6 +55,22 @@ public class ThemeDictionaryTests
     }
 
     [Fact]
+    public void Each_control_that_asks_for_its_own_style_has_a_templated_one()
+    {
+        var controls = Directory.EnumerateFiles(Src, "*.cs", SearchOption.AllDirectories)
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), "DefaultStyleKeyProperty\\.OverrideMetadata\\(typeof\\((\\w+)\\)").Select(m => m.Groups[1].Value))
+            .ToList();
+        // The implicit styles: no key, a template, and the control's type as the target.
+        var styled = XDocument.Load(Path.Combine(Src, "Themes", "Controls.xaml")).Root!.Elements()
+            .Where(e => e.Name.LocalName == "Style" && e.Attribute(X + "Key") is null
+                        && e.Descendants().Any(d => d.Name.LocalName == "ControlTemplate"))
+            .Select(e => ((string)e.Attribute("TargetType")!).Split(':').Last())
+            .ToHashSet();
+        Assert.NotEmpty(controls);
+        Assert.Empty(controls.Except(styled));
+    }
+
+    [Fact]
     public void Each_dictionary_ThemeManager_loads_is_compiled_where_its_pack_uri_points()
     {
         var loads = Regex.Matches(File.ReadAllText(Path.Combine(Src, "Themes", "ThemeManager.cs")), "Load\\(\"([^\"]+\\.xaml)\"\\)")
