@@ -204,7 +204,7 @@ namespace Gartetix.Services.Recording
             // Both pause and resume go through reflection instead of calling LowLagMediaRecording
             // directly. They throw NotSupportedException when the runtime lacks the method, and in
             // that case the paused state below is never changed.
-            await InvokeLowLagRecordingAsync(mediaRecording, nameof(LowLagMediaRecording.PauseAsync), nameof(LowLagMediaRecordingPauseBehavior.RetainHardwareResources));
+            await InvokeLowLagRecordingAsync(mediaRecording, nameof(LowLagMediaRecording.PauseAsync), nameof(global::Windows.Media.Devices.MediaCapturePauseBehavior.RetainHardwareResources));
 
             lock (_lockObject)
             {
@@ -429,12 +429,12 @@ namespace Gartetix.Services.Recording
                 // and encodes. This method does not call a matching shutdown.
                 MediaFoundationApi.Startup();
 
-                using var reader = new AudioFileReader(_activeMicrophoneOutputPath);
+                using var reader = new MediaFoundationReader(_activeMicrophoneOutputPath);
                 // Applies 1.2× gain to the samples before downmixing to 16 kHz, 16-bit mono. Gain
                 // above 1.0 can push loud peaks past full scale.
-                reader.Volume = SpokenGain;
+                var gained = new NAudio.Wave.SampleProviders.VolumeSampleProvider(reader.ToSampleProvider()) { Volume = SpokenGain };
                 var spokenFormat = new WaveFormat((int)SpokenSampleRate, 16, 1);
-                using var resampler = new MediaFoundationResampler(reader, spokenFormat);
+                using var resampler = new MediaFoundationResampler(new NAudio.Wave.SampleProviders.SampleToWaveProvider(gained), spokenFormat);
                 // 60 is the highest quality setting NAudio's MediaFoundationResampler accepts, in
                 // its range of 1 to 60.
                 resampler.ResamplerQuality = 60;
@@ -556,7 +556,7 @@ namespace Gartetix.Services.Recording
             // awaited. A null result counts as already done, and any other return type throws.
             switch (result)
             {
-                case Windows.Foundation.IAsyncAction asyncAction:
+                case global::Windows.Foundation.IAsyncAction asyncAction:
                     await asyncAction;
                     break;
                 case Task task:

@@ -33,7 +33,7 @@ namespace Gartetix.Services.Recording
       private static readonly TimeSpan UnrecoverableRetention = TimeSpan.FromDays(7);
 
       private static readonly Lazy<PendingRecordingStore> _shared = new(() => new PendingRecordingStore(
-         Path.Combine(Configuration.GetAppDataFolderPath(), "Pending")));
+         Path.Combine(Gartetix.Utilities.Configuration.GetAppDataFolderPath(), "Pending")));
 
       public static PendingRecordingStore Shared => _shared.Value;
 

@@ -652,7 +652,7 @@ public sealed class RecordingUploadManager : IUploadManager
 
         // The edit link the server sent is used only when it points at the configured web app;
         // otherwise the watch address is built locally.
-        var webApp = Configuration.WebAppUrl;
+        var webApp = Gartetix.Utilities.Configuration.WebAppUrl;
         // The server's edit link is used only when it passes the web-app check, and then it takes
         // priority as the card's Open target.
         var edited = UploadCardText.TrustedWebAppUrl(response?.EditUrl, webApp);
@@ -681,7 +681,7 @@ public sealed class RecordingUploadManager : IUploadManager
 
             // The browser is not opened while another recording is live, so it does not jump in
             // front of the capture.
-            var openNow = Configuration.OpenRecordingWhenUploaded
+            var openNow = Gartetix.Utilities.Configuration.OpenRecordingWhenUploaded
                 && job.OpenUrl != null
                 && !RecordingSessionCenter.Shared.HasLiveRecording;
             if (openNow)

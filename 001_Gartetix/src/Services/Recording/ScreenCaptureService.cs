@@ -238,6 +238,26 @@ public class ScreenCaptureService : IDisposable
     }
 
     /// <summary>
+    /// Creates this service's own D3D11 device (BGRA for capture, video support because the
+    /// encoder converts to NV12 on the same device) and the WinRT device that capture draws into.
+    /// </summary>
+    public void InitializeDevice()
+    {
+        if (_device != null)
+            return;
+
+        _d3dDevice = new Device(SharpDX.Direct3D.DriverType.Hardware,
+            DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport);
+        _deviceContext = _d3dDevice.ImmediateContext;
+        EnableMultithreadProtection(_d3dDevice);
+
+        using var dxgiDevice = _d3dDevice.QueryInterface<SharpDX.DXGI.Device>();
+        _device = CreateDirect3DDeviceFromDXGIDevice(dxgiDevice.NativePointer)
+            ?? throw new InvalidOperationException("Could not create the Direct3D device for screen capture.");
+        Logger.Info("[SCREEN_CAPTURE] D3D11 device created");
+    }
+
+    /// <summary>
     /// Enables multithread protection on the immediate context. Windows Graphics
     /// Capture's GPU copy (CopyResource/CopySubresourceRegion) is not contractually
     /// thread-safe against the encoder pool's NV12 videoprocessor blits on the

@@ -1437,7 +1437,7 @@ namespace Gartetix.Services.Recording
                 InputFrameOrField = 0,
                 PastFrames = 0,
                 FutureFrames = 0,
-                PInputSurface = inputView
+                PInputSurface = inputView.NativePointer
             };
 
             var streams = new[] { stream };

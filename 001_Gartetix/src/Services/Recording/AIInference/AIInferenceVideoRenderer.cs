@@ -282,9 +282,9 @@ public class AIInferenceVideoRenderer
 
     private static System.Drawing.Imaging.ImageCodecInfo GetJpegEncoder()
     {
-        // This looks up the codec by the JPEG format GUID in the decoder list. First throws if no
+        // This looks up the codec by the JPEG format GUID in the encoder list. First throws if no
         // match is found.
-        return System.Drawing.Imaging.ImageCodecInfo.GetImageDecoders()
+        return System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders()
             .First(x => x.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
     }
 
@@ -389,11 +389,11 @@ public class AIInferenceVideoRenderer
 
         try
         {
-            long[] timestamps = VideoContentHealthValidator.BuildDistributedProbeTimestamps(source.DurationMs, desiredCount: 3);
+            var timestamps = VideoContentHealthValidator.BuildDistributedProbeTimestamps(source.DurationMs, desiredCount: 3);
             int validSamples = await VideoContentHealthValidator.CountNonBlackFramesAsync(
                 source,
                 timestamps,
-                meanThreshold: 8d,
+                blackFrameLumaThreshold: 8d,
                 ct);
 
             // A single non-black sample out of the three probes is enough to accept the video.

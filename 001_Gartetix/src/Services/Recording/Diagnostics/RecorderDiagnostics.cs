@@ -194,7 +194,7 @@ public static class RecordingRecoveryMetrics
 				return "missing";
 
 			var fileInfo = new FileInfo(path);
-			var storageFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
+			var storageFile = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(path);
 			var videoProps = await storageFile.Properties.GetVideoPropertiesAsync();
 			// Cancellation is checked only after both property lookups finish; the resulting
 			// exception is caught below and reported as unavailable.

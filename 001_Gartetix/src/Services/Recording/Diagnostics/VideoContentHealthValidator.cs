@@ -243,8 +243,8 @@ public static class VideoContentHealthValidator
     /// </summary>
     public static async Task<double?> ComputeAverageLumaAsync(byte[] jpegData)
     {
-        using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-        using (var writer = new Windows.Storage.Streams.DataWriter(stream.GetOutputStreamAt(0)))
+        using var stream = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+        using (var writer = new global::Windows.Storage.Streams.DataWriter(stream.GetOutputStreamAt(0)))
         {
             writer.WriteBytes(jpegData);
             await writer.StoreAsync();
@@ -258,7 +258,7 @@ public static class VideoContentHealthValidator
         return await ComputeAverageLumaAsync(stream);
     }
 
-    private static async Task<double?> ComputeAverageLumaAsync(Windows.Storage.Streams.IRandomAccessStream stream)
+    private static async Task<double?> ComputeAverageLumaAsync(global::Windows.Storage.Streams.IRandomAccessStream stream)
     {
         // Rewinds the stream so the decoder always starts at the first byte, whatever position the
         // caller left it at.
@@ -293,14 +293,14 @@ public static class VideoContentHealthValidator
         return (double)sum / count;
     }
 
-    private static async Task<byte[]> ConvertThumbnailToJpegAsync(Windows.Storage.Streams.IRandomAccessStream thumbnailStream, CancellationToken ct)
+    private static async Task<byte[]> ConvertThumbnailToJpegAsync(global::Windows.Storage.Streams.IRandomAccessStream thumbnailStream, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         thumbnailStream.Seek(0);
         var decoder = await BitmapDecoder.CreateAsync(thumbnailStream);
         var bitmap = await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
 
-        using var outputStream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+        using var outputStream = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, outputStream);
         encoder.SetSoftwareBitmap(bitmap);
         // Only the main image is encoded, with no embedded thumbnail.
@@ -308,7 +308,7 @@ public static class VideoContentHealthValidator
         await encoder.FlushAsync();
 
         outputStream.Seek(0);
-        using var reader = new Windows.Storage.Streams.DataReader(outputStream.GetInputStreamAt(0));
+        using var reader = new global::Windows.Storage.Streams.DataReader(outputStream.GetInputStreamAt(0));
         // Loads the whole encoded output in one read.
         await reader.LoadAsync((uint)outputStream.Size);
         var bytes = new byte[outputStream.Size];

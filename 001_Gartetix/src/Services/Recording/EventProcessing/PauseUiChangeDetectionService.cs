@@ -101,7 +101,7 @@ public sealed class PauseUiChangeDetectionService
             }
 
             // Get video duration
-            var videoFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(_videoPath);
+            var videoFile = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(_videoPath);
             var mediaClip = await MediaClip.CreateFromFileAsync(videoFile);
             // Sample times are passed along with this duration, but times past the end of the
             // video are not clamped in the shown code.
@@ -131,7 +131,7 @@ public sealed class PauseUiChangeDetectionService
             {
                 // Each slot gets its own MediaClip from a fresh file handle, so parallel thumbnail
                 // requests never share a clip.
-                var videoFileCopy = await Windows.Storage.StorageFile.GetFileFromPathAsync(_videoPath);
+                var videoFileCopy = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(_videoPath);
                 var clipCopy = await MediaClip.CreateFromFileAsync(videoFileCopy);
                 var compositionCopy = new MediaComposition();
                 compositionCopy.Clips.Add(clipCopy);
@@ -793,20 +793,20 @@ public sealed class PauseUiChangeDetectionService
     {
         // The stream is rewound because the decoder reads from the current position.
         stream.Seek(0);
-        var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
-        var transform = new Windows.Graphics.Imaging.BitmapTransform
+        var decoder = await global::Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
+        var transform = new global::Windows.Graphics.Imaging.BitmapTransform
         {
             ScaledWidth = PHashDimension,
             ScaledHeight = PHashDimension,
-            InterpolationMode = Windows.Graphics.Imaging.BitmapInterpolationMode.Linear
+            InterpolationMode = global::Windows.Graphics.Imaging.BitmapInterpolationMode.Linear
         };
 
         var data = await decoder.GetPixelDataAsync(
-            Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
-            Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
+            global::Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
+            global::Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
             transform,
-            Windows.Graphics.Imaging.ExifOrientationMode.IgnoreExifOrientation,
-            Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
+            global::Windows.Graphics.Imaging.ExifOrientationMode.IgnoreExifOrientation,
+            global::Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage);
 
         var pixels = data.DetachPixelData();
         // Fewer than 4 bytes means not even one BGRA pixel, and would divide by zero in the

@@ -472,7 +472,7 @@ namespace Gartetix.Services.Recording.Operations
                     pickTime,
                     1000,
                     0,
-                    Windows.Media.Editing.VideoFramePrecision.NearestFrame);
+                    global::Windows.Media.Editing.VideoFramePrecision.NearestFrame);
 
                 var jpegData = await ConvertThumbnailToJpegAsync(thumbnailStream, ct);
                 var thumbnailPath = TempFileManager.Instance.CreateTempFile("thumbnail", "jpg", _recordingId);
@@ -489,7 +489,7 @@ namespace Gartetix.Services.Recording.Operations
         }
 
         private static async Task<byte[]> ConvertThumbnailToJpegAsync(
-            Windows.Storage.Streams.IRandomAccessStream thumbnailStream,
+            global::Windows.Storage.Streams.IRandomAccessStream thumbnailStream,
             CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
@@ -497,14 +497,14 @@ namespace Gartetix.Services.Recording.Operations
             // mid-stream.
             thumbnailStream.Seek(0);
 
-            var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(thumbnailStream);
+            var decoder = await global::Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(thumbnailStream);
             var softwareBitmap = await decoder.GetSoftwareBitmapAsync(
-                Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
-                Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
+                global::Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
+                global::Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
 
-            using var jpegStream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-            var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
-                Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId,
+            using var jpegStream = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+            var encoder = await global::Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
+                global::Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId,
                 jpegStream);
 
             encoder.SetSoftwareBitmap(softwareBitmap);
@@ -513,7 +513,7 @@ namespace Gartetix.Services.Recording.Operations
             await encoder.FlushAsync();
 
             jpegStream.Seek(0);
-            using var dataReader = new Windows.Storage.Streams.DataReader(jpegStream.GetInputStreamAt(0));
+            using var dataReader = new global::Windows.Storage.Streams.DataReader(jpegStream.GetInputStreamAt(0));
             // The whole encoded JPEG is loaded into memory in one read. Its size is limited by the
             // uint cast.
             await dataReader.LoadAsync((uint)jpegStream.Size);

@@ -1,7 +1,6 @@
 using Gartetix.Core.Models.Recording;
 using Gartetix.Core.Models.Events;
 using Gartetix.Services.Recording.Diagnostics;
-using Gartetix.Services.Recording.Integrity;
 using Gartetix.Utilities;
 using BmpPixelFormat = System.Drawing.Imaging.PixelFormat;
 using BmpRectangle = System.Drawing.Rectangle;
@@ -348,33 +347,33 @@ public class SegmentSequenceFrameService
 
         using var ms = new MemoryStream();
         // JPEG codec lookup; First throws if no JPEG codec is registered.
-        var jpgEncoder = WinGraphicsImaging.ImageCodecInfo.GetImageDecoders().First(x => x.FormatID == WinGraphicsImaging.ImageFormat.Jpeg.Guid);
+        var jpgEncoder = WinGraphicsImaging.ImageCodecInfo.GetImageEncoders().First(x => x.FormatID == WinGraphicsImaging.ImageFormat.Jpeg.Guid);
         using var encoderParameters = new WinGraphicsImaging.EncoderParameters(1);
         encoderParameters.Param[0] = new WinGraphicsImaging.EncoderParameter(WinGraphicsImaging.Encoder.Quality, 75L);
         bitmap.Save(ms, jpgEncoder, encoderParameters);
         return ms.ToArray();
     }
 
-    private static async Task<byte[]> ConvertThumbnailToJpegAsync(Windows.Storage.Streams.IRandomAccessStream thumbnailStream, CancellationToken ct)
+    private static async Task<byte[]> ConvertThumbnailToJpegAsync(global::Windows.Storage.Streams.IRandomAccessStream thumbnailStream, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
 
         thumbnailStream.Seek(0);
-        var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(thumbnailStream);
+        var decoder = await global::Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(thumbnailStream);
         using var softwareBitmap = await decoder.GetSoftwareBitmapAsync(
-            Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
-            Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
+            global::Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
+            global::Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
 
-        using var output = new Windows.Storage.Streams.InMemoryRandomAccessStream();
-        var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
-            Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId,
+        using var output = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+        var encoder = await global::Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(
+            global::Windows.Graphics.Imaging.BitmapEncoder.JpegEncoderId,
             output);
         encoder.SetSoftwareBitmap(softwareBitmap);
         // Embedded thumbnails are turned off so only the main image is encoded.
         encoder.IsThumbnailGenerated = false;
-        await encoder.BitmapProperties.SetPropertiesAsync(new Windows.Graphics.Imaging.BitmapPropertySet
+        await encoder.BitmapProperties.SetPropertiesAsync(new global::Windows.Graphics.Imaging.BitmapPropertySet
         {
-            { "ImageQuality", new Windows.Graphics.Imaging.BitmapTypedValue(SequenceFrameJpegQuality, Windows.Foundation.PropertyType.Single) }
+            { "ImageQuality", new global::Windows.Graphics.Imaging.BitmapTypedValue(SequenceFrameJpegQuality, global::Windows.Foundation.PropertyType.Single) }
         });
         await encoder.FlushAsync();
 

@@ -297,8 +297,8 @@ public sealed class SystemAudioRecorder : IDisposable
         {
             await Task.Run(() =>
             {
-                using var reader = new AudioFileReader(_tempWavPath);
-                // Encodes at 256000 bits per second. AudioFileReader reads the WAV in whatever
+                using var reader = new WaveFileReader(_tempWavPath);
+                // Encodes at 256000 bits per second. WaveFileReader reads the WAV in whatever
                 // format it was captured in.
                 MediaFoundationEncoder.EncodeToAac(reader, _outputPath, 256_000);
             }).ConfigureAwait(false);
