@@ -970,7 +970,7 @@ public sealed class RecordingManager : IRecordingCoordinator
                     RecordingSessionCenter.Shared.Post(new RecordingEvent.DiskSpaceLow(free));
                     RecordingBarController.Shared.ShowIssue(
                         new BarIssue(DiskIssueId, BarIssueKind.Warning, RecordingStrings.DiskLowTitle, RecordingStrings.DiskLowBody, S.Bar_Stop),
-                        _ => _ = CompleteRecordingAsync());
+                        _ => CompleteRecordingAsync());
                     RecordingBarController.Shared.Announce(S.Bar_A11y_DiskAlmostFull);
                     break;
             }

@@ -59,7 +59,7 @@ public static class UploadCardText
     public static string? RemainingText(double progress, TimeSpan elapsed) => MinutesLeft(progress, elapsed) switch
     {
         null => null, 0 => S.Upload_Progress_LessThanMinute,
-        var m => S.Upload_Progress_MinutesLeft(m, m),
+        int m => S.Upload_Progress_MinutesLeft(m, m),
     };
 
     /// <summary>"37%", or "37%" joined with the detail</summary>
