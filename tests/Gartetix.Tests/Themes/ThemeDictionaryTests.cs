@@ -13,28 +13,21 @@ public class ThemeDictionaryTests
     static readonly string Src = Path.Combine(RepoRoot(), "001_Gartetix", "src");
     static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
 
-    /// Gartetix.* strings in the code that are not resource keys.
-    static readonly string[] NotKeys =
-    [
-        "Gartetix.Resources.Strings",   // the strings' resource base name (Loc)
-        "Gartetix.ThemeListener",       // the name of ThemeManager's listener window
-        "Gartetix.ThemeScope",          // the marker ThemeManager puts in scoped dictionaries itself
-        "Gartetix.GartetixWindows",     // the AppUserModelID (App)
-        "Gartetix.Upload",              // activity ids of screen-reader notifications
-        "Gartetix.Recording",
-    ];
+    /// The kinds of resource key; other Gartetix.* strings in the code (pipe names, notification
+    /// ids, the strings' base name) are not looked up as resources.
+    static readonly Regex KeyLiteral = new(
+        "\"(Gartetix\\.(?:Brush|Color|Font|Size|Text|Button|Hud|Switch|Divider|TextBox|ContextMenu|MenuItem|ScrollBar|Template|Motion|Duration)\\.?[A-Za-z0-9_.]*)\"");
 
     [Fact]
     public void Every_key_the_code_names_is_defined_in_each_theme()
     {
         var code = Directory.EnumerateFiles(Src, "*.cs", SearchOption.AllDirectories)
             .Select(File.ReadAllText).ToList();
-        var named = code.SelectMany(c => Regex.Matches(c, "\"(Gartetix\\.[A-Za-z0-9_.]+)\"").Select(m => m.Groups[1].Value))
+        var named = code.SelectMany(c => KeyLiteral.Matches(c).Select(m => m.Groups[1].Value))
             .Concat(typeof(TokenKeys).GetFields().Select(f => (string)f.GetValue(null)!))
             .ToHashSet();
         // Keys the code writes into the application's resources itself (the motion values).
         var setInCode = code.SelectMany(c => Regex.Matches(c, "\\[\"(Gartetix\\.[A-Za-z0-9_.]+)\"\\]\\s*=").Select(m => m.Groups[1].Value));
-        named.ExceptWith(NotKeys);
         named.ExceptWith(setInCode);
 
         var controls = Keys("Controls.xaml");
