@@ -3,6 +3,7 @@ using Gartetix.Services.Recording;
 using Gartetix.Services.Shortcuts;
 using Gartetix.Services.WindowManagement;
 using Gartetix.ViewModels;
+using Gartetix.Views.Upload;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Gartetix.Infrastructure;
@@ -20,7 +21,8 @@ public static partial class AppServices
         services.AddSingleton<IUploadManager>(sp => new RecordingUploadManager(
             sp.GetRequiredService<AuthService>(),
             sp.GetRequiredService<IRecordingSessionService>(),
-            sp.GetRequiredService<IRecordingNotificationHub>()));
+            sp.GetRequiredService<IRecordingNotificationHub>(),
+            new UploadCardSurface()));
         services.AddSingleton(sp => new RecordingManager(
             sp.GetRequiredService<IRecordingSessionService>(),
             sp.GetRequiredService<IRecordingStateMachine>(),

@@ -8,8 +8,6 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Threading;
 using Gartetix.Core.Models.Recording;
 using Gartetix.Localization;
 using Gartetix.Services.API;
@@ -18,10 +16,8 @@ using Gartetix.Services.Recording.Operations;
 using Gartetix.Services.Recording.Upload;
 using Gartetix.Services.Updates;
 using Gartetix.Services.Workspace;
-using Gartetix.UI.DesignSystem;
 using Gartetix.Utilities;
 using Gartetix.Views.Upload;
-using Gartetix.Views.Workspace;
 
 namespace Gartetix.Services.Recording;
 
@@ -51,16 +47,19 @@ public sealed class RecordingUploadManager : IUploadManager
     private readonly AuthService _authService;
     private readonly IRecordingSessionService _recordingSessionService;
     private readonly IRecordingNotificationHub _notificationHub;
+    private readonly IUploadSurface _surface;
     private readonly PendingRecordingStore _store = PendingRecordingStore.Shared;
 
     public RecordingUploadManager(
         AuthService authService,
         IRecordingSessionService recordingSessionService,
-        IRecordingNotificationHub notificationHub)
+        IRecordingNotificationHub notificationHub,
+        IUploadSurface surface)
     {
         _authService = authService;
         _recordingSessionService = recordingSessionService;
         _notificationHub = notificationHub;
+        _surface = surface;
     }
 
     /// <summary>Uploads one recording to a card, retrying and asking until it lands or is deleted.</summary>
@@ -98,8 +97,8 @@ public sealed class RecordingUploadManager : IUploadManager
                     {
                         job.Card.Reason = askReason;
                         job.Card.Phase = UploadCardPhase.Kept;
-                        UploadCardStack.Shared.Reveal(job.Card);
-                        UploadCardStack.Shared.Announce(job.Card, S.Upload_Title_Kept);
+                        _surface.Reveal(job.Card);
+                        _surface.Announce(job.Card, S.Upload_Title_Kept);
                     });
 
                 if (await WaitForDecisionAsync(job.Card, waitForNetwork: false, waitForSignIn: false) == Decision.Delete)
@@ -123,38 +122,16 @@ public sealed class RecordingUploadManager : IUploadManager
             lifecycle.TryTransition(RecordingPhase.Kept);
             Ui(() =>
                 {
-                    UploadCardStack.Shared.Remove(job.Card);
-                    WorkspaceNoticeToast.ShowMessages(RecordingStrings.KeptAfterClose);
+                    _surface.Remove(job.Card);
+                    _surface.ShowNotices(RecordingStrings.KeptAfterClose);
                 });
         }
     }
 
     private Job OpenCard(PendingRecording pending, bool fresh)
     {
-        var manifest = pending.Manifest;
-
-        // The frame is where the recording actually was. Only the fresh hand-off still knows that;
-        // a recovered take has no LastRecordingArea left, so it opens on the primary display.
-        var frame = IntPtr.Zero;
-        // LastRecordingArea is checked against this recording's id so that an area left over from
-        // a different take is not used. Centre example: Left 100 and Width 800 give x = 500.
-        if (fresh
-            && RecordingManager.Instance.LastRecordingArea is var area
-            && area.HasValue && area.Value.Item1 == manifest.RecordingId)
-        {
-            frame = HudScreens.MonitorFromPixel(
-                area.Value.Item2.Left + (area.Value.Item2.Width / 2),
-                area.Value.Item2.Top + (area.Value.Item2.Height / 2));
-        }
-
-        var model = UploadCardStack.Shared.Open(
-            manifest.RecordingId,
-            UploadCardText.Title(manifest.CreatedAtUtc, manifest.DurationMs),
-            manifest.CreatedAtUtc == default
-                ? S.A11y_Recording
-                : UploadCardText.ShortDate(manifest.CreatedAtUtc.ToLocalTime(), Loc.Culture),
-            frame);
-        model.Destination = DestinationText(manifest.TeamId);
+        var model = _surface.Open(pending, fresh);
+        model.Destination = DestinationText(pending.Manifest.TeamId);
 
         var job = new Job(pending, model);
         // The handlers close over the job, so ShowFiles, CopyDetails and Open always see its
@@ -202,7 +179,7 @@ public sealed class RecordingUploadManager : IUploadManager
                     job.Card.Reason = null;
                     job.Card.PrimaryDisabledReason = null;
                     job.Card.Phase = UploadCardPhase.Saving;
-                    UploadCardStack.Shared.MarkUploadStarted(job.Card);
+                    _surface.MarkUploadStarted(job.Card);
                 });
                 job.AnnouncedQuarter = 0;
                 job.SlowSince = null;
@@ -362,22 +339,22 @@ public sealed class RecordingUploadManager : IUploadManager
     //  UI helpers
     // ──────────────────────────────────────────────────────────────────────
 
-    private static void ShowProblem(Job job, UploadCardPhase phase, string? reason, string announcement)
+    private void ShowProblem(Job job, UploadCardPhase phase, string? reason, string announcement)
     {
         Ui(() =>
         {
             job.Card.IsConfirmingDelete = false;
             job.Card.Reason = reason;
             job.Card.Phase = phase;
-            UploadCardStack.Shared.Reveal(job.Card);
-            UploadCardStack.Shared.Announce(job.Card, announcement);
+            _surface.Reveal(job.Card);
+            _surface.Announce(job.Card, announcement);
         });
     }
 
     /// <summary>
     /// Turns raw progress into what the card shows, and keeps the bytes/second estimate.
     /// </summary>
-    private static void ReportProgress(Job job, double value)
+    private void ReportProgress(Job job, double value)
     {
         var card = job.Card;
         // Progress callbacks are posted asynchronously, so a late one can arrive after the card
@@ -391,14 +368,14 @@ public sealed class RecordingUploadManager : IUploadManager
         value = Math.Clamp(value, 0, 1);
         card.Phase = UploadCardPhase.Uploading;
         card.Progress = value;
-        card.Detail = UploadCardText.RemainingText(value, UploadCardStack.Shared.UploadElapsed(card));
+        card.Detail = UploadCardText.RemainingText(value, _surface.UploadElapsed(card));
 
         // Each quarter is announced to screen readers.
         var quarter = (int)(value * 4);
         if (quarter > job.AnnouncedQuarter && quarter < 4)
         {
             job.AnnouncedQuarter = quarter;
-            UploadCardStack.Shared.Announce(card, S.Upload_A11y_Percent(quarter * 25));
+            _surface.Announce(card, S.Upload_A11y_Percent(quarter * 25));
         }
 
         // With no countable bytes there is no rate to estimate, so the slow hint stays off.
@@ -647,7 +624,7 @@ public sealed class RecordingUploadManager : IUploadManager
         // Workspace notices from the recording and from the server.
         if (response != null)
         {
-            WorkspaceNoticeToast.ShowMessages(manifest.WorkspaceNoticeMessage, response.WorkspaceNotice?.Message);
+            _surface.ShowNotices(manifest.WorkspaceNoticeMessage, response.WorkspaceNotice?.Message);
         }
 
         // The edit link the server sent is used only when it points at the configured web app;
@@ -694,10 +671,10 @@ public sealed class RecordingUploadManager : IUploadManager
             card.Progress = 1;
             card.OpenedInBrowser = openNow;
             card.Phase = UploadCardPhase.Done;
-            UploadCardStack.Shared.Announce(card, S.Upload_Title_Uploaded);
+            _surface.Announce(card, S.Upload_Title_Uploaded);
 
             // The card closes sooner when the browser took over.
-            UploadCardStack.Shared.CloseAfter(card, TimeSpan.FromSeconds(openNow ? 2 : 4));
+            _surface.CloseAfter(card, TimeSpan.FromSeconds(openNow ? 2 : 4));
             return true;
         });
     }
@@ -714,8 +691,8 @@ public sealed class RecordingUploadManager : IUploadManager
         Ui(() =>
         {
             // Spoken while the element still exists, before the stack forgets it.
-            UploadCardStack.Shared.Announce(job.Card, S.Bar_A11y_Deleted);
-            UploadCardStack.Shared.Remove(job.Card);
+            _surface.Announce(job.Card, S.Bar_A11y_Deleted);
+            _surface.Remove(job.Card);
         });
 
         var api = new RecordingApiService(_authService);
@@ -783,7 +760,7 @@ public sealed class RecordingUploadManager : IUploadManager
         }
     }
 
-    private static void CopyDetails(Job job)
+    private void CopyDetails(Job job)
     {
         var manifest = job.Pending.Manifest;
         var lines = new List<string>
@@ -812,8 +789,8 @@ public sealed class RecordingUploadManager : IUploadManager
         {
             // Clipboard access can fail while another process holds it. Copying is only a
             // convenience, so a failure is logged.
-            System.Windows.Clipboard.SetText(string.Join(Environment.NewLine, lines));
-            UploadCardStack.Shared.Announce(job.Card, S.Upload_A11y_DetailsCopied);
+            _surface.CopyText(string.Join(Environment.NewLine, lines));
+            _surface.Announce(job.Card, S.Upload_A11y_DetailsCopied);
         }
         catch (Exception ex)
         {
@@ -1082,38 +1059,13 @@ public sealed class RecordingUploadManager : IUploadManager
     /// Fire-and-forget UI dispatch. The upload loop keeps going even when nothing is on screen,
     /// so a missing dispatcher is not an error.
     /// </summary>
-    private static void Ui(Action action)
-    {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher == null || dispatcher.HasShutdownStarted)
-        {
-            return;
-        }
+    private void Ui(Action action) => _surface.Post(action);
 
-        // On the UI thread the action runs inline. Otherwise it is posted and not awaited, so
-        // callers must not depend on it having run.
-        if (dispatcher.CheckAccess())
-        {
-            action();
-        }
-        else
-        {
-            dispatcher.BeginInvoke(action);
-        }
-    }
-
-    private static async Task<T?> OnUiAsync<T>(Func<T> func)
-    {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher == null || dispatcher.HasShutdownStarted)
-        {
-            return default;
-        }
-
-        // Returns default(T) when there is no UI. For Job that is null, which UploadAsync treats
-        // as "leave for next launch".
-        return dispatcher.CheckAccess() ? func() : await dispatcher.InvokeAsync(func);
-    }
+    /// <summary>
+    /// Returns default(T) when there is no UI. For Job that is null, which UploadAsync treats as
+    /// "leave for next launch".
+    /// </summary>
+    private Task<T?> OnUiAsync<T>(Func<T> func) => _surface.InvokeAsync(func);
 
     private sealed class Job
     {
