@@ -15,7 +15,7 @@ public sealed class KeychainService : ISecretStore
     public static KeychainService Instance { get; } = new();
 
     /// <summary>Binds the protected values to this app, so another program of the user's cannot unprotect them as-is.</summary>
-    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Gartetix.Credentials");
+    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("Gartetix credentials");
 
     private readonly object _sync = new();
 

@@ -16,7 +16,7 @@ public sealed class ProtocolActivationIPC
 {
     public const string ActivateMessage = "gartetix-internal:activate";
 
-    private static readonly string DefaultPipeName = "Gartetix.Activation." + Environment.UserName + DebugInstance.Suffix;
+    private static readonly string DefaultPipeName = "Gartetix-Activation-" + Environment.UserName + DebugInstance.Suffix;
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(2);
     private const int SendAttempts = 3;
 
