@@ -13,28 +13,21 @@ public class ThemeDictionaryTests
     static readonly string Src = Path.Combine(RepoRoot(), "001_Gartetix", "src");
     static readonly XNamespace X = "http://schemas.microsoft.com/winfx/2006/xaml";
 
-    /// Gartetix.* strings in the code that are not resource keys.
-    static readonly string[] NotKeys =
-    [
-        "Gartetix.Resources.Strings",   // the strings' resource base name (Loc)
-        "Gartetix.ThemeListener",       // the name of ThemeManager's listener window
-        "Gartetix.ThemeScope",          // the marker ThemeManager puts in scoped dictionaries itself
-        "Gartetix.GartetixWindows",     // the AppUserModelID (App)
-        "Gartetix.Upload",              // activity ids of screen-reader notifications
-        "Gartetix.Recording",
-    ];
+    /// The kinds of resource key; other Gartetix.* strings in the code (pipe names, notification
+    /// ids, the strings' base name) are not looked up as resources.
+    static readonly Regex KeyLiteral = new(
+        "\"(Gartetix\\.(?:Brush|Color|Font|Size|Text|Button|Hud|Switch|Divider|TextBox|ContextMenu|MenuItem|ScrollBar|Template|Motion|Duration)\\.?[A-Za-z0-9_.]*)\"");
 
     [Fact]
     public void Every_key_the_code_names_is_defined_in_each_theme()
     {
         var code = Directory.EnumerateFiles(Src, "*.cs", SearchOption.AllDirectories)
             .Select(File.ReadAllText).ToList();
-        var named = code.SelectMany(c => Regex.Matches(c, "\"(Gartetix\\.[A-Za-z0-9_.]+)\"").Select(m => m.Groups[1].Value))
+        var named = code.SelectMany(c => KeyLiteral.Matches(c).Select(m => m.Groups[1].Value))
             .Concat(typeof(TokenKeys).GetFields().Select(f => (string)f.GetValue(null)!))
             .ToHashSet();
         // Keys the code writes into the application's resources itself (the motion values).
         var setInCode = code.SelectMany(c => Regex.Matches(c, "\\[\"(Gartetix\\.[A-Za-z0-9_.]+)\"\\]\\s*=").Select(m => m.Groups[1].Value));
-        named.ExceptWith(NotKeys);
         named.ExceptWith(setInCode);
 
         var controls = Keys("Controls.xaml");
@@ -52,6 +45,22 @@ public class ThemeDictionaryTests
         Assert.Equal(Keys("Hud.Light.xaml").Order(), Keys("Hud.T1.xaml").Order());
         // Controls.xaml is merged after the colours, so a colour key there would win over every theme.
         Assert.Empty(Keys("Controls.xaml").Intersect(Keys("Tokens.Light.xaml").Concat(Keys("Hud.Light.xaml"))));
+    }
+
+    [Fact]
+    public void Each_control_that_asks_for_its_own_style_has_a_templated_one()
+    {
+        var controls = Directory.EnumerateFiles(Src, "*.cs", SearchOption.AllDirectories)
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), "DefaultStyleKeyProperty\\.OverrideMetadata\\(typeof\\((\\w+)\\)").Select(m => m.Groups[1].Value))
+            .ToList();
+        // The implicit styles: no key, a template, and the control's type as the target.
+        var styled = XDocument.Load(Path.Combine(Src, "Themes", "Controls.xaml")).Root!.Elements()
+            .Where(e => e.Name.LocalName == "Style" && e.Attribute(X + "Key") is null
+                        && e.Descendants().Any(d => d.Name.LocalName == "ControlTemplate"))
+            .Select(e => ((string)e.Attribute("TargetType")!).Split(':').Last())
+            .ToHashSet();
+        Assert.NotEmpty(controls);
+        Assert.Empty(controls.Except(styled));
     }
 
     [Fact]
