@@ -72,7 +72,7 @@ public static class UpdateNotice
 
             timer.Stop();
             DsToasts.Show(S.Updates_Toast_Updated(UpdateService.CurrentVersion), null, BannerKind.Success,
-                S.Settings_Updates_WhatsNew, () => PrivacyAccess.OpenUri("https://help.recorder.example/changelog"), null);
+                S.Settings_Updates_WhatsNew, () => PrivacyAccess.OpenUri(Views.Settings.UpdatesPane.ChangelogUrl), null);
         };
         timer.Start();
     }

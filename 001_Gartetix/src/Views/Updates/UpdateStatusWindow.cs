@@ -76,7 +76,7 @@ public sealed class UpdateStatusWindow : DsWindow
         // so work in progress is not restarted.
         if (_service.CurrentState is not (UpdateState.Checking or UpdateState.Downloading or UpdateState.Installing))
         {
-            _ = _coordinator.CheckNow();
+            _coordinator.CheckNow();
         }
     }
 
@@ -118,7 +118,7 @@ public sealed class UpdateStatusWindow : DsWindow
             _ = StorePackageHelper.OpenStorePageAsync();
             return;
         }
-        _ = _coordinator.CheckNow();
+        _coordinator.CheckNow();
     }
 
     private void Refresh()
