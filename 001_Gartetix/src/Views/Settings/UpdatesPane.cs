@@ -1,6 +1,8 @@
 using Gartetix.Localization;
 using Gartetix.UI.DesignSystem;
 using Gartetix.Utilities;
+using System.ComponentModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 
