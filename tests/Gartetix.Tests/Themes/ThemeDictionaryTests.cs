@@ -22,6 +22,8 @@ public class ThemeDictionaryTests
         "Gartetix.GartetixWindows",     // the AppUserModelID (App)
         "Gartetix.Upload",              // activity ids of screen-reader notifications
         "Gartetix.Recording",
+        "Gartetix.Credentials",         // the entropy of the stored credentials (KeychainService)
+        "Gartetix.Activation.",         // the start of the protocol-activation pipe's name
     ];
 
     [Fact]
