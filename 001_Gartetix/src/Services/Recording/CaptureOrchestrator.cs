@@ -3,7 +3,6 @@ using Gartetix.Core.Models.WindowManagement;
 using Gartetix.Services.Recording.Configuration;
 using Gartetix.Services.WindowManagement;
 using Gartetix.Utilities;
-using Gartetix.Utilities.Native;
 using SharpDX.Direct3D11;
 using System;
 using System.Linq;
