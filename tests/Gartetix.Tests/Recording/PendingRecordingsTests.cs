@@ -1,0 +1,102 @@
+using Gartetix.Core.Models.Events;
+using Gartetix.Core.Platform;
+using Gartetix.Services.API;
+using Gartetix.Services.Authentication;
+using Gartetix.Services.Recording;
+
+namespace Gartetix.Tests.Recording;
+
+/// Classes that use the app's one pending store run one at a time.
+[CollectionDefinition(Name)]
+public class PendingStoreCollection
+{
+    public const string Name = "Pending store";
+}
+
+/// A recording stopped and kept on this PC is found at the next launch and handed to the upload manager.
+[Collection(PendingStoreCollection.Name)]
+public class PendingRecordingsTests
+{
+    [Fact]
+    public void A_recording_kept_at_stop_is_waiting_at_the_next_launch_with_its_events()
+    {
+        var root = Path.Combine(TestEnvironment.DataHome, "pending-" + Guid.NewGuid().ToString("N"));
+        var stopped = new PendingRecordingStore(root);
+        var manifest = Kept("rec_kept");
+        File.WriteAllBytes(Path.Combine(stopped.DirectoryFor(manifest.RecordingId), "video.mp4"), [1, 2, 3]);
+        stopped.SaveRawEvents(manifest.RecordingId, [new TrackedEventData { EventType = "left_click", Timestamp = 1200 }]);
+        manifest.RawEventsFile = PendingRecordingStore.RawEventsFileName;
+        stopped.Save(manifest);
+
+        var nextLaunch = new PendingRecordingStore(root);
+        nextLaunch.RecoverAfterLaunch(DateTime.UtcNow);
+
+        var waiting = Assert.Single(nextLaunch.Waiting());
+        Assert.Equal(manifest.RecordingId, waiting.Manifest.RecordingId);
+        Assert.Equal("left_click", Assert.Single(PendingRecordingStore.LoadRawEvents(waiting)).EventType);
+    }
+
+    [Fact]
+    public void An_upload_the_app_quit_during_is_waiting_again_at_the_next_launch()
+    {
+        var root = Path.Combine(TestEnvironment.DataHome, "pending-" + Guid.NewGuid().ToString("N"));
+        var manifest = Kept("rec_uploading");
+        manifest.State = PendingRecordingState.Uploading;
+        new PendingRecordingStore(root).Save(manifest);
+
+        var nextLaunch = new PendingRecordingStore(root);
+        nextLaunch.RecoverAfterLaunch(DateTime.UtcNow);
+
+        Assert.Equal(manifest.RecordingId, Assert.Single(nextLaunch.Waiting()).Manifest.RecordingId);
+    }
+
+    [Fact]
+    public async Task The_launch_hands_the_waiting_recordings_to_the_upload_manager_once_signed_in()
+    {
+        var store = PendingRecordingStore.Shared;
+        var kept = Kept("rec_" + Guid.NewGuid().ToString("N"));
+        kept.Reason = "Recording stopped at the time limit.";
+        store.Save(kept);
+        var interrupted = Kept("rec_" + Guid.NewGuid().ToString("N"));
+        interrupted.State = PendingRecordingState.Uploading;
+        store.Save(interrupted);
+        var uploads = new HandedUploads();
+        var auth = new AuthService(new ApiContext(ServerEnvironment.Custom("127.0.0.1:9")!, new WindowsPlatformInfo(), "en"),
+            new MemorySecretStore(), new NoBrowser());
+
+        // As App starts it: before anyone has signed in.
+        PendingUploadResumer.ResumeAtLaunch(uploads, auth);
+        await Task.Delay(500);
+        Assert.Empty(uploads.Handed);
+
+        await auth.SignInAsync("token", "user-1");
+
+        for (var i = 0; i < 50 && uploads.Handed.Count < 2; i++) await Task.Delay(100);
+        // A kept recording asks before it uploads, giving its reason; an interrupted upload just goes on.
+        Assert.Equal(kept.Reason, uploads.Handed[kept.RecordingId]);
+        Assert.Null(uploads.Handed[interrupted.RecordingId]);
+    }
+
+    static PendingRecordingManifest Kept(string id) => new()
+    {
+        RecordingId = id,
+        TeamId = "tm_demo",
+        UserId = "user-1",
+        CreatedAtUtc = DateTime.UtcNow,
+        State = PendingRecordingState.Kept,
+        DurationMs = 3_000,
+        VideoFile = "video.mp4"
+    };
+
+    /// The upload manager as the resumer sees it: what it was handed, and with which question.
+    sealed class HandedUploads : IUploadManager
+    {
+        public System.Collections.Concurrent.ConcurrentDictionary<string, string?> Handed { get; } = new();
+
+        public Task UploadAsync(PendingRecording pending, RecordingLifecycle lifecycle, LiveUploadHandles? live, string? askReason)
+        {
+            Handed[pending.Manifest.RecordingId] = askReason;
+            return Task.CompletedTask;
+        }
+    }
+}
