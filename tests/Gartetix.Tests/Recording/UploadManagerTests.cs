@@ -1,0 +1,184 @@
+using System.ComponentModel;
+using Gartetix.Core.Platform;
+using Gartetix.Services.API;
+using Gartetix.Services.Authentication;
+using Gartetix.Services.Recording;
+using Gartetix.Utilities;
+using Gartetix.Views.Upload;
+
+namespace Gartetix.Tests.Recording;
+
+/// The upload manager taking a kept recording to the backend stand-in: it retries a dropped
+/// connection on its own, waits for a sign-in, and deletes on the server and here.
+[Collection(PendingStoreCollection.Name)]
+public class UploadManagerTests : IClassFixture<BackendStandIn>
+{
+    private readonly BackendStandIn _backend;
+
+    public UploadManagerTests(BackendStandIn backend)
+    {
+        _backend = backend;
+        // A finished upload would otherwise open the browser.
+        Configuration.OpenRecordingWhenUploaded = false;
+    }
+
+    [Fact]
+    public async Task A_dropped_connection_pauses_the_upload_and_it_goes_on_by_itself()
+    {
+        var dropping = new DropFirstRequest { InnerHandler = new HttpClientHandler() };
+        var auth = new AuthService(new ApiContext(ServerEnvironment.Custom(_backend.Url)!, new WindowsPlatformInfo(), "en", new HttpClient(dropping)),
+            new MemorySecretStore(), new NoBrowser());
+        var page = await _backend.SignInPageAsync("retry");
+        await auth.SignInAsync(page["token"]!, page["user_id"]!, page["refresh_token"], page["email"]);
+        var pending = await KeptRecordingAsync(auth);
+        var surface = new Surface();
+        var lifecycle = new RecordingLifecycle(initialPhase: RecordingPhase.Kept);
+
+        await Within(TimeSpan.FromSeconds(60), Manager(auth, surface).UploadAsync(pending, lifecycle, null, null));
+
+        Assert.True(dropping.Dropped);
+        Assert.Equal([UploadCardPhase.Paused, UploadCardPhase.Done], surface.Phases.Where(p => p is UploadCardPhase.Paused or UploadCardPhase.Done));
+        Assert.Equal(RecordingPhase.Done, lifecycle.Phase);
+        Assert.False(Directory.Exists(pending.Directory));
+        Assert.Contains(": completed</p>", await RecordingPageAsync(pending));
+    }
+
+    [Fact]
+    public async Task A_signed_out_upload_waits_for_the_sign_in_and_then_goes_on()
+    {
+        var pending = await KeptRecordingAsync(await _backend.SignedInAuthAsync());
+        var auth = _backend.NewAuth();
+        var surface = new Surface();
+        var lifecycle = new RecordingLifecycle(initialPhase: RecordingPhase.Kept);
+
+        var upload = Manager(auth, surface).UploadAsync(pending, lifecycle, null, null);
+        await surface.Reaches(UploadCardPhase.SignedOut);
+        await Task.Delay(500);
+        Assert.Equal(UploadCardPhase.SignedOut, surface.Card!.Phase);
+
+        var page = await _backend.SignInPageAsync("later");
+        await auth.SignInAsync(page["token"]!, page["user_id"]!, page["refresh_token"], page["email"]);
+
+        await Within(TimeSpan.FromSeconds(60), upload);
+        Assert.Equal(UploadCardPhase.Done, surface.Card.Phase);
+        Assert.False(Directory.Exists(pending.Directory));
+        Assert.Contains(": completed</p>", await RecordingPageAsync(pending));
+    }
+
+    [Fact]
+    public async Task Deleting_a_kept_recording_cancels_it_on_the_server_and_removes_it_here()
+    {
+        var auth = await _backend.SignedInAuthAsync();
+        var pending = await KeptRecordingAsync(auth);
+        var surface = new Surface();
+        var lifecycle = new RecordingLifecycle(initialPhase: RecordingPhase.Finishing);
+
+        var upload = Manager(auth, surface).UploadAsync(pending, lifecycle, null, "Recording stopped at the time limit.");
+        await surface.Reaches(UploadCardPhase.Kept);
+        surface.Card!.ConfirmDelete();
+
+        await Within(TimeSpan.FromSeconds(30), upload);
+        Assert.Contains(surface.Card, surface.Removed);
+        Assert.Equal(RecordingPhase.Done, lifecycle.Phase);
+        Assert.False(Directory.Exists(pending.Directory));
+        Assert.Contains(": cancelled</p>", await RecordingPageAsync(pending));
+    }
+
+    static RecordingUploadManager Manager(AuthService auth, Surface surface) =>
+        new(auth, new RecordingSessionService(auth), new RecordingNotificationHub(), surface);
+
+    /// A recording started on the stand-in and stopped here: its video, thumbnail and manifest in
+    /// the pending store, as the recording manager leaves them.
+    static async Task<PendingRecording> KeptRecordingAsync(AuthService auth)
+    {
+        var started = await new RecordingApiService(auth).StartRecordingV2Async("tm_demo", "display", "Display 1", null, false, false, false);
+        var store = PendingRecordingStore.Shared;
+        var directory = store.DirectoryFor(started.RecordingId);
+        File.WriteAllBytes(Path.Combine(directory, "video.mp4"), Enumerable.Range(0, 200_000).Select(i => (byte)i).ToArray());
+        File.WriteAllBytes(Path.Combine(directory, "thumbnail.jpg"), [0xFF, 0xD8, 0xFF, 0xD9]);
+        var manifest = new PendingRecordingManifest
+        {
+            RecordingId = started.RecordingId,
+            TeamId = started.TeamPublicId,
+            CreatedAtUtc = DateTime.UtcNow,
+            State = PendingRecordingState.Kept,
+            DurationMs = 3_000,
+            VideoFile = "video.mp4",
+            ThumbnailFile = "thumbnail.jpg"
+        };
+        store.Save(manifest);
+        return new PendingRecording(manifest, directory);
+    }
+
+    async Task<string> RecordingPageAsync(PendingRecording pending)
+    {
+        using var http = new HttpClient();
+        return await http.GetStringAsync($"{_backend.Url}/recordings/{pending.Manifest.RecordingId}");
+    }
+
+    static async Task Within(TimeSpan limit, Task task)
+    {
+        Assert.Same(task, await Task.WhenAny(task, Task.Delay(limit)));
+        await task;
+    }
+
+    /// The network drops the first request for new upload targets, as a connection that is lost.
+    sealed class DropFirstRequest : DelegatingHandler
+    {
+        public bool Dropped { get; private set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (!Dropped && request.RequestUri!.AbsolutePath.EndsWith("/refresh-upload-targets", StringComparison.Ordinal))
+            {
+                Dropped = true;
+                throw new HttpRequestException("Connection reset by peer");
+            }
+
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    /// No screen: card changes are applied at once, and the phases the card went through are kept.
+    sealed class Surface : IUploadSurface
+    {
+        private readonly object _sync = new();
+        public UploadCardModel? Card { get; private set; }
+        public List<UploadCardPhase> Phases { get; } = new();
+        public List<UploadCardModel> Removed { get; } = new();
+
+        public void Post(Action action) => action();
+
+        public Task<T?> InvokeAsync<T>(Func<T> func) => Task.FromResult<T?>(func());
+
+        public UploadCardModel Open(PendingRecording pending, bool fresh)
+        {
+            var card = new UploadCardModel(pending.Manifest.RecordingId, "Recording");
+            card.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(UploadCardModel.Phase)) lock (_sync) Phases.Add(card.Phase);
+            };
+            return Card = card;
+        }
+
+        public async Task Reaches(UploadCardPhase phase)
+        {
+            for (var i = 0; i < 300; i++)
+            {
+                lock (_sync) if (Phases.Contains(phase)) return;
+                await Task.Delay(100);
+            }
+
+            lock (_sync) Assert.Fail($"The card never showed {phase}; it went {string.Join(", ", Phases)}");
+        }
+
+        public void Reveal(UploadCardModel card) { }
+        public void Announce(UploadCardModel card, string text) { }
+        public void Remove(UploadCardModel card) => Removed.Add(card);
+        public void MarkUploadStarted(UploadCardModel card) { }
+        public TimeSpan UploadElapsed(UploadCardModel card) => TimeSpan.Zero;
+        public void CloseAfter(UploadCardModel card, TimeSpan delay) { }
+        public void ShowNotices(params string?[] messages) { }
+        public void CopyText(string text) { }
+    }
+}
