@@ -594,10 +594,14 @@ public sealed class RecordingManager : IRecordingCoordinator
 
         if (lifecycle.Phase == RecordingPhase.Preparing)
         {
-            // The start cleans up after itself once it sees the cancel.
+            // The start cleans up after itself once it sees the cancel; one already past its last
+            // check is live by now and is deleted below all the same.
             _startCts?.Cancel();
             await (_startFinished?.Task ?? Task.CompletedTask);
-            return;
+            if (!ReferenceEquals(_lifecycle, lifecycle))
+            {
+                return;
+            }
         }
 
         await UnderGateAsync("delete", async current =>
