@@ -33,7 +33,7 @@ namespace Gartetix.Services.Recording
       private static readonly TimeSpan UnrecoverableRetention = TimeSpan.FromDays(7);
 
       private static readonly Lazy<PendingRecordingStore> _shared = new(() => new PendingRecordingStore(
-         Path.Combine(Configuration.GetAppDataFolderPath(), "Pending")));
+         Path.Combine(Gartetix.Utilities.Configuration.GetAppDataFolderPath(), "Pending")));
 
       public static PendingRecordingStore Shared => _shared.Value;
 
@@ -302,6 +302,12 @@ namespace Gartetix.Services.Recording
 
                      // Saved in both outcomes, so the next launch never tries to recover the same
                      // folder again.
+                     Save(manifest);
+                     break;
+
+                  case PendingRecordingState.Uploading:
+                     // The process that was uploading it has gone, so the upload is waiting again.
+                     manifest.State = PendingRecordingState.Failed;
                      Save(manifest);
                      break;
 

@@ -213,7 +213,7 @@ public sealed class RecordingUploadManager : IUploadManager
 
                 // Held only for the length of one attempt. While the upload waits for a decision,
                 // the power request is released.
-                using (PowerRequest.Acquire("Uploading a Gartetix recording"))
+                using (PowerRequest.Acquire("Uploading a Gartetix recording", keepDisplayOn: false))
                 {
                     try
                     {
@@ -652,7 +652,7 @@ public sealed class RecordingUploadManager : IUploadManager
 
         // The edit link the server sent is used only when it points at the configured web app;
         // otherwise the watch address is built locally.
-        var webApp = Configuration.WebAppUrl;
+        var webApp = Gartetix.Utilities.Configuration.WebAppUrl;
         // The server's edit link is used only when it passes the web-app check, and then it takes
         // priority as the card's Open target.
         var edited = UploadCardText.TrustedWebAppUrl(response?.EditUrl, webApp);
@@ -681,7 +681,7 @@ public sealed class RecordingUploadManager : IUploadManager
 
             // The browser is not opened while another recording is live, so it does not jump in
             // front of the capture.
-            var openNow = Configuration.OpenRecordingWhenUploaded
+            var openNow = Gartetix.Utilities.Configuration.OpenRecordingWhenUploaded
                 && job.OpenUrl != null
                 && !RecordingSessionCenter.Shared.HasLiveRecording;
             if (openNow)
@@ -842,8 +842,8 @@ public sealed class RecordingUploadManager : IUploadManager
             _authService,
             new RecordingSession { RecordingId = manifest.RecordingId, TeamId = manifest.TeamId },
             failure,
-            context: "upload",
-            useSavedRecordingText: true);
+            "upload",
+            usesV2: true);
     }
 
     // ──────────────────────────────────────────────────────────────────────
