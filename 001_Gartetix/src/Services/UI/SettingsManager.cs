@@ -1,6 +1,7 @@
 using System;
 using Gartetix.Utilities;
 using Gartetix.Views.Settings;
+using Gartetix.Windows.AppShell;
 
 namespace Gartetix.Services.UI
 {
@@ -15,7 +16,6 @@ namespace Gartetix.Services.UI
         /// </summary>
         private static SettingsManager? _instance;
         private static readonly object _lock = new object();
-        private SettingsWindow? _settingsWindow;
 
         public static SettingsManager Instance
         {
@@ -45,34 +45,11 @@ namespace Gartetix.Services.UI
             {
                 Logger.Info($"[SETTINGS] Showing settings window");
 
-                // If settings window already exists and is open, just bring it to front and navigate to tab if specified
-                if (_settingsWindow != null && _settingsWindow.IsLoaded)
-                {
-                    _settingsWindow.Activate();
-                    _settingsWindow.Focus();
-
-                    // Navigate to specific tab if requested
-                    if (!string.IsNullOrEmpty(initialTab))
-                    {
-                        _settingsWindow.SelectTab(initialTab);
-                    }
-
-                    Logger.Success($"[SETTINGS] Settings window already open, activated");
-                    return;
-                }
-
-                // Create and show new settings window
-                _settingsWindow = new SettingsWindow(initialTab);
-                _settingsWindow.Closed += (s, e) =>
-                {
-                    Logger.Info("[SETTINGS] Settings window closed");
-                    // Clearing the field lets the next ShowSettings call build a fresh window,
-                    // since a closed WPF window cannot be shown again.
-                    _settingsWindow = null;
-                };
-
-                _settingsWindow.Show();
-                Logger.Success($"[SETTINGS] Settings window shown");
+                // One settings window, the one Shell keeps; an old tab name picks the section of that
+                // name, and "permissions" (microphone and camera) lives under General.
+                SettingsSection? section = initialTab is null ? null
+                    : Enum.TryParse<SettingsSection>(initialTab, true, out var named) ? named : SettingsSection.General;
+                Shell.ShowSettings(section);
             }
             catch (Exception ex)
             {

@@ -78,7 +78,7 @@ public sealed class AdvancedPane : SettingsPane
                 Ui.HudButton(S.Settings_Advanced_RunSetup, () => Windows.AppShell.Shell.ShowSetup())),
 
             Ui.HudRow(DsIcon.Play, S.Settings_Advanced_Tour, S.Settings_Advanced_Tour_Subtitle,
-                Ui.HudButton(S.Settings_Advanced_WatchTour, () => TourWindow.Show(replay: true))),
+                Ui.HudButton(S.Settings_Advanced_WatchTour, () => TourWindow.Show(autoplay: true, userRequested: true))),
         });
 
         // Adopted out of whichever container last held it — the element has one parent.

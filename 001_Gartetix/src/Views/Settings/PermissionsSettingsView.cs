@@ -22,8 +22,8 @@ namespace Gartetix.Views.Settings
         private PermissionControl _accessibilityControl;
         private PermissionControl _screenRecordingControl;
         private PermissionControl _microphoneControl;
-        private readonly string _privacyPolicyURL = "https://vendor.example/privacy";
-        private readonly string _dataCollectionURL = "https://vendor.example/security";
+        internal const string _privacyPolicyURL = "https://vendor.example/privacy";
+        internal const string _dataCollectionURL = "https://vendor.example/security";
         
         public PermissionsSettingsView()
         {
@@ -62,7 +62,7 @@ namespace Gartetix.Views.Settings
                 "Administrator Privileges",
                 "For full keyboard and mouse event tracking, Gartetix needs to run with administrator privileges. Click 'Restart as Administrator' to grant this. Windows will prompt you for confirmation. After restarting, the app will have the necessary privileges.",
                 _permissionManager.IsAccessibilityPermissionGranted,
-                async () => await _permissionManager.RequestAccessibilityPermissionAsync(),
+                () => { _permissionManager.CheckAccessibilityPermission(); return Task.CompletedTask; },
                 () => _permissionManager.IsAccessibilityPermissionGranted,
                 "Restart as Administrator"
             );
@@ -72,7 +72,7 @@ namespace Gartetix.Views.Settings
                 "Screen Recording Permission",
                 "This permission allows Gartetix to capture your screen content. Click 'Grant Permission' to receive a consent prompt from Windows. We use this recording to create a reconstructed video with enhanced visuals, zooms, cursor movements, and AI narration.",
                 _permissionManager.IsScreenRecordingPermissionGranted,
-                async () => await _permissionManager.RequestScreenRecordingPermissionAsync(),
+                async () => await _permissionManager.CheckScreenRecordingPermissionAsync(),
                 () => _permissionManager.IsScreenRecordingPermissionGranted
             );
             _mainPanel.Children.Add(_screenRecordingControl);

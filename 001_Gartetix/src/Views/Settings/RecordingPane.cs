@@ -88,7 +88,7 @@ public sealed class RecordingPane : SettingsPane
         UIElement control;
         string caption;
 
-        // Allowed shows a check mark, Unknown shows a checking caption, and every other status
+        // Allowed shows a check mark, Checking shows a checking caption, and every other status
         // falls through to a button that opens the matching Windows privacy page.
         switch (status)
         {
@@ -101,7 +101,7 @@ public sealed class RecordingPane : SettingsPane
                 control = okPanel;
                 caption = Views.Permissions.PrivacyAccess.Detail(kind);
                 break;
-            case Views.Permissions.PrivacyStatus.Unknown:
+            case Views.Permissions.PrivacyStatus.Checking:
                 control = Ui.HudCaption(S.Setup_Checking);
                 caption = Views.Permissions.PrivacyAccess.Detail(kind);
                 break;

@@ -1,3 +1,4 @@
+using Gartetix.Views.Onboarding;
 using Gartetix.Windows.AppShell;
 
 namespace Gartetix.Views.WindowManagers;
@@ -12,6 +13,12 @@ public sealed class PermissionsWelcomeWindowManager
 
     public void Show(Action? onContinue = null)
     {
+        // onContinue waits for the user to finish setup, and runs once.
+        if (onContinue is not null)
+        {
+            void Continue() { SetupWindow.Finished -= Continue; onContinue(); }
+            SetupWindow.Finished += Continue;
+        }
         Shell.ShowSetup();
     }
 

@@ -116,7 +116,7 @@ public static class LaunchFlowOrchestrator
         if (TourWindow.IsDue && !TourWindow.IsOpen && !AppActivity.Shared.Current.IsLive)
         {
             Logger.Info("[LAUNCH_FLOW] Showing the tour (version {Version})", 2);
-            TourWindow.Show(onClose: Shell.OpenLauncher);
+            TourWindow.Show(autoplay: false, onClose: Shell.OpenLauncher);
             return;
         }
 
