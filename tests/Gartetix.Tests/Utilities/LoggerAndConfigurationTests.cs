@@ -3,6 +3,7 @@ using Gartetix.Utilities;
 
 namespace Gartetix.Tests.Utilities;
 
+[Collection(Settings.LaunchAtLoginSettingTests.SettingsFile)]
 public class LoggerAndConfigurationTests
 {
     [Fact]
