@@ -45,12 +45,12 @@ public sealed class SettingsWindow : DsWindow
             var tab = new RadioButton
             {
                 Style = Ui.Find("Gartetix.Hud.Button.Ghost"),
-                Content = Label(section),
+                Content = SectionName(section),
                 GroupName = nameof(SettingsWindow),
                 HorizontalContentAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(0, 0, 0, 2),
             };
-            Ds.SetIcon(tab, Icon(section));
+            Ds.SetIcon(tab, SectionIcon(section));
             // Checked covers a click, the arrow keys and a screen reader's select alike.
             tab.Checked += (_, _) => Select(section);
             _tabs[section] = tab;
@@ -90,15 +90,23 @@ public sealed class SettingsWindow : DsWindow
         foreach (var (each, tab) in _tabs)
         {
             tab.IsChecked = each == section;
-            // The chosen tab keeps the selection tint; the others go back to the style's hover.
-            if (each == section) tab.SetResourceReference(BackgroundProperty, "Gartetix.Brush.Hud.SelBg");
-            else tab.ClearValue(BackgroundProperty);
+            // The chosen tab keeps the selection colours; the others go back to the style's.
+            if (each == section)
+            {
+                tab.SetResourceReference(BackgroundProperty, "Gartetix.Brush.Hud.SelBg");
+                tab.SetResourceReference(ForegroundProperty, "Gartetix.Brush.Hud.SelFg");
+            }
+            else
+            {
+                tab.ClearValue(BackgroundProperty);
+                tab.ClearValue(ForegroundProperty);
+            }
         }
     }
 
     private static UIElement Page(SettingsSection section)
     {
-        var title = Ui.HudText(Label(section), "Gartetix.Text.Title", "Gartetix.Brush.Hud.Fg");
+        var title = Ui.HudText(SectionName(section), "Gartetix.Text.Title", "Gartetix.Brush.Hud.Fg");
         AutomationProperties.SetHeadingLevel(title, AutomationHeadingLevel.Level1);
 
         UIElement body = section switch
@@ -114,7 +122,7 @@ public sealed class SettingsWindow : DsWindow
         return page;
     }
 
-    private static string Label(SettingsSection section) => section switch
+    private static string SectionName(SettingsSection section) => section switch
     {
         SettingsSection.Shortcuts => S.Settings_Section_Shortcuts,
         SettingsSection.Updates => S.Settings_Section_Updates,
@@ -122,7 +130,7 @@ public sealed class SettingsWindow : DsWindow
         _ => S.Settings_Section_General,
     };
 
-    private static DsIcon Icon(SettingsSection section) => section switch
+    private static DsIcon SectionIcon(SettingsSection section) => section switch
     {
         SettingsSection.Shortcuts => DsIcon.Keyboard,
         SettingsSection.Updates => DsIcon.Refresh,
