@@ -50,7 +50,7 @@ namespace Gartetix.Services.Recording.Interop
         public static readonly Guid MF_SINK_WRITER_CODECAPI = new Guid("9B37BA4B-9EFC-4D0A-8A8D-048EFACA485A");
 
         // MF_SINK_WRITER_DISABLE_THROTTLING
-        public static readonly Guid MF_SINK_WRITER_DISABLE_THROTTLING = new Guid("70423839-6ACC-4B23-B079-21DBF6211856");
+        public static readonly Guid MF_SINK_WRITER_DISABLE_THROTTLING = new Guid("08b845d8-2b74-4afe-9d53-be16d2d5ae4f");
 
         /// <summary>
         /// The HRESULT is returned directly; the Unicode charset has no effect because the
