@@ -41,6 +41,11 @@ public sealed class RecordingManager : IRecordingCoordinator
     /// <summary>The disk is asked about every few ticks rather than every second.</summary>
     private const int DiskCheckEveryTicks = 5;
 
+    /// <summary>The bar's issue rows this class raises; "capture" is the bar's interruption card.</summary>
+    private const string CaptureIssueId = "capture";
+    private const string DiskIssueId = "disk";
+    private const string MicrophoneIssueId = "mic";
+
     private readonly IRecordingSessionService _sessions;
     private readonly IRecordingStateMachine _stateMachine;
     private readonly IRecordingNotificationHub _hub;
@@ -989,10 +994,6 @@ public sealed class RecordingManager : IRecordingCoordinator
     {
         Interlocked.Exchange(ref _watch, null)?.Dispose();
     }
-
-    private const string CaptureIssueId = "capture";
-    private const string DiskIssueId = "disk";
-    private const string MicrophoneIssueId = "mic";
 
     /// <summary>The captured display went away: the recording pauses itself and keeps everything.</summary>
     private Task InterruptAsync(CaptureInterruption reason) => UnderGateAsync("interruption", async lifecycle =>
