@@ -6,15 +6,9 @@ using Gartetix.Services.Recording;
 
 namespace Gartetix.Tests.Recording;
 
-/// Classes that use the app's one pending store run one at a time.
-[CollectionDefinition(Name)]
-public class PendingStoreCollection
-{
-    public const string Name = "Pending store";
-}
-
 /// A recording stopped and kept on this PC is found at the next launch and handed to the upload manager.
-[Collection(PendingStoreCollection.Name)]
+/// Runs apart from the other users of the app's data folder (its pending store and settings file).
+[Collection(Settings.LaunchAtLoginSettingTests.SettingsFile)]
 public class PendingRecordingsTests
 {
     [Fact]

@@ -9,8 +9,9 @@ using Gartetix.Views.Upload;
 namespace Gartetix.Tests.Recording;
 
 /// The upload manager taking a kept recording to the backend stand-in: it retries a dropped
-/// connection on its own, waits for a sign-in, and deletes on the server and here.
-[Collection(PendingStoreCollection.Name)]
+/// connection on its own, waits for a sign-in, and deletes on the server and here. Runs apart from
+/// the other users of the app's data folder (its pending store and settings file).
+[Collection(Settings.LaunchAtLoginSettingTests.SettingsFile)]
 public class UploadManagerTests : IClassFixture<BackendStandIn>
 {
     private readonly BackendStandIn _backend;
