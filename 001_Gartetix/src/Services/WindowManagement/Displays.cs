@@ -84,10 +84,10 @@ public static class Displays
     private const uint EDD_GET_DEVICE_INTERFACE_NAME = 0x00000001;
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplayDevices(string device, uint index, ref DISPLAY_DEVICE info, uint flags);
+    internal static extern bool EnumDisplayDevices(string device, uint index, ref DISPLAY_DEVICE info, uint flags);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DISPLAY_DEVICE
+    internal struct DISPLAY_DEVICE
     {
         /// <summary>
         /// The field order and SizeConst values must match the native layout, or cb and the offsets
