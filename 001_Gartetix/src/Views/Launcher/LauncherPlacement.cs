@@ -37,36 +37,45 @@ internal static class LauncherPlacement
             var bar = r.ToRectangle();
             // A square bar counts as horizontal.
             var horizontal = bar.Width >= bar.Height; // the bar runs across the work area's top or bottom
-            var area = NotificationArea(taskbar, bar, horizontal);
-            var areaCentreX = area.Left + area.Width / 2;
-            var areaCentreY = area.Top + area.Height / 2;
-            var workCentreX = work.Left + work.Width / 2;
-
-            HudAnchor anchor;
-            if (horizontal)
-            {
-                // Centres are compared with integer halves. For example, a bar at top 1040 and
-                // height 40 has a centre of 1060, which is below a 0..1080 work area's centre of
-                // 540, so it is on the bottom.
-                var barAbove = bar.Top + bar.Height / 2 < work.Top + work.Height / 2; // taskbar on the top edge
-                var areaRight = areaCentreX >= workCentreX; // notification area on the taskbar's right
-                anchor = barAbove
-                    ? areaRight ? HudAnchor.TopRight : HudAnchor.TopLeft
-                    : areaRight ? HudAnchor.BottomRight : HudAnchor.BottomLeft;
-            }
-            else
-            {
-                // For a vertical bar, the bar's own side picks left or right and the notification
-                // area picks top or bottom, which is the opposite of the horizontal case.
-                var taskbarRight = bar.Left + bar.Width / 2 >= workCentreX;
-                var areaTop = areaCentreY < work.Top + work.Height / 2;
-                anchor = taskbarRight
-                    ? areaTop ? HudAnchor.TopRight : HudAnchor.BottomRight
-                    : areaTop ? HudAnchor.TopLeft : HudAnchor.BottomLeft;
-            }
-            return new Target(monitor, anchor);
+            return new Target(monitor, AnchorFor(work, bar, NotificationArea(taskbar, bar, horizontal)));
         }
         catch { return new Target(HudScreens.MonitorFromCursor(), HudAnchor.BottomRight); }
+    }
+
+    /// <summary>
+    /// The corner for a taskbar <paramref name="bar"/> on a monitor of bounds <paramref name="work"/>
+    /// whose notification area is <paramref name="area"/> (all in pixels).
+    /// </summary>
+    internal static HudAnchor AnchorFor(Rectangle work, Rectangle bar, Rectangle area)
+    {
+        var areaCentreX = area.Left + area.Width / 2;
+        var areaCentreY = area.Top + area.Height / 2;
+        var workCentreX = work.Left + work.Width / 2;
+
+        var horizontal = bar.Width >= bar.Height;
+        HudAnchor anchor;
+        if (horizontal)
+        {
+            // Centres are compared with integer halves. For example, a bar at top 1040 and
+            // height 40 has a centre of 1060, which is below a 0..1080 work area's centre of
+            // 540, so it is on the bottom.
+            var barAbove = bar.Top + bar.Height / 2 < work.Top + work.Height / 2; // taskbar on the top edge
+            var areaRight = areaCentreX >= workCentreX; // notification area on the taskbar's right
+            anchor = barAbove
+                ? areaRight ? HudAnchor.TopRight : HudAnchor.TopLeft
+                : areaRight ? HudAnchor.BottomRight : HudAnchor.BottomLeft;
+        }
+        else
+        {
+            // For a vertical bar, the bar's own side picks left or right and the notification
+            // area picks top or bottom, which is the opposite of the horizontal case.
+            var taskbarRight = bar.Left + bar.Width / 2 >= workCentreX;
+            var areaTop = areaCentreY < work.Top + work.Height / 2;
+            anchor = taskbarRight
+                ? areaTop ? HudAnchor.TopRight : HudAnchor.BottomRight
+                : areaTop ? HudAnchor.TopLeft : HudAnchor.BottomLeft;
+        }
+        return anchor;
     }
 
     /// <summary>

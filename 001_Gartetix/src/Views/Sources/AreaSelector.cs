@@ -31,7 +31,7 @@ public sealed class AreaSelector {
 
     public static readonly System.Windows.Size MinimumSize = new(160, 90);
 
-    internal static readonly Size[] Presets = [new(1280, 720), new(1920, 1080), new(1080, 1080), new(1440, 900)];
+    internal static readonly Size[] Presets = AreaPresets.Sizes;
 
     private readonly List<(SourceOverlayWindow Window, AreaCanvas Canvas, DisplayInfo Display)> _overlays = [];
     private Gartetix.UI.DesignSystem.HudWindow? _toolbar;
@@ -272,18 +272,7 @@ public sealed class AreaSelector {
         // if nothing is selected yet.
         var pointer = _display ?? Displays.AtPointer(_overlays.Select(o => o.Display).ToList());
         if (pointer is null) return;
-        var scale = pointer.DpiScale <= 0 ? 1 : pointer.DpiScale;
-        var bounds = pointer.Bounds;
-        // Presets are DIP sizes scaled to pixels and capped at the display size, e.g. 1920×1080 at
-        // scale 1.5 on a 2560-pixel-wide display becomes 2560 wide.
-        var width = Math.Min((int)Math.Round(preset.Width * scale), bounds.Width);
-        var height = Math.Min((int)Math.Round(preset.Height * scale), bounds.Height);
-        // The preset is centered on the current selection's center, or on the display's
-        var centerX = (_selection is { } s ? s.Left + s.Width / 2 : bounds.Left + bounds.Width / 2);
-        var centerY = (_selection is { } t ? t.Top + t.Height / 2 : bounds.Top + bounds.Height / 2);
-        var rect = new Rectangle(centerX - width / 2, centerY - height / 2, width, height);
-        rect.X = Math.Clamp(rect.X, bounds.Left, bounds.Right - width);
-        rect.Y = Math.Clamp(rect.Y, bounds.Top, bounds.Bottom - height);
+        var rect = AreaPresets.Place(preset, pointer, _selection);
         SetSelection(rect, pointer);
         // The announcement reports the preset's DIP size, not the possibly capped pixel size.
         Announcer.Say(_toolbarView, S.Area_A11y_Selected(preset.Width, preset.Height));
