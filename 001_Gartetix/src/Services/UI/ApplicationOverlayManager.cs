@@ -96,14 +96,15 @@ namespace Gartetix.Services.UI
                 }
 
                 // Close any existing overlays/toolbars first
-                await OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(closeToolbars: false);
+                await OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(false);
 
                 BringWindowToFront(window.Handle);
                 // The pauses let the window finish restoring and moving before the next step reads
                 // or changes its geometry.
                 await Task.Delay(200);
 
-                await WindowResizer.Instance.ResizeAndCenterWindowAsync(window, targetBounds: null, display: selectedDisplay);
+                if (new WindowDimensionManager((int)(selectedDisplay.WorkingArea.Width / selectedDisplay.DpiScale), (int)(selectedDisplay.WorkingArea.Height / selectedDisplay.DpiScale)).GetSize(Configuration.PreferredWindowSize) is { } size)
+                    await WindowResizer.ResizeClientAsync(window.Handle, size.Width, size.Height);
                 await Task.Delay(200);
 
                 // The overlay's callback starts recording with the display chosen before resizing.
@@ -177,7 +178,7 @@ namespace Gartetix.Services.UI
                 Logger.Info($"[APP_OVERLAY_MGR] Starting recording for application: {window.Title}");
 
                 // Close the overlay before starting recording
-                await OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(closeToolbars: false);
+                await OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(false);
 
                 // Get current team
                 var team = await UserAPIService.Instance.GetCurrentUserTeamAsync();

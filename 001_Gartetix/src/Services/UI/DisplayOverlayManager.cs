@@ -41,7 +41,7 @@ namespace Gartetix.Services.UI
                 // The returned task is not awaited, so this method proceeds to build the new
                 // overlay while the close runs; exceptions from that close do not reach the catch
                 // below.
-                OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(skipAnimation: false);
+                OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(animate: true);
 
                 // Get display bounds from all available displays
                 Logger.Info($"[DISPLAY_OVERLAY_MGR] Step 2: Getting display bounds");
@@ -104,7 +104,7 @@ namespace Gartetix.Services.UI
                 Logger.Info($"[DISPLAY_OVERLAY_MGR] Starting recording for display: {resolvedDisplay.Name}");
 
                 // Close all overlays with animation before showing preparation overlay
-                await OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(skipAnimation: false);
+                await OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(animate: true);
 
                 // Get current team from API
                 var team = await UserAPIService.Instance.GetCurrentUserTeamAsync();

@@ -864,14 +864,9 @@ namespace Gartetix.Views.FloatingToolbar.WPF
                     // Save preference
                     Configuration.PreferredWindowSize = sizeKey;
 
-                    // Unlike initialisation, there is no fallback to the primary display here, so
-                    // display may be null.
-                    var display = DisplayManager.Instance.GetDisplayForWindow(_window.Handle)
-                               ?? DisplayManager.Instance.GetDisplayFromRectangle(_window.Bounds);
-
-                    // Resize window
-                    await WindowResizer.Instance.ResizeAndCenterWindowAsync(
-                        _window, sizeKey, display);
+                    // Resize window (the sizes are DIP on the display the menu was built for)
+                    if (_dimensionManager?.GetSize(sizeKey) is { } size)
+                        await WindowResizer.ResizeClientAsync(_window.Handle, size.Width, size.Height);
 
                     // Small delay to ensure window resizing completes and DPI is updated
                     await System.Threading.Tasks.Task.Delay(100);

@@ -104,7 +104,7 @@ namespace Gartetix.Views.FloatingToolbar.WPF
                 MouseRightButtonDown += async (s, e) =>
                 {
                     Logger.Info($"[DISPLAY_OVERLAY_WPF] Right-click - closing overlay");
-                    await Services.UI.OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(showToolbar: false);
+                    await Services.UI.OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(false);
                 };
 
                 // These animations set only To, so each one starts from the brush's current
@@ -584,7 +584,7 @@ namespace Gartetix.Views.FloatingToolbar.WPF
                 // Handled is set before the await so routing stops right away, even though closing
                 // completes later.
                 e.Handled = true;
-                await Services.UI.OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(showToolbar: false);
+                await Services.UI.OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(false);
             }
         }
         
@@ -594,7 +594,7 @@ namespace Gartetix.Views.FloatingToolbar.WPF
             {
                 Logger.Info($"[DISPLAY_OVERLAY_WPF] ESC key pressed (KeyDown) - closing overlay");
                 e.Handled = true;
-                await Services.UI.OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(showToolbar: false);
+                await Services.UI.OverlayUtilityHelper.Instance.CloseAllOverlaysAsync(false);
             }
         }
         
