@@ -103,7 +103,10 @@ namespace Gartetix.Services.UI
                 // or changes its geometry.
                 await Task.Delay(200);
 
-                if (new WindowDimensionManager((int)(selectedDisplay.WorkingArea.Width / selectedDisplay.DpiScale), (int)(selectedDisplay.WorkingArea.Height / selectedDisplay.DpiScale)).GetSize(Configuration.PreferredWindowSize) is { } size)
+                // The preferred size as the overlay's menu offers it for this display, in DIP.
+                var sizes = new WindowDimensionManager((int)(selectedDisplay.WorkingArea.Width / selectedDisplay.DpiScale),
+                    (int)(selectedDisplay.WorkingArea.Height / selectedDisplay.DpiScale));
+                if (sizes.GetSize(Configuration.PreferredWindowSize ?? "") is { } size)
                     await WindowResizer.ResizeClientAsync(window.Handle, size.Width, size.Height);
                 await Task.Delay(200);
 
