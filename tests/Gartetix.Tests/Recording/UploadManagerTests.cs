@@ -3,13 +3,15 @@ using Gartetix.Core.Platform;
 using Gartetix.Services.API;
 using Gartetix.Services.Authentication;
 using Gartetix.Services.Recording;
+using Gartetix.Services.Recording.Upload;
 using Gartetix.Utilities;
 using Gartetix.Views.Upload;
 
 namespace Gartetix.Tests.Recording;
 
 /// The upload manager taking a kept recording to the backend stand-in: it retries a dropped
-/// connection on its own, waits for a sign-in, and deletes on the server and here. Runs apart from
+/// connection on its own, waits for a sign-in, deletes on the server and here, and finishes the
+/// video upload a recording started. Runs apart from
 /// the other users of the app's data folder (its pending store and settings file).
 [Collection(Settings.LaunchAtLoginSettingTests.SettingsFile)]
 public class UploadManagerTests : IClassFixture<BackendStandIn>
@@ -85,6 +87,63 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
         Assert.Contains(": cancelled</p>", await RecordingPageAsync(pending));
     }
 
+    [Fact]
+    public async Task The_video_goes_up_while_it_is_recorded_and_Stop_hands_its_upload_on()
+    {
+        var requests = new Requests { InnerHandler = new HttpClientHandler() };
+        var auth = new AuthService(new ApiContext(ServerEnvironment.Custom(_backend.Url)!, new WindowsPlatformInfo(), "en", new HttpClient(requests)),
+            new MemorySecretStore(), new NoBrowser());
+        var page = await _backend.SignInPageAsync("live");
+        await auth.SignInAsync(page["token"]!, page["user_id"]!, page["refresh_token"], page["email"]);
+
+        // Start: the server recording, its files, and the video's upload, as the recording manager opens them.
+        var started = await new RecordingSessionService(auth).CreateSessionAsync("tm_demo", "display", "Display 1", IntPtr.Zero);
+        var session = started.Session;
+        var live = new LiveMultipartUploader(started.ApiService, RecordingApiService.MultipartUploadKind.MainVideo,
+            session.TeamId, session.RecordingId, session.MainVideoMultipart!, session.VideoFilePath, "MainVideoLive");
+        live.StartPolling();
+
+        // The encoder writes a little over two 5 MiB parts; the second goes up before Stop.
+        var video = Enumerable.Range(0, 11 * 1024 * 1024 + 321).Select(i => (byte)(i * 7)).ToArray();
+        await using (var file = new FileStream(session.VideoFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
+        {
+            for (var at = 0; at < video.Length; at += 1024 * 1024)
+            {
+                file.Write(video, at, Math.Min(1024 * 1024, video.Length - at));
+                file.Flush();
+            }
+        }
+        for (var i = 0; i < 100 && !requests.Has("/main-video/part-urls"); i++) await Task.Delay(100);
+        Assert.True(requests.Has("/main-video/part-urls"));
+
+        // Stop: the files beside their manifest, and the running upload handed to the upload manager.
+        var directory = PendingRecordingStore.Shared.DirectoryFor(session.RecordingId);
+        File.WriteAllBytes(Path.Combine(directory, "thumbnail.jpg"), [0xFF, 0xD8, 0xFF, 0xD9]);
+        var manifest = new PendingRecordingManifest
+        {
+            RecordingId = session.RecordingId,
+            TeamId = session.TeamId,
+            CreatedAtUtc = session.StartTime,
+            State = PendingRecordingState.Kept,
+            DurationMs = 3_000,
+            VideoFile = Path.GetFileName(session.VideoFilePath),
+            ThumbnailFile = "thumbnail.jpg"
+        };
+        PendingRecordingStore.Shared.Save(manifest);
+        var pending = new PendingRecording(manifest, directory);
+        var surface = new Surface();
+        var lifecycle = new RecordingLifecycle(initialPhase: RecordingPhase.Finishing);
+
+        await Within(TimeSpan.FromSeconds(60), Manager(auth, surface).UploadAsync(pending, lifecycle,
+            new LiveUploadHandles(live, null, null, session.V2CompanionUrls), null));
+
+        Assert.Equal(UploadCardPhase.Done, surface.Card!.Phase);
+        Assert.False(requests.Has("/refresh-upload-targets"));
+        var recording = await RecordingPageAsync(pending);
+        Assert.Contains(": completed</p>", recording);
+        Assert.Contains($": {video.Length} bytes</li>", recording);
+    }
+
     static RecordingUploadManager Manager(AuthService auth, Surface surface) =>
         new(auth, new RecordingSessionService(auth), new RecordingNotificationHub(), surface);
 
@@ -136,6 +195,23 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
                 throw new HttpRequestException("Connection reset by peer");
             }
 
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    /// Keeps the path of every request the program makes to the stand-in.
+    sealed class Requests : DelegatingHandler
+    {
+        private readonly List<string> _paths = new();
+
+        public bool Has(string ending)
+        {
+            lock (_paths) return _paths.Any(p => p.EndsWith(ending, StringComparison.Ordinal));
+        }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            lock (_paths) _paths.Add(request.RequestUri!.AbsolutePath);
             return base.SendAsync(request, cancellationToken);
         }
     }

@@ -27,7 +27,7 @@ public static class RecordingStarter
     {
         if (CountdownController.Shared.IsShowing || RecordingManager.Instance.HasLiveRecording)
         {
-            DsToasts.Show(S.Launcher_StartBlocked_Running, null, BannerKind.Info);
+            DsToasts.Show(CountdownController.Shared.IsShowing ? S.Toast_StartBusy : S.Launcher_StartBlocked_Running, null, BannerKind.Info);
             return;
         }
 
@@ -71,7 +71,13 @@ public static class RecordingStarter
             Configuration.CountdownShownAs(Configuration.CountdownDuration),
             () => RecordingManager.Instance.StartRecordingAsync(teamId, source.DisplayId, source.Width, source.Height,
                 source.Region, source.Name, source.Area, source.Window),
-            () => _ = RecordingManager.Instance.CancelRecordingAsync(),
+            () =>
+            {
+                // Called off while still counting, nothing has started that would take the
+                // handed-on bubble down with it.
+                if (!RecordingManager.Instance.HasLiveRecording) CameraPreviewManager.Instance.ClosePreview();
+                _ = RecordingManager.Instance.CancelRecordingAsync();
+            },
             source.Caption);
     }
 

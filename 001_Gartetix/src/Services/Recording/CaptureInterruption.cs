@@ -9,5 +9,11 @@ public enum CaptureInterruption
     DisplayLost,
 
     /// <summary>The system ended the capture session.</summary>
-    CaptureStopped
+    CaptureStopped,
+
+    /// <summary>The recorded window was closed; the area it filled is still captured.</summary>
+    WindowClosed,
+
+    /// <summary>The PC went to sleep.</summary>
+    Sleep
 }

@@ -1,4 +1,5 @@
 using System.Windows.Threading;
+using Microsoft.Win32;
 using Gartetix.Core.Enums;
 using Gartetix.Core.Models.Events;
 using Gartetix.Core.Models.Recording;
@@ -8,6 +9,7 @@ using Gartetix.Services.API;
 using Gartetix.Services.Authentication;
 using Gartetix.Services.EventTracking;
 using Gartetix.Services.Permissions;
+using Gartetix.Services.Recording.Camera;
 using Gartetix.Services.Recording.Configuration;
 using Gartetix.Services.Recording.Operations;
 using Gartetix.Services.Recording.Upload;
@@ -45,6 +47,7 @@ public sealed class RecordingManager : IRecordingCoordinator
     private const string CaptureIssueId = "capture";
     private const string DiskIssueId = "disk";
     private const string MicrophoneIssueId = "mic";
+    private const string CameraIssueId = "camera";
 
     private readonly IRecordingSessionService _sessions;
     private readonly IRecordingStateMachine _stateMachine;
@@ -79,6 +82,8 @@ public sealed class RecordingManager : IRecordingCoordinator
     private bool _aiSourceInvalidated;
     private Rectangle _area;
     private double _scale = 1;
+    /// <summary>The recorded window, watched until it closes; zero for a display or an area.</summary>
+    private IntPtr _window;
 
     public RecordingManager(
         IRecordingSessionService sessions,
@@ -110,7 +115,13 @@ public sealed class RecordingManager : IRecordingCoordinator
         _pipeline.EncoderTimingReset += (_, _) => _aiSourceInvalidated = true;
         _pipeline.DeviceLost += (_, error) => OnDeviceLost(error);
         _pipeline.MicrophoneLost += (_, _) => OnMicrophoneLost();
+        SharedCameraCaptureSession.Instance.RecordingFeedLost += OnCameraLost;
         GlobalEventMonitor.Instance.InputReceived += OnInput;
+        // Asleep, the PC records nothing: the recording pauses itself until Resume.
+        SystemEvents.PowerModeChanged += (_, e) =>
+        {
+            if (e.Mode == PowerModes.Suspend && HasLiveRecording) _ = InterruptAsync(CaptureInterruption.Sleep);
+        };
     }
 
     /// <summary>The same object the service provider hands out.</summary>
@@ -212,6 +223,7 @@ public sealed class RecordingManager : IRecordingCoordinator
                      ?? displays.GetPrimaryDisplay()
                      ?? throw RecordingManagerError.InitializationFailed("No display to record");
         _area = region == "display" || sourceRect is null ? target.Bounds : sourceRect.Value;
+        _window = hwnd;
         _scale = width > 0 ? _area.Width / (double)width : target.DpiScale > 0 ? target.DpiScale : 1;
 
         // The bubble exists, invisible and excluded from capture, before the first frame is taken.
@@ -960,6 +972,13 @@ public sealed class RecordingManager : IRecordingCoordinator
                 RecordingBarController.Shared.Announce(S.Bar_A11y_FiveMinutesLeft);
             }
 
+            // Told once: after Resume the area the window filled goes on being recorded.
+            if (_window != IntPtr.Zero && WindowCatalog.Current(_window) is null)
+            {
+                _window = IntPtr.Zero;
+                _ = InterruptAsync(CaptureInterruption.WindowClosed);
+            }
+
             if (++_watchTicks % DiskCheckEveryTicks != 0)
             {
                 return;
@@ -995,13 +1014,17 @@ public sealed class RecordingManager : IRecordingCoordinator
         Interlocked.Exchange(ref _watch, null)?.Dispose();
     }
 
-    /// <summary>The captured display went away: the recording pauses itself and keeps everything.</summary>
+    /// <summary>The capture was cut off (display, window, sleep): the recording pauses itself and keeps everything.</summary>
     private Task InterruptAsync(CaptureInterruption reason) => UnderGateAsync("interruption", async lifecycle =>
     {
         var wasRecording = lifecycle.Phase == RecordingPhase.Recording;
-        var title = reason == CaptureInterruption.DisplayLost
-            ? RecordingStrings.CapturePausedDisplay
-            : RecordingStrings.CapturePausedGeneric;
+        var title = reason switch
+        {
+            CaptureInterruption.DisplayLost => RecordingStrings.CapturePausedDisplay,
+            CaptureInterruption.WindowClosed => RecordingStrings.CapturePausedWindow,
+            CaptureInterruption.Sleep => RecordingStrings.CapturePausedSleep,
+            _ => RecordingStrings.CapturePausedGeneric
+        };
         if (!lifecycle.Interrupt(title))
         {
             return;
@@ -1061,6 +1084,22 @@ public sealed class RecordingManager : IRecordingCoordinator
         RecordingBarController.Shared.ShowIssue(
             new BarIssue(MicrophoneIssueId, BarIssueKind.Warning, S.Bar_InterruptionMic_Title, S.Bar_InterruptionMic_Message, S.Common_OK),
             _ => RecordingBarController.Shared.RemoveIssue(MicrophoneIssueId));
+    }
+
+    private void OnCameraLost()
+    {
+        if (!HasLiveRecording)
+        {
+            return;
+        }
+
+        Logger.Warning("[RECORDING] The camera went away; recording continues without it");
+        RecordingSessionCenter.Shared.Post(new RecordingEvent.TrackLost(RecordingTrack.Camera));
+        RecordingBarController.Shared.SetCameraLost();
+        CameraPreviewManager.Instance.HidePreviewForLostCamera();
+        RecordingBarController.Shared.ShowIssue(
+            new BarIssue(CameraIssueId, BarIssueKind.Warning, S.Bar_InterruptionCamera_Title, S.Bar_InterruptionCamera_Message, S.Common_OK),
+            _ => RecordingBarController.Shared.RemoveIssue(CameraIssueId));
     }
 
     // ──────────────────────────────────────────────────────────────────────

@@ -113,6 +113,8 @@ public sealed class RecordingBarController
 
     public void SetMicrophoneLost() => OnUi(() => _model.SetMicrophone(_model.IsMicrophoneOn, lost: true));
 
+    public void SetCameraLost() => OnUi(() => _model.SetCamera(_model.IsCameraOn, lost: true, _model.IsCameraPreviewVisible));
+
     /// <summary>Shows <paramref name="issue"/>, or replaces the one with its id; its buttons call <paramref name="onAction"/>.</summary>
     public void ShowIssue(BarIssue issue, Action<BarIssueButton> onAction) => OnUi(() =>
     {

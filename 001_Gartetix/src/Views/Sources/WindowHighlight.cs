@@ -397,9 +397,10 @@ internal sealed class WindowLabelView : Border
     /// <summary>يغيّر النص اللي جاه فقط، والشكل اللي إلو.</summary>
     public void Update(PickerWindow window)
     {
+        // The icon is read once per app: a move or a rename keeps it, a window of another app
+        // picked under the same card reads its own.
+        if (_icon.Source is null || _icon.AppName != window.AppName) _icon.Source = WindowCatalog.Icon(window, 40);
         _icon.AppName = window.AppName;
-        // `??=` loads the icon once; later updates for the same card keep the first icon.
-        _icon.Source ??= WindowCatalog.Icon(window, 40);
         _app.Text = window.AppName;
         _title.Text = window.Title;
         _title.Visibility = window.Title.Length == 0 ? Visibility.Collapsed : Visibility.Visible;

@@ -40,6 +40,9 @@ public sealed class SharedCameraCaptureSession : IDisposable {
 
     public event Action<System.Windows.Media.Imaging.BitmapSource>? PreviewFrameAvailable;
 
+    /// <summary>The camera failed (unplugged, taken by another app) while a recording took its frames.</summary>
+    public event Action? RecordingFeedLost;
+
     /// <summary>
     /// True whenever a reader exists, even when only the recording feed is using it.
     /// </summary>
@@ -266,6 +269,9 @@ public sealed class SharedCameraCaptureSession : IDisposable {
     private void OnMediaCaptureFailed(MediaCapture sender, MediaCaptureFailedEventArgs errorEventArgs) {
         Logger.Warning("[CAMERA_SHARED] MediaCapture failed (0x{Code:X8}): {Message}",
             errorEventArgs.Code, errorEventArgs.Message);
+        if (_recordingActive) {
+            RecordingFeedLost?.Invoke();
+        }
     }
 
     private async Task<bool> TryStartReaderAsync(MediaCapture capture, MediaFrameSource source) {
