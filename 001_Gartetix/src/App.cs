@@ -284,13 +284,13 @@ public partial class App : Application
         {
             Logger.Error(ex, "=== FAILED to initialize WPF application ===");
 
-            // CRITICAL: Cleanup resources before throwing to ensure protocol handler releases file lock
+            // CRITICAL: Cleanup resources before shutting down to ensure protocol handler releases file lock
             // This prevents "file in use" errors for NSIS installer even when initialization fails
             CleanupApplicationResources();
 
-            // Rethrown after cleanup so the startup failure still surfaces through the registered
-            // global exception handling instead of leaving a half-started app.
-            throw;
+            // The global handler would mark a rethrow handled and leave a process with no tray that
+            // holds the single-instance mutex, so every later launch would find it taken and exit.
+            Shutdown(1);
         }
     }
 

@@ -58,7 +58,13 @@ public sealed class AppActivity
         {
             hub.StateChanged += (_, _) => Post(Publish);
         }
-        UploadCardStack.Shared.Changed += (_, _) => Post(Publish);
+        // A card that finished, failed or was deleted changes what waits; read it again once no
+        // card is uploading, so progress ticks cause no disk reads.
+        UploadCardStack.Shared.Changed += (_, _) => Post(() =>
+        {
+            if (UploadCardStack.Shared.ActiveProgress is null) RefreshWaiting();
+            Publish();
+        });
         // Signing in or out changes which recordings count as waiting, so re-read them before
         // publishing.
         AuthService.Instance.AuthStateChanged += (_, _) => Post(() => { RefreshWaiting(); Publish(); });
