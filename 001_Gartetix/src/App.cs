@@ -683,8 +683,8 @@ public partial class App : Application
 
             Logger.Info("[ACTIVATION] Protocol URL detected: {Url}",
                 Logger.SanitizeUriForLog(protocolUrl));
-            ProcessProtocolUrl(protocolUrl);
-            return true;
+            // A refused sign-in callback (one this launch never started) leaves the launch flow to run.
+            return ProcessProtocolUrl(protocolUrl);
         }
         catch (Exception ex)
         {
@@ -693,7 +693,7 @@ public partial class App : Application
         }
     }
 
-    private void ProcessProtocolUrl(string protocolUrl)
+    private bool ProcessProtocolUrl(string protocolUrl)
     {
         try
         {
@@ -710,10 +710,12 @@ public partial class App : Application
             {
                 Logger.Error("[ACTIVATION] Failed to process protocol URL");
             }
+            return success;
         }
         catch (Exception ex)
         {
             Logger.Error(ex, "[ACTIVATION] Error processing protocol URL");
+            return false;
         }
     }
 }

@@ -13,7 +13,15 @@ public static class LauncherMoreMenu
     /// </summary>
     public static void Open(System.Windows.FrameworkElement anchor)
     {
+        var menu = TrayMenu.BuildLauncherMoreMenu();
+        // Development builds can point the app at another server (a self-hosted or test one).
+        if (Utilities.Configuration.IsDevelopmentMode)
+        {
+            var domain = new System.Windows.Controls.MenuItem { Header = "Custom domain…" };
+            domain.Click += (_, _) => CustomDomainPrompt.Show();
+            menu.Items.Insert(0, domain);
+        }
         // The minimum width is 240, and the menu's trailing edge is lined up with the button.
-        LauncherMenus.Open(TrayMenu.BuildLauncherMoreMenu(), anchor, 240, alignEnd: true);
+        LauncherMenus.Open(menu, anchor, 240, alignEnd: true);
     }
 }

@@ -109,6 +109,7 @@ public sealed class ReportProblemSection : ContentControl
     private async Task SendAsync()
     {
         _error.Visibility = Visibility.Collapsed;
+        Ds.SetIsInvalid(_text, false);
         _result.Content = null;
         _sending = true;
         Refresh();

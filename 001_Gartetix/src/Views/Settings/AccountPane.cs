@@ -27,7 +27,7 @@ public sealed class AccountPane : SettingsPane
 
     protected override void Attach()
     {
-        AuthService.Instance.AuthStateChanged += OnChanged;
+        AuthService.Instance.AuthStateChanged += OnAuthChanged;
         WorkspaceTargetStore.Instance.Changed += OnChanged;
         RecordingSessionCenter.Shared.SnapshotChanged += OnSnapshot;
         NetworkStatus.Changed += OnChanged;
@@ -46,7 +46,7 @@ public sealed class AccountPane : SettingsPane
     /// </summary>
     protected override void Detach()
     {
-        AuthService.Instance.AuthStateChanged -= OnChanged;
+        AuthService.Instance.AuthStateChanged -= OnAuthChanged;
         WorkspaceTargetStore.Instance.Changed -= OnChanged;
         RecordingSessionCenter.Shared.SnapshotChanged -= OnSnapshot;
         NetworkStatus.Changed -= OnChanged;
@@ -54,6 +54,13 @@ public sealed class AccountPane : SettingsPane
 
     // Re-render ASYNCHRONOUSLY, so a change notification never re-enters a render in progress.
     private void OnChanged(object? sender, EventArgs e) => RenderLater();
+
+    // A new session (a switched account) has its own workspaces for the picker.
+    private void OnAuthChanged(object? sender, EventArgs e)
+    {
+        RenderLater();
+        if (AuthService.Instance.IsSignedIn) _ = RefreshWorkspacesAsync();
+    }
 
     // While recording or uploading, switching/signing-out is disabled, so the card must repaint
     // when that clears.
@@ -65,6 +72,8 @@ public sealed class AccountPane : SettingsPane
         // since there are no workspaces to list.
         try { await WorkspaceTargetService.ResolveAsync(); }
         catch (Exception ex) { Utilities.Logger.Debug($"[SETTINGS] Workspaces not loaded: {ex.Message}"); }
+        // Storing the target raises no event, so the pane draws the loaded list itself.
+        RenderLater();
     }
 
     // A recording in progress, or one already saved and uploading: switching or signing out is disabled.

@@ -19,7 +19,7 @@ public sealed class PermissionsWelcomeWindowManager
             void Continue() { SetupWindow.Finished -= Continue; onContinue(); }
             SetupWindow.Finished += Continue;
         }
-        Shell.ShowSetup();
+        Shell.ShowSetup(SetupWindow.Step.Permissions);
     }
 
     public void Close()

@@ -115,7 +115,7 @@ public static class LaunchFlowOrchestrator
         // The tour is skipped while a recording is live, and its close hands off to the launcher.
         if (TourWindow.IsDue && !TourWindow.IsOpen && !AppActivity.Shared.Current.IsLive)
         {
-            Logger.Info("[LAUNCH_FLOW] Showing the tour (version {Version})", 2);
+            Logger.Info("[LAUNCH_FLOW] Showing the tour (version {Version})", TourWindow.CurrentVersion);
             TourWindow.Show(autoplay: false, onClose: Shell.OpenLauncher);
             return;
         }
