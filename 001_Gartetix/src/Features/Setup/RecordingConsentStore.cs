@@ -14,7 +14,7 @@ namespace Gartetix.Features.Setup;
 /// </summary>
 public sealed class RecordingConsentStore
 {
-    /// <summary>Raised when the current agreement changes; Setup re-checks its step.</summary>
+    /// <summary>The version of the agreement Setup shows; an account that agreed to an older one agrees again.</summary>
     public const int CurrentVersion = 1;
 
     private static readonly Lazy<RecordingConsentStore> Instance = new(() => new RecordingConsentStore(AuthService.Instance));
@@ -30,6 +30,7 @@ public sealed class RecordingConsentStore
         _api = new ConsentApi(auth);
     }
 
+    /// <summary>Raised when the current agreement changes; Setup re-checks its step.</summary>
     public event EventHandler? Changed;
 
     private static string FilePath => Path.Combine(Configuration.GetAppDataFolderPath(), "recording-consent.json");
