@@ -7,6 +7,7 @@ using Gartetix.Services.Authentication;
 using Gartetix.Services.Recording;
 using Gartetix.Services.Updates;
 using Gartetix.Views.Launcher;
+using Gartetix.Views.Recording;
 using Gartetix.Views.Upload;
 using Gartetix.Windows.AppShell;
 
@@ -27,7 +28,8 @@ public static class TrayMenu
 
         if (activity.IsLive)
         {
-            menu.Items.Add(Item(S.Tray_HideBar, () => RecordingManager.Instance.ToggleRecordingControlBarVisibility()));
+            menu.Items.Add(Item(RecordingBarController.Shared.IsHidden ? S.Settings_Recording_ShowBar : S.Tray_HideBar,
+                () => RecordingManager.Instance.ToggleRecordingControlBarVisibility()));
         }
         else
         {

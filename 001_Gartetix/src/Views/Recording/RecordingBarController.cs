@@ -89,6 +89,9 @@ public sealed class RecordingBarController
         _elapsed = null;
     });
 
+    /// <summary>Hidden by its shortcut or the tray; read on the UI thread.</summary>
+    public bool IsHidden => _window is { IsVisible: false };
+
     /// <summary>The bar's shortcut: hides the bar without touching the recording, or brings it back.</summary>
     public void ToggleVisible() => OnUi(() =>
     {
