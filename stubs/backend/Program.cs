@@ -481,15 +481,18 @@ app.MapPut("/storage/{**key}", async (HttpContext ctx, string key, long? expires
     return Results.Ok();
 });
 
-// The edit_url the program opens once a recording is complete.
-app.MapGet("/recordings/{id}", (string id) =>
+// The pages the program opens once a recording is complete: the edit_url, and the watch link it
+// builds itself when the edit_url is not https (as on this stand-in over http).
+IResult RecordingPage(string? id, string? teamId = null)
 {
-    var r = recordings.Find(id);
-    if (r == null) return Results.NotFound();
+    var r = id == null ? null : recordings.Find(id);
+    if (r == null || (teamId != null && r.Team.PublicId != teamId)) return Results.NotFound();
     var dir = storage.PathOf(r.Prefix.TrimEnd('/'));
     var files = Directory.Exists(dir) ? new DirectoryInfo(dir).GetFiles().Select(f => $"<li>{Html(f.Name)}: {f.Length} bytes</li>") : [];
     return Results.Content($"<!doctype html><h1>Recording {Html(r.Id)}</h1><p>{Html(r.Team.Name)}: {r.Status}</p><ul>{string.Concat(files)}</ul>", "text/html; charset=utf-8");
-});
+}
+app.MapGet("/recordings/{id}", (string id) => RecordingPage(id));
+app.MapGet("/team/{teamId}/recordings", (string teamId, string? watch) => RecordingPage(watch, teamId));
 
 // ── Update feed ───────────────────────────────────────────────────────────────
 app.MapGet("/updates/windows/latest.json", (HttpRequest req) => Results.Json(new

@@ -45,6 +45,31 @@ public class PendingRecordingsTests
     }
 
     [Fact]
+    public void A_recording_the_app_died_during_comes_back_with_its_journal_and_its_restarted_camera()
+    {
+        var root = Path.Combine(TestEnvironment.DataHome, "pending-" + Guid.NewGuid().ToString("N"));
+        var crashed = new PendingRecordingStore(root);
+        var manifest = Kept("rec_crashed");
+        manifest.State = PendingRecordingState.Recording;
+        crashed.Save(manifest);
+        // What a recorder that died leaves: its video, a camera track that a restart moved to a new
+        // file, and the journal of its events.
+        var directory = crashed.DirectoryFor(manifest.RecordingId);
+        File.WriteAllBytes(Path.Combine(directory, "video.mp4"), Mp4InspectorTests.TwoSecondFragmentedMp4());
+        File.WriteAllBytes(Path.Combine(directory, "camera-video-638712345678901234.mp4"), Mp4InspectorTests.TwoSecondFragmentedMp4());
+        new EventJournal(directory).Append(_ => [new TrackedEventData { EventType = "left_click", Timestamp = 900 }]);
+
+        var nextLaunch = new PendingRecordingStore(root);
+        Assert.Empty(nextLaunch.RecoverAfterLaunch(DateTime.UtcNow));
+
+        var recovered = Assert.Single(nextLaunch.Waiting());
+        Assert.True(recovered.Manifest.RecoveredAfterCrash);
+        Assert.Equal(2000, recovered.Manifest.DurationMs);
+        Assert.Equal("camera-video-638712345678901234.mp4", recovered.Manifest.CameraVideoFile);
+        Assert.Equal("left_click", Assert.Single(PendingRecordingStore.LoadRawEvents(recovered)).EventType);
+    }
+
+    [Fact]
     public async Task The_launch_hands_the_waiting_recordings_to_the_upload_manager_once_signed_in()
     {
         var store = PendingRecordingStore.Shared;

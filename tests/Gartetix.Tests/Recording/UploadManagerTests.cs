@@ -1,4 +1,7 @@
 using System.ComponentModel;
+using System.Text.Json;
+using Gartetix.Core.Models.Events;
+using Gartetix.Core.Models.Recording;
 using Gartetix.Core.Platform;
 using Gartetix.Services.API;
 using Gartetix.Services.Authentication;
@@ -83,6 +86,24 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
         Assert.Equal(RecordingPhase.Done, lifecycle.Phase);
         Assert.False(Directory.Exists(pending.Directory));
         Assert.Contains(": cancelled</p>", await RecordingPageAsync(pending));
+    }
+
+    [Fact]
+    public async Task The_upload_sends_the_recorded_events_with_their_segments()
+    {
+        var auth = await _backend.SignedInAuthAsync();
+        var pending = await KeptRecordingAsync(auth);
+        PendingRecordingStore.Shared.SaveRawEvents(pending.Manifest.RecordingId,
+            [new TrackedEventData { X = 400, Y = 300, Timestamp = 500 }, new TrackedEventData { X = 400, Y = 300, Timestamp = 1000, EventType = "left_click" }]);
+        pending.Manifest.RawEventsFile = PendingRecordingStore.RawEventsFileName;
+
+        await Within(TimeSpan.FromSeconds(60), Manager(auth, new Surface()).UploadAsync(pending, new RecordingLifecycle(initialPhase: RecordingPhase.Kept), null, null));
+
+        // As the stand-in stored them under the keys the completion named.
+        var stored = Path.Combine(_backend.DataFolder, "recordings", pending.Manifest.TeamId!, pending.Manifest.RecordingId);
+        Assert.Contains("\"left_click\"", File.ReadAllText(Path.Combine(stored, "events.json")));
+        var segment = Assert.Single(JsonSerializer.Deserialize<List<EventSegment>>(File.ReadAllText(Path.Combine(stored, "segments-manifest.json")))!);
+        Assert.Equal(("left_click", 934), (segment.Type, segment.StartTime));
     }
 
     static RecordingUploadManager Manager(AuthService auth, Surface surface) =>

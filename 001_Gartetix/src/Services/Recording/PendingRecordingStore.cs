@@ -372,8 +372,8 @@ namespace Gartetix.Services.Recording
          // broken extra track must not cost the rest of the recording.
          manifest.AiVideoFile = PlayableOrNull(directory, FindNewest(directory, "ai*.mp4", manifest.AiVideoFile));
          // Old manifests may have no camera or microphone name, so the default file names are
-         // tried.
-         manifest.CameraVideoFile = PlayableOrNull(directory, Existing(directory, manifest.CameraVideoFile ?? "camera-video.mp4"));
+         // tried; a restart moves the camera to a new camera-video-<ticks>.mp4, so the newest wins.
+         manifest.CameraVideoFile = PlayableOrNull(directory, FindNewest(directory, "camera-video*.mp4", manifest.CameraVideoFile));
          manifest.MicrophoneAudioFile = PlayableOrNull(directory, Existing(directory, manifest.MicrophoneAudioFile ?? "microphone-audio.m4a"));
          manifest.AudioFile = PlayableOrNull(directory, Existing(directory, manifest.AudioFile));
          manifest.SystemAudioFile = PlayableOrNull(directory, Existing(directory, manifest.SystemAudioFile));
