@@ -1,4 +1,7 @@
 using System.ComponentModel;
+using System.Text.Json;
+using Gartetix.Core.Models.Events;
+using Gartetix.Core.Models.Recording;
 using Gartetix.Core.Platform;
 using Gartetix.Services.API;
 using Gartetix.Services.Authentication;
@@ -11,8 +14,8 @@ namespace Gartetix.Tests.Recording;
 
 /// The upload manager taking a kept recording to the backend stand-in: it retries a dropped
 /// connection on its own, waits for a sign-in, deletes on the server and here, and finishes the
-/// video upload a recording started. Runs apart from
-/// the other users of the app's data folder (its pending store and settings file).
+/// video upload a recording started. Runs apart from the other users of the app's data folder
+/// (its pending store and settings file).
 [Collection(Settings.LaunchAtLoginSettingTests.SettingsFile)]
 public class UploadManagerTests : IClassFixture<BackendStandIn>
 {
@@ -142,6 +145,24 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
         var recording = await RecordingPageAsync(pending);
         Assert.Contains(": completed</p>", recording);
         Assert.Contains($": {video.Length} bytes</li>", recording);
+    }
+
+    [Fact]
+    public async Task The_upload_sends_the_recorded_events_with_their_segments()
+    {
+        var auth = await _backend.SignedInAuthAsync();
+        var pending = await KeptRecordingAsync(auth);
+        PendingRecordingStore.Shared.SaveRawEvents(pending.Manifest.RecordingId,
+            [new TrackedEventData { X = 400, Y = 300, Timestamp = 500 }, new TrackedEventData { X = 400, Y = 300, Timestamp = 1000, EventType = "left_click" }]);
+        pending.Manifest.RawEventsFile = PendingRecordingStore.RawEventsFileName;
+
+        await Within(TimeSpan.FromSeconds(60), Manager(auth, new Surface()).UploadAsync(pending, new RecordingLifecycle(initialPhase: RecordingPhase.Kept), null, null));
+
+        // As the stand-in stored them under the keys the completion named.
+        var stored = Path.Combine(_backend.DataFolder, "recordings", pending.Manifest.TeamId!, pending.Manifest.RecordingId);
+        Assert.Contains("\"left_click\"", File.ReadAllText(Path.Combine(stored, "events.json")));
+        var segment = Assert.Single(JsonSerializer.Deserialize<List<EventSegment>>(File.ReadAllText(Path.Combine(stored, "segments-manifest.json")))!);
+        Assert.Equal(("left_click", 934), (segment.Type, segment.StartTime));
     }
 
     static RecordingUploadManager Manager(AuthService auth, Surface surface) =>
