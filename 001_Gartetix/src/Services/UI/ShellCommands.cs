@@ -1,6 +1,6 @@
-using Gartetix.Core.Platform;
 using Gartetix.Infrastructure;
 using Gartetix.ViewModels;
+using Gartetix.Views.Permissions;
 using Gartetix.Windows.AppShell;
 
 namespace Gartetix.Services.UI;
@@ -27,5 +27,5 @@ public static class ShellCommands
 
     public static void OpenSettings() => Shell.ShowSettings();
 
-    public static void OpenHelp() => _ = new ShellUrlLauncher().OpenAsync(new Uri(HelpUrl));
+    public static void OpenHelp() => PrivacyAccess.OpenUri(HelpUrl);
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using Gartetix.Core.Enums;
@@ -7,6 +6,7 @@ using Gartetix.Services.Authentication;
 using Gartetix.Services.Recording;
 using Gartetix.Services.Updates;
 using Gartetix.Views.Launcher;
+using Gartetix.Views.Permissions;
 using Gartetix.Views.Recording;
 using Gartetix.Views.Upload;
 using Gartetix.Windows.AppShell;
@@ -48,7 +48,7 @@ public static class TrayMenu
             menu.Items.Add(Disabled(S.Tray_WaitingRecordingCount(waiting.Count), "Gartetix.MenuItem.Header"));
             // The cards' own Upload verb, so the tray retries exactly as the card would.
             menu.Items.Add(Item(S.Tray_UploadNow, () => waiting.ForEach(c => c.RequestPrimary())));
-            menu.Items.Add(Item(S.Tray_ShowFiles, () => OpenFolder(PendingRecordingStore.Shared.Root)));
+            menu.Items.Add(Item(S.Tray_ShowFiles, () => PrivacyAccess.OpenUri(PendingRecordingStore.Shared.Root)));
         }
 
         menu.Items.Add(new Separator());
@@ -115,10 +115,4 @@ public static class TrayMenu
         IsEnabled = false,
         Style = (Style)Application.Current.FindResource(style),
     };
-
-    private static void OpenFolder(string path)
-    {
-        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose(); }
-        catch (Exception ex) { Utilities.Logger.Warning("[TRAY] Could not open {Path}: {Message}", path, ex.Message); }
-    }
 }
