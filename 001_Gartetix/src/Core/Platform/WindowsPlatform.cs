@@ -8,7 +8,7 @@ namespace Gartetix.Core.Platform;
 /// <summary>This install as the backend sees it.</summary>
 public sealed class WindowsPlatformInfo : IPlatformInfo
 {
-    public string AppVersion { get; } = Utilities.AppVersion.Version.Split('+')[0];
+    public string AppVersion => Services.Updates.UpdateService.CurrentVersion;
     public int BuildNumber => Utilities.AppVersion.BuildNumber;
     public string Platform => "windows";
     public string OperatingSystem { get; } = "Windows " + Environment.OSVersion.Version;
