@@ -91,6 +91,40 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
     }
 
     [Fact]
+    public async Task A_recording_waiting_for_an_earlier_upload_leaves_room_for_the_next_start()
+    {
+        var held = new HoldRefresh { InnerHandler = new HttpClientHandler() };
+        var holdingAuth = new AuthService(new ApiContext(ServerEnvironment.Custom(_backend.Url)!, new WindowsPlatformInfo(), "en", new HttpClient(held)),
+            new MemorySecretStore(), new NoBrowser());
+        var page = await _backend.SignInPageAsync("first");
+        await holdingAuth.SignInAsync(page["token"]!, page["user_id"]!, page["refresh_token"], page["email"]);
+        var first = Manager(holdingAuth, new Surface()).UploadAsync(await KeptRecordingAsync(holdingAuth),
+            new RecordingLifecycle(initialPhase: RecordingPhase.Kept), null, null);
+        await held.Reached.Task;
+
+        // The second recording stops while the first still uploads.
+        var center = new RecordingSessionCenter(post: action => action());
+        var lifecycle = center.Begin()!;
+        lifecycle.TryTransition(RecordingPhase.Recording);
+        lifecycle.TryTransition(RecordingPhase.Finishing);
+        var auth = await _backend.SignedInAuthAsync();
+        var surface = new Surface();
+        var second = Manager(auth, surface).UploadAsync(await KeptRecordingAsync(auth), lifecycle, null, null);
+        try
+        {
+            await surface.Reaches(UploadCardPhase.Waiting);
+            Assert.NotNull(center.Begin());
+        }
+        finally
+        {
+            held.Release.SetResult();
+        }
+
+        await Within(TimeSpan.FromSeconds(60), Task.WhenAll(first, second));
+        Assert.Equal(RecordingPhase.Done, lifecycle.Phase);
+    }
+
+    [Fact]
     public async Task The_video_goes_up_while_it_is_recorded_and_Stop_hands_its_upload_on()
     {
         var requests = new Requests { InnerHandler = new HttpClientHandler() };
@@ -217,6 +251,23 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
             }
 
             return base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    /// Holds the first request for new upload targets until the test lets it go: an upload under way.
+    sealed class HoldRefresh : DelegatingHandler
+    {
+        public TaskCompletionSource Reached { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("/refresh-upload-targets", StringComparison.Ordinal) && Reached.TrySetResult())
+            {
+                await Release.Task;
+            }
+
+            return await base.SendAsync(request, cancellationToken);
         }
     }
 

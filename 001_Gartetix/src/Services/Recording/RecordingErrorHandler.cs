@@ -64,6 +64,8 @@ namespace Gartetix.Services.Recording
                {
                   try
                   {
+                     // The prompt is the answer: the countdown closes rather than show a second failure.
+                     CountdownController.Shared.Close();
                      App.CloseLauncher();
                      SignInPromptWindowManager.Instance.Show();
                   }
@@ -89,6 +91,8 @@ namespace Gartetix.Services.Recording
                {
                   try
                   {
+                     // The prompt is the answer: the countdown closes rather than show a second failure.
+                     CountdownController.Shared.Close();
                      App.CloseLauncher();
                      WorkspaceAccessDeniedPrompt.Show(forbidden);
                   }

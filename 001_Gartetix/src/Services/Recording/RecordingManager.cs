@@ -11,6 +11,7 @@ using Gartetix.Services.EventTracking;
 using Gartetix.Services.Permissions;
 using Gartetix.Services.Recording.Camera;
 using Gartetix.Services.Recording.Configuration;
+using Gartetix.Services.Recording.FileGeneration;
 using Gartetix.Services.Recording.Operations;
 using Gartetix.Services.Recording.Upload;
 using Gartetix.Services.Storage;
@@ -293,6 +294,18 @@ public sealed class RecordingManager : IRecordingCoordinator
 
         StartLiveUploads(session);
         _power = PowerRequest.Acquire("Recording with Gartetix", keepDisplayOn: true);
+        // The cover: the recorded area as it goes live, named in the manifest so that a recording
+        // recovered after a crash has it too. Without it the upload takes one from the video.
+        try
+        {
+            session.ThumbnailFilePath = await ThumbnailGenerator.GenerateAsync(_area, session.RecordingId);
+            store.Save(NewManifest(session, PendingRecordingState.Recording));
+        }
+        catch (Exception ex)
+        {
+            Logger.Warning(ex, "[RECORDING] The cover couldn't be taken; recording without it");
+        }
+
         token.ThrowIfCancellationRequested();
 
         // The moment the recording starts: from here on a cancel is a delete.
@@ -586,8 +599,8 @@ public sealed class RecordingManager : IRecordingCoordinator
     public Task CompleteRecordingAsync() => FinishAsync(keptBecause: null, handOff: true);
 
     /// <summary>
-    /// Quit or Windows shutting down: the recording stops and stays on this PC, and the next launch
-    /// uploads it. A start still preparing has nothing to keep and is called off.
+    /// Quit or Windows shutting down: the recording stops and stays on this PC; at the next launch
+    /// its upload card asks before it goes up. A start still preparing has nothing to keep and is called off.
     /// </summary>
     public async Task StopAndKeepForExitAsync()
     {
@@ -671,6 +684,9 @@ public sealed class RecordingManager : IRecordingCoordinator
             LiveUploadHandles? live = null;
             try
             {
+                // Read while the microphone still records: stopping it clears both.
+                var microphoneRecorded = _pipeline.IsAudioRecording;
+                var microphoneOffsetMs = _pipeline.MicrophoneOffsetMs;
                 var (problems, cameraPath, systemAudioPath) = await StopTracksAsync();
 
                 if (RecordingLimits.IsTooShort(recorded))
@@ -688,13 +704,13 @@ public sealed class RecordingManager : IRecordingCoordinator
                 manifest = NewManifest(session, PendingRecordingState.Kept);
                 manifest.VideoFile = NameIfWritten(_pipeline.MainVideoOutputPath);
                 manifest.AiVideoFile = NameIfWritten(_pipeline.AiVideoOutputPath);
-                manifest.MicrophoneAudioFile = _pipeline.IsAudioRecording ? NameIfWritten(_pipeline.MicrophoneAudioOutputPath) : null;
+                manifest.MicrophoneAudioFile = microphoneRecorded ? NameIfWritten(_pipeline.MicrophoneAudioOutputPath) : null;
                 manifest.AudioFile = NameIfWritten(session.AudioFilePath);
                 manifest.CameraVideoFile = NameIfWritten(cameraPath);
                 manifest.SystemAudioFile = NameIfWritten(systemAudioPath);
                 var videoMs = _pipeline.VideoDuration.TotalMilliseconds;
                 manifest.DurationMs = (int)(videoMs > 0 ? videoMs : recorded.TotalMilliseconds);
-                manifest.MicrophoneOffsetMs = _pipeline.MicrophoneOffsetMs;
+                manifest.MicrophoneOffsetMs = microphoneOffsetMs;
                 manifest.AiSourceInvalidatedByTimingReset = _aiSourceInvalidated;
                 var aiStart = _pipeline.AiFirstFrameQpcTicks;
                 var mainStart = _pipeline.FirstFrameQpcTicks;
@@ -1145,6 +1161,7 @@ public sealed class RecordingManager : IRecordingCoordinator
         State = state,
         VideoFile = Path.GetFileName(session.VideoFilePath),
         AiVideoFile = Path.GetFileName(session.AiInferenceSourceVideoPath),
+        ThumbnailFile = NameIfWritten(session.ThumbnailFilePath),
         WorkspaceNoticeMessage = session.WorkspaceNoticeMessage,
         Viewport = session.ViewportDimensions
     };

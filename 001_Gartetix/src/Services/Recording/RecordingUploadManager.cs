@@ -161,6 +161,8 @@ public sealed class RecordingUploadManager : IUploadManager
             // One at a time.
             if (!OneUploadAtATime.Wait(0))
             {
+                // Waiting its turn, the recording is finished: a new one may start meanwhile.
+                lifecycle.TryTransition(RecordingPhase.Kept, RecordingPhase.Finishing);
                 Ui(() => job.Card.Phase = UploadCardPhase.Waiting);
                 await OneUploadAtATime.WaitAsync();
             }

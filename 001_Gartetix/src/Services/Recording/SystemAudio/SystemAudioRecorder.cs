@@ -297,9 +297,9 @@ public sealed class SystemAudioRecorder : IDisposable
         {
             await Task.Run(() =>
             {
-                using var reader = new WaveFileReader(_tempWavPath);
-                // Encodes at 256000 bits per second. WaveFileReader reads the WAV in whatever
-                // format it was captured in.
+                using var reader = new MediaFoundationReader(_tempWavPath);
+                // Encodes at 256000 bits per second. The WAV is in WASAPI's mix format, which the
+                // AAC encoder doesn't take; MediaFoundationReader hands it on as PCM.
                 MediaFoundationEncoder.EncodeToAac(reader, _outputPath, 256_000);
             }).ConfigureAwait(false);
 
