@@ -45,7 +45,7 @@ builder.Services.ConfigureHttpJsonOptions(o =>
 });
 
 var app = builder.Build();
-app.Logger.LogInformation("Backend stand-in: user {UserId}, storage {Root}", accounts.UserId, storage.Root);
+app.Logger.LogInformation("Backend stand-in: users {UserId} and {SecondUserId}, storage {Root}", accounts.UserId, accounts.SecondUserId, storage.Root);
 
 static string Origin(HttpRequest r) => $"{r.Scheme}://{r.Host}";
 static string? Bearer(HttpRequest r)
@@ -63,6 +63,7 @@ static string Html(string text) => WebUtility.HtmlEncode(text);
 
 // ── Browser sign-in ───────────────────────────────────────────────────────────
 // Issues a pair and sends the browser to the program's protocol URL, handing state back unchanged.
+// With switch=1 (the program's "switch account") it signs in the run's second account.
 async Task SignInPage(HttpContext ctx, bool register)
 {
     var q = ctx.Request.Query;
@@ -75,13 +76,14 @@ async Task SignInPage(HttpContext ctx, bool register)
         return;
     }
 
-    var email = string.IsNullOrWhiteSpace(q["email"]) ? "demo@localhost" : q["email"].ToString().Trim();
-    var pair = accounts.Issue(email, q["device_name"]);
+    var second = q["switch"] == "1";
+    var email = string.IsNullOrWhiteSpace(q["email"]) ? (second ? "second@localhost" : "demo@localhost") : q["email"].ToString().Trim();
+    var pair = accounts.Issue(second ? accounts.SecondUserId : accounts.UserId, email, q["device_name"]);
     var callback = "gartetix-windows://auth"
         + "?state=" + Uri.EscapeDataString(state)
         + "&token=" + Uri.EscapeDataString(pair.Access)
         + "&refresh_token=" + Uri.EscapeDataString(pair.Refresh)
-        + "&user_id=" + Uri.EscapeDataString(accounts.UserId)
+        + "&user_id=" + Uri.EscapeDataString(pair.UserId)
         + "&email=" + Uri.EscapeDataString(email);
     app.Logger.LogInformation("Signed in {Email} on {Device} ({Platform})", email, q["device_name"].ToString(), q["platform"].ToString());
     ctx.Response.StatusCode = 302;
@@ -96,8 +98,8 @@ app.MapGet("/register", ctx => SignInPage(ctx, register: true));
 var api = app.MapGroup("/api/v1");
 
 api.MapGet("/auth/user/{userId}/token/validate", (string userId, HttpRequest req) =>
-    accounts.ByAccess(Bearer(req)) == null ? Fail(401, "The token is not valid.")
-    : userId != accounts.UserId ? Fail(401, "The token belongs to another user.")
+    accounts.ByAccess(Bearer(req)) is not { } pair ? Fail(401, "The token is not valid.")
+    : userId != pair.UserId ? Fail(401, "The token belongs to another user.")
     : Ok(message: "The token is valid."));
 
 api.MapPost("/auth/token/refresh", (HttpRequest req, RefreshBody? body) =>
@@ -105,7 +107,7 @@ api.MapPost("/auth/token/refresh", (HttpRequest req, RefreshBody? body) =>
     var next = accounts.Rotate(Bearer(req), body?.Device);
     return next == null
         ? Fail(401, "The refresh token is not valid.")
-        : Ok(new { token = next.Access, user_id = accounts.UserId, refresh_token = next.Refresh, user_email = next.Email }, "Token refreshed.");
+        : Ok(new { token = next.Access, user_id = next.UserId, refresh_token = next.Refresh, user_email = next.Email }, "Token refreshed.");
 });
 
 // The program sends its access token, or, once that has expired, its refresh token.
@@ -128,7 +130,7 @@ var appApi = api.MapGroup("/app").AddEndpointFilter(async (ctx, next) =>
 });
 
 var userApi = appApi.MapGroup("/user/{userId}").AddEndpointFilter(async (ctx, next) =>
-    (string?)ctx.HttpContext.Request.RouteValues["userId"] != accounts.UserId
+    (string?)ctx.HttpContext.Request.RouteValues["userId"] != ((TokenPair)ctx.HttpContext.Items["pair"]!).UserId
         ? Fail(403, "This is not your account.")
         : await next(ctx));
 
@@ -142,7 +144,7 @@ userApi.MapGet("/teams", (HttpContext ctx) => Ok(new
         is_recordable = t.IsRecordable,
         is_current = t.PublicId == workspaces.CurrentTeamId,
     }),
-    user = new { public_id = accounts.UserId, email = ((TokenPair)ctx.Items["pair"]!).Email },
+    user = ctx.Items["pair"] is TokenPair pair ? new { public_id = pair.UserId, email = pair.Email } : null,
 }));
 
 userApi.MapGet("/current_team", () => Ok(TeamRef(workspaces.Current)));
@@ -156,12 +158,12 @@ userApi.MapPut("/current_team", (TeamBody body) =>
 });
 
 // The agreement to how the program records (its Setup step), kept per account.
-var consentVersion = 0;
-userApi.MapGet("/recording-consent", () => Ok(new { version = consentVersion }));
-userApi.MapPost("/recording-consent", (ConsentBody body) =>
+var consentVersions = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
+userApi.MapGet("/recording-consent", (string userId) => Ok(new { version = consentVersions.GetValueOrDefault(userId) }));
+userApi.MapPost("/recording-consent", (string userId, ConsentBody body) =>
 {
     if (body.Version < 1) return Invalid("version", "The version must be 1 or more.");
-    consentVersion = Math.Max(consentVersion, body.Version);
+    consentVersions.AddOrUpdate(userId, body.Version, (_, known) => Math.Max(known, body.Version));
     return Ok(message: "Agreement recorded.");
 });
 
@@ -176,7 +178,7 @@ userApi.MapGet("/recording-target", (string? team_id, string? project_id) =>
     else
     {
         var current = workspaces.Current;
-        target = current.IsRecordable ? current : workspaces.Teams.First(t => t.IsRecordable);
+        target = workspaces.Recordable!;
         var refused = !string.IsNullOrWhiteSpace(team_id) ? asked : current.IsRecordable ? null : current;
         if (refused != null)
             notice = $"You can't record in {refused.Name}; recordings go to {target.Name}.";
@@ -289,9 +291,12 @@ IResult? NotStarted(Recording r) => r.Status switch
 
 teamApi.MapPost("/recording/v2/start", (HttpContext ctx, StartBody body) =>
 {
-    var t = (Team)ctx.Items["team"]!;
-    if (!t.IsRecordable)
-        return Fail(403, $"Your role in {t.Name} ({t.Role}) can't record.", "no_recordable_workspace", new { reason = "insufficient_team_role" });
+    // A team the user may only watch files the recording in one they may record in, and says so.
+    var asked = (Team)ctx.Items["team"]!;
+    var t = asked.IsRecordable ? asked : workspaces.Recordable;
+    if (t == null)
+        return Fail(403, $"Your role in {asked.Name} ({asked.Role}) can't record.", "no_recordable_workspace", new { reason = "insufficient_team_role" });
+    var notice = ReferenceEquals(t, asked) ? null : $"You can't record in {asked.Name}; the recording goes to {t.Name}.";
     if (body.Version < 1) return Invalid("version", "The version must be at least 1.");
     if (string.IsNullOrWhiteSpace(body.RecordingType)) return Invalid("recording_type", "The recording type is required.");
 
@@ -307,7 +312,8 @@ teamApi.MapPost("/recording/v2/start", (HttpContext ctx, StartBody body) =>
         data["project_name"] = project.Name;
     }
     else if (!string.IsNullOrWhiteSpace(body.ProjectId))
-        data["workspace_notice"] = new { message = $"That project was not found; the recording goes to {t.Name}." };
+        notice ??= $"That project was not found; the recording goes to {t.Name}.";
+    if (notice != null) data["workspace_notice"] = new { message = notice };
     app.Logger.LogInformation("Recording {Id} started in {Team} ({Type})", r.Id, t.Name, body.RecordingType);
     return Ok(data, "Recording started.");
 });

@@ -1,5 +1,5 @@
 // Stand-in for the Gartetix web backend, for running and testing the program here: what it keeps in
-// memory (the one account of this run, its tokens and workspaces, the recordings and their multipart
+// memory (the two accounts of this run, their tokens and workspaces, the recordings and their multipart
 // uploads) and the folder that plays the upload storage behind the presigned URLs.
 using System.Security.Cryptography;
 using System.Text;
@@ -11,6 +11,7 @@ public sealed class TokenPair
 {
     public required string Access { get; init; }
     public required string Refresh { get; init; }
+    public required string UserId { get; init; }
     public required string Email { get; init; }
     public string? Device { get; init; }
     public DateTime AccessExpiresUtc { get; init; }
@@ -18,8 +19,9 @@ public sealed class TokenPair
 }
 
 /// <summary>
-/// The one user of this run and every token pair issued to it. No passwords: whoever opens the
-/// sign-in page gets a pair, which is all the program needs from the real page.
+/// The two users of this run (the second is the one a switch of account signs in) and every token
+/// pair issued to them. No passwords: whoever opens the sign-in page gets a pair, which is all the
+/// program needs from the real page.
 /// </summary>
 public sealed class Accounts(TimeSpan accessLifetime)
 {
@@ -28,13 +30,15 @@ public sealed class Accounts(TimeSpan accessLifetime)
     private readonly Dictionary<string, TokenPair> _byRefresh = new(StringComparer.Ordinal);
 
     public string UserId { get; } = "u" + RandomNumberGenerator.GetHexString(8, lowercase: true);
+    public string SecondUserId { get; } = "u" + RandomNumberGenerator.GetHexString(8, lowercase: true);
 
-    public TokenPair Issue(string email, string? device)
+    public TokenPair Issue(string userId, string email, string? device)
     {
         var pair = new TokenPair
         {
             Access = RandomNumberGenerator.GetHexString(48, lowercase: true),
             Refresh = RandomNumberGenerator.GetHexString(48, lowercase: true),
+            UserId = userId,
             Email = email,
             Device = device,
             AccessExpiresUtc = DateTime.UtcNow + accessLifetime,
@@ -68,7 +72,7 @@ public sealed class Accounts(TimeSpan accessLifetime)
             var old = ByRefresh(refreshToken);
             if (old == null) return null;
             old.Revoked = true;
-            return Issue(old.Email, string.IsNullOrWhiteSpace(device) ? old.Device : device);
+            return Issue(old.UserId, old.Email, string.IsNullOrWhiteSpace(device) ? old.Device : device);
         }
     }
 
@@ -94,6 +98,9 @@ public sealed class Workspaces
     public string CurrentTeamId { get; set; } = "tm_demo";
 
     public Team Current => Find(CurrentTeamId)!;
+
+    /// <summary>Where a recording goes when the asked team can't take it: the current team, else any the user may record in.</summary>
+    public Team? Recordable => Current.IsRecordable ? Current : Teams.FirstOrDefault(t => t.IsRecordable);
 
     public Team? Find(string? id) => Teams.FirstOrDefault(t => string.Equals(t.PublicId, id?.Trim(), StringComparison.OrdinalIgnoreCase));
 }

@@ -3,7 +3,8 @@ using Gartetix.Services.SystemIntegration;
 
 namespace Gartetix.Tests.Auth;
 
-/// The browser sends the program its protocol link; only the sign-in this launch started may complete.
+/// The browser sends the program its protocol link; only the sign-in this launch started may complete,
+/// and a switch of account comes back as the other account.
 public class SignInCallbackTests(BackendStandIn backend) : IClassFixture<BackendStandIn>
 {
     [Fact]
@@ -27,5 +28,22 @@ public class SignInCallbackTests(BackendStandIn backend) : IClassFixture<Backend
 
         // The same link opened again is stale: nothing is pending any more.
         Assert.False(URLSchemeHandler.CompleteSignIn(auth, await backend.SignInPageAsync(pending), () => { }));
+    }
+
+    [Fact]
+    public async Task Switching_account_signs_in_another_account()
+    {
+        var auth = await backend.SignedInAuthAsync();
+        var first = auth.UserId;
+
+        await auth.InitiateSignInAsync(switchAccount: true);
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var page = await http.GetAsync(auth.LastSignInUrl);
+        var signedIn = new TaskCompletionSource();
+        Assert.True(URLSchemeHandler.CompleteSignIn(auth, System.Web.HttpUtility.ParseQueryString(page.Headers.Location!.Query), signedIn.SetResult));
+        await signedIn.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.NotEqual(first, auth.UserId);
+        Assert.Equal("second@localhost", auth.UserEmail);
     }
 }

@@ -14,7 +14,8 @@ namespace Gartetix.Tests.Recording;
 
 /// The upload manager taking a kept recording to the backend stand-in: it retries a dropped
 /// connection on its own, waits for a sign-in, deletes on the server and here, and finishes the
-/// video upload a recording started. Runs apart from the other users of the app's data folder
+/// video upload a recording started; a recording waiting its turn leaves room for the next start, and
+/// a start in a view-only workspace goes where the user may record. Runs apart from the other users of the app's data folder
 /// (its pending store and settings file).
 [Collection(Settings.LaunchAtLoginSettingTests.SettingsFile)]
 public class UploadManagerTests : IClassFixture<BackendStandIn>
@@ -32,10 +33,7 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
     public async Task A_dropped_connection_pauses_the_upload_and_it_goes_on_by_itself()
     {
         var dropping = new DropFirstRequest { InnerHandler = new HttpClientHandler() };
-        var auth = new AuthService(new ApiContext(ServerEnvironment.Custom(_backend.Url)!, new WindowsPlatformInfo(), "en", new HttpClient(dropping)),
-            new MemorySecretStore(), new NoBrowser());
-        var page = await _backend.SignInPageAsync("retry");
-        await auth.SignInAsync(page["token"]!, page["user_id"]!, page["refresh_token"], page["email"]);
+        var auth = await SignedInThroughAsync(dropping, "retry");
         var pending = await KeptRecordingAsync(auth);
         var surface = new Surface();
         var lifecycle = new RecordingLifecycle(initialPhase: RecordingPhase.Kept);
@@ -94,10 +92,7 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
     public async Task A_recording_waiting_for_an_earlier_upload_leaves_room_for_the_next_start()
     {
         var held = new HoldRefresh { InnerHandler = new HttpClientHandler() };
-        var holdingAuth = new AuthService(new ApiContext(ServerEnvironment.Custom(_backend.Url)!, new WindowsPlatformInfo(), "en", new HttpClient(held)),
-            new MemorySecretStore(), new NoBrowser());
-        var page = await _backend.SignInPageAsync("first");
-        await holdingAuth.SignInAsync(page["token"]!, page["user_id"]!, page["refresh_token"], page["email"]);
+        var holdingAuth = await SignedInThroughAsync(held, "first");
         var first = Manager(holdingAuth, new Surface()).UploadAsync(await KeptRecordingAsync(holdingAuth),
             new RecordingLifecycle(initialPhase: RecordingPhase.Kept), null, null);
         await held.Reached.Task;
@@ -128,10 +123,7 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
     public async Task The_video_goes_up_while_it_is_recorded_and_Stop_hands_its_upload_on()
     {
         var requests = new Requests { InnerHandler = new HttpClientHandler() };
-        var auth = new AuthService(new ApiContext(ServerEnvironment.Custom(_backend.Url)!, new WindowsPlatformInfo(), "en", new HttpClient(requests)),
-            new MemorySecretStore(), new NoBrowser());
-        var page = await _backend.SignInPageAsync("live");
-        await auth.SignInAsync(page["token"]!, page["user_id"]!, page["refresh_token"], page["email"]);
+        var auth = await SignedInThroughAsync(requests, "live");
 
         // Start: the server recording, its files, and the video's upload, as the recording manager opens them.
         var started = await new RecordingSessionService(auth).CreateSessionAsync("tm_demo", "display", "Display 1", IntPtr.Zero);
@@ -182,6 +174,17 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
     }
 
     [Fact]
+    public async Task A_start_in_a_view_only_workspace_is_filed_where_the_user_may_record_and_says_so()
+    {
+        var auth = await _backend.SignedInAuthAsync();
+
+        var session = (await new RecordingSessionService(auth).CreateSessionAsync("tm_viewing", "display", "Display 1", IntPtr.Zero)).Session;
+
+        Assert.Equal(("tm_demo", "Demo Workspace"), (session.TeamId, session.TeamName));
+        Assert.Contains("Shared Viewing", session.WorkspaceNoticeMessage);
+    }
+
+    [Fact]
     public async Task The_upload_sends_the_recorded_events_with_their_segments()
     {
         var auth = await _backend.SignedInAuthAsync();
@@ -197,6 +200,16 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
         Assert.Contains("\"left_click\"", File.ReadAllText(Path.Combine(stored, "events.json")));
         var segment = Assert.Single(JsonSerializer.Deserialize<List<EventSegment>>(File.ReadAllText(Path.Combine(stored, "segments-manifest.json")))!);
         Assert.Equal(("left_click", 934), (segment.Type, segment.StartTime));
+    }
+
+    /// Signed in on the stand-in, each request of the program going through <paramref name="handler"/>.
+    async Task<AuthService> SignedInThroughAsync(DelegatingHandler handler, string state)
+    {
+        var auth = new AuthService(new ApiContext(ServerEnvironment.Custom(_backend.Url)!, new WindowsPlatformInfo(), "en", new HttpClient(handler)),
+            new MemorySecretStore(), new NoBrowser());
+        var page = await _backend.SignInPageAsync(state);
+        await auth.SignInAsync(page["token"]!, page["user_id"]!, page["refresh_token"], page["email"]);
+        return auth;
     }
 
     static RecordingUploadManager Manager(AuthService auth, Surface surface) =>

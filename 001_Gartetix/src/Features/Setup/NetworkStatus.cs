@@ -11,14 +11,20 @@ public static class NetworkStatus
     public static bool IsOnline => NetworkInterface.GetIsNetworkAvailable();
 
     private static EventHandler? _changed;
+    private static bool _hooked;
 
     /// <summary>Raised off the UI thread when a network comes or goes.</summary>
     public static event EventHandler? Changed
     {
         add
         {
-            // Hooked on first use, so nothing listens to the system until a window asks.
-            if (_changed is null) NetworkChange.NetworkAvailabilityChanged += OnAvailabilityChanged;
+            // Hooked once, on first use, so nothing listens to the system until a window asks.
+            if (!_hooked)
+            {
+                _hooked = true;
+                NetworkChange.NetworkAvailabilityChanged += OnAvailabilityChanged;
+            }
+
             _changed += value;
         }
         remove => _changed -= value;

@@ -10,14 +10,17 @@ namespace Gartetix.Services.SystemIntegration;
 
 /// <summary>
 /// The channel a second launch uses to hand its work to the running instance: a named pipe for this
-/// user (and debug instance), one line a connection, answered "OK" once received.
+/// user (and debug instance), scoped to the package as the single-instance mutex is, one line a
+/// connection, answered "OK" once received.
 /// </summary>
 public sealed class ProtocolActivationIPC
 {
     public const string ActivateMessage = "gartetix-internal:activate";
 
-    private static readonly string DefaultPipeName = "Gartetix-Activation-" + Environment.UserName + DebugInstance.Suffix;
+    private static readonly string DefaultPipeName = SingleInstanceMutexCoordinator.GetMutexNameForCurrentPackage(
+        "Gartetix-Activation-" + Environment.UserName + DebugInstance.Suffix);
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan RetryDelay = TimeSpan.FromSeconds(1);
     private const int SendAttempts = 3;
 
     public static ProtocolActivationIPC Instance { get; } = new(DefaultPipeName, Route);
@@ -98,8 +101,10 @@ public sealed class ProtocolActivationIPC
             }
             catch (Exception ex)
             {
-                // One broken connection must not end the hand-off path for every later launch.
+                // One broken connection must not end the hand-off path for every later launch; a
+                // pipe that can't be made fails at once, so the next try waits a moment.
                 Logger.Warning(ex, "[IPC] Listener connection failed");
+                await Task.WhenAny(Task.Delay(RetryDelay, token)).ConfigureAwait(false);
             }
         }
     }

@@ -86,7 +86,12 @@ public static class TrayMenu
         yield return Item(S.Tray_Settings, ShellCommands.OpenSettings);
         yield return Item(S.Common_Help, ShellCommands.OpenHelp);
         if (UpdateService.IsAvailable && UpdateService.Instance.CurrentState == UpdateState.ReadyToInstall)
-            yield return Item(S.Tray_RestartToUpdate, UpdateCoordinator.Shared.CheckNow);
+            yield return Item(S.Tray_RestartToUpdate, () =>
+            {
+                // Where the app folder needs administrator rights the update installs only on quit.
+                if (UpdateCoordinator.Shared.InstallsOnQuitOnly) quit();
+                else UpdateCoordinator.Shared.CheckNow();
+            });
         yield return new Separator();
         // The ellipsis says a question follows: quitting would stop the recording.
         yield return Item(live ? S.Tray_QuitEllipsis : S.Tray_Quit, quit);
