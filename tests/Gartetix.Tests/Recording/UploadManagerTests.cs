@@ -146,20 +146,7 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
         Assert.True(requests.Has("/main-video/part-urls"));
 
         // Stop: the files beside their manifest, and the running upload handed to the upload manager.
-        var directory = PendingRecordingStore.Shared.DirectoryFor(session.RecordingId);
-        File.WriteAllBytes(Path.Combine(directory, "thumbnail.jpg"), [0xFF, 0xD8, 0xFF, 0xD9]);
-        var manifest = new PendingRecordingManifest
-        {
-            RecordingId = session.RecordingId,
-            TeamId = session.TeamId,
-            CreatedAtUtc = session.StartTime,
-            State = PendingRecordingState.Kept,
-            DurationMs = 3_000,
-            VideoFile = Path.GetFileName(session.VideoFilePath),
-            ThumbnailFile = "thumbnail.jpg"
-        };
-        PendingRecordingStore.Shared.Save(manifest);
-        var pending = new PendingRecording(manifest, directory);
+        var pending = SaveKept(session.RecordingId, session.TeamId, Path.GetFileName(session.VideoFilePath));
         var surface = new Surface();
         var lifecycle = new RecordingLifecycle(initialPhase: RecordingPhase.Finishing);
 
@@ -220,21 +207,27 @@ public class UploadManagerTests : IClassFixture<BackendStandIn>
     static async Task<PendingRecording> KeptRecordingAsync(AuthService auth)
     {
         var started = await new RecordingApiService(auth).StartRecordingV2Async("tm_demo", "display", "Display 1", null, false, false, false);
-        var store = PendingRecordingStore.Shared;
-        var directory = store.DirectoryFor(started.RecordingId);
-        File.WriteAllBytes(Path.Combine(directory, "video.mp4"), Enumerable.Range(0, 200_000).Select(i => (byte)i).ToArray());
+        File.WriteAllBytes(Path.Combine(PendingRecordingStore.Shared.DirectoryFor(started.RecordingId), "video.mp4"),
+            Enumerable.Range(0, 200_000).Select(i => (byte)i).ToArray());
+        return SaveKept(started.RecordingId, started.TeamPublicId, "video.mp4");
+    }
+
+    /// Stop: a thumbnail and the manifest beside the recording's video, in the pending store.
+    static PendingRecording SaveKept(string recordingId, string? teamId, string videoFile)
+    {
+        var directory = PendingRecordingStore.Shared.DirectoryFor(recordingId);
         File.WriteAllBytes(Path.Combine(directory, "thumbnail.jpg"), [0xFF, 0xD8, 0xFF, 0xD9]);
         var manifest = new PendingRecordingManifest
         {
-            RecordingId = started.RecordingId,
-            TeamId = started.TeamPublicId,
+            RecordingId = recordingId,
+            TeamId = teamId,
             CreatedAtUtc = DateTime.UtcNow,
             State = PendingRecordingState.Kept,
             DurationMs = 3_000,
-            VideoFile = "video.mp4",
+            VideoFile = videoFile,
             ThumbnailFile = "thumbnail.jpg"
         };
-        store.Save(manifest);
+        PendingRecordingStore.Shared.Save(manifest);
         return new PendingRecording(manifest, directory);
     }
 
