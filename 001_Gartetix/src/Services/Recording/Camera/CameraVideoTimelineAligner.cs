@@ -70,10 +70,9 @@ internal static class CameraVideoTimelineAligner {
                 throw new InvalidOperationException("Camera timeline align produced an empty file.");
             }
 
-            // Delete then Move leaves a moment with no file at videoPath; if Move throws, the
-            // catch only removes the temp file.
-            File.Delete(videoPath);
-            File.Move(tempPath, videoPath);
+            // Move with overwrite replaces the source in one step; if it throws, the raw capture
+            // stays in place and the catch only removes the temp file.
+            File.Move(tempPath, videoPath, overwrite: true);
             Gartetix.Utilities.Logger.Info("[CAMERA] Shifted camera timeline forward by {OffsetMs}ms for mic lip-sync alignment", leadingOffsetMs);
         } catch (Exception ex) {
             // Every failure is logged and swallowed, so callers cannot tell an aligned file from
