@@ -308,7 +308,16 @@ public sealed class SharedCameraCaptureSession : IDisposable {
             reader.AcquisitionMode = MediaFrameReaderAcquisitionMode.Realtime;
             reader.FrameArrived += OnFrameArrived;
 
-            var startResult = await reader.StartAsync().AsTask().WaitAsync(StartReaderTimeout).ConfigureAwait(false);
+            MediaFrameReaderStartStatus startResult;
+            try {
+                startResult = await reader.StartAsync().AsTask().WaitAsync(StartReaderTimeout).ConfigureAwait(false);
+            } catch (Exception startEx) {
+                Logger.Debug("[CAMERA_SHARED] StartAsync failed for {Subtype}: {Message}",
+                    format.Subtype, startEx.Message);
+                reader.FrameArrived -= OnFrameArrived;
+                reader.Dispose();
+                continue;
+            }
             if (startResult == MediaFrameReaderStartStatus.Success) {
                 _frameReader = reader;
                 Logger.Info("[CAMERA_SHARED] Preview started ({Kind}/{Stream}, {Subtype})",
