@@ -25,6 +25,10 @@ namespace Gartetix.Services.Recording
         /// has been started for the current session.
         /// </summary>
         private int _aiCaptureStarted;
+        /// <summary>
+        /// Bumped on every start and stop, so a delayed AI start can tell its session has ended.
+        /// </summary>
+        private int _captureGeneration;
         // Stable display identifier (DeviceName) + source area, used to find the
         // right display again after the user plugs monitors in or out mid-recording.
         private string? _targetDeviceName;
@@ -135,6 +139,7 @@ namespace Gartetix.Services.Recording
                     ? recordingArea
                     : null;
                 // Cleared so that the delayed AI start can run once again for this new session.
+                Interlocked.Increment(ref _captureGeneration);
                 Interlocked.Exchange(ref _aiCaptureStarted, 0);
 
                 // Only the main capture starts here; the AI capture is started later by
@@ -168,9 +173,13 @@ namespace Gartetix.Services.Recording
 
             try
             {
+                var generation = Volatile.Read(ref _captureGeneration);
                 var delayMs = Math.Max(0, ConfigurationManager.Instance.Configuration.Encoder.AiStartupDelayMs);
                 if (delayMs > 0)
                     await Task.Delay(delayMs);
+
+                if (generation != Volatile.Read(ref _captureGeneration))
+                    return;
 
                 _aiScreenCapture.StartCaptureFromMonitor(CaptureMonitorHandle);
                 Logger.Success($"[CAPTURE_ORCH] AI capture started for: {CaptureDisplayName ?? "selected display"}");
@@ -198,6 +207,7 @@ namespace Gartetix.Services.Recording
 
         public void Stop()
         {
+            Interlocked.Increment(ref _captureGeneration);
             _screenCapture?.StopCapture();
             _aiScreenCapture?.StopCapture();
         }
