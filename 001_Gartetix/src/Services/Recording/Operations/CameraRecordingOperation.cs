@@ -21,12 +21,14 @@ namespace Gartetix.Services.Recording.Operations
             // requested.
             OutputPath = outputPath;
 
-            if (!Gartetix.Utilities.RecordingCapturePreferences.IsCameraEnabled)
-                return;
-
             // Any earlier recorder is disposed before being replaced, so only one camera recorder
             // exists at a time.
             _recorder?.Dispose();
+            _recorder = null;
+
+            if (!Gartetix.Utilities.RecordingCapturePreferences.IsCameraEnabled)
+                return;
+
             _recorder = new CameraRecorder(outputPath);
             await _recorder.InitializeAsync().ConfigureAwait(false);
         }
