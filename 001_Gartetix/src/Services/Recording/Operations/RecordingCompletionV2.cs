@@ -176,7 +176,7 @@ namespace Gartetix.Services.Recording.Operations
                 {
                     // A live multipart handle takes precedence over the single-PUT presigned URL
                     // for the AI video.
-                    if (aiVideoUploader != null)
+                    if (aiVideoUploader != null && resolvedAiPath == aiInferenceSourceVideoPath)
                     {
                         try
                         {
@@ -192,7 +192,14 @@ namespace Gartetix.Services.Recording.Operations
                         }
                     }
 
-                    // Without a multipart handle, a single-PUT URL is required. Having neither one
+                    // A multipart handle for an AI file that was replaced by the main video is
+                    // released without being finalized.
+                    if (aiVideoUploader != null)
+                    {
+                        await aiVideoUploader.DisposeAsync().ConfigureAwait(false);
+                    }
+
+                    // Without a usable multipart handle, a single-PUT URL is required. Having neither one
                     // fails the whole completion.
                     if (string.IsNullOrWhiteSpace(_companion.AiInferenceVideo.UploadUrl))
                     {
