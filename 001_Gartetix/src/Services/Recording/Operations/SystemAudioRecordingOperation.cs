@@ -18,9 +18,11 @@ namespace Gartetix.Services.Recording.Operations
 
         public void Prepare(string outputPath)
         {
-            // With capture off, any recorder from an earlier Prepare is kept as it is.
+            // With capture off, any recorder from an earlier Prepare is released.
             if (!RecordingCapturePreferences.ShouldCaptureSystemAudio)
             {
+                _recorder?.Dispose();
+                _recorder = null;
                 return;
             }
 
