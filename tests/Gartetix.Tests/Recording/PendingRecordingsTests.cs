@@ -79,6 +79,10 @@ public class PendingRecordingsTests
         var interrupted = Kept("rec_" + Guid.NewGuid().ToString("N"));
         interrupted.State = PendingRecordingState.Uploading;
         store.Save(interrupted);
+        // A recording the app died during whose video can't be read.
+        var lost = Kept("rec_" + Guid.NewGuid().ToString("N"));
+        lost.State = PendingRecordingState.Recording;
+        store.Save(lost);
         var uploads = new HandedUploads();
         var auth = new AuthService(new ApiContext(ServerEnvironment.Custom("127.0.0.1:9")!, new WindowsPlatformInfo(), "en"),
             new MemorySecretStore(), new NoBrowser());
@@ -94,6 +98,8 @@ public class PendingRecordingsTests
         // A kept recording asks before it uploads, giving its reason; an interrupted upload just goes on.
         Assert.Equal(kept.Reason, uploads.Handed[kept.RecordingId]);
         Assert.Null(uploads.Handed[interrupted.RecordingId]);
+        // The lost one is reported as failed once someone has signed in, not skipped for good.
+        Assert.True(store.Load(lost.RecordingId).Manifest.FailureReported);
     }
 
     static PendingRecordingManifest Kept(string id) => new()

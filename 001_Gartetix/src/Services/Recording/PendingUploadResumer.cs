@@ -36,10 +36,16 @@ namespace Gartetix.Services.Recording
                // into Kept.
                foreach (PendingRecording lost in store.RecoverAfterLaunch(DateTime.UtcNow))
                {
+                  if (!lost.Manifest.FailureReported && !auth.IsSignedIn)
+                  {
+                     Logger.Info("[PENDING] Unrecoverable recording waits to be reported; resuming after sign-in");
+                     await WaitForSignInAsync(auth);
+                  }
+
                   ReportUnrecoverable(auth, store, lost);
                }
 
-               // Without waiting recordings, no sign-in handler is attached.
+               // Without waiting recordings, there is nothing to upload.
                if (store.Waiting().Count == 0)
                {
                   return;
@@ -112,8 +118,8 @@ namespace Gartetix.Services.Recording
       private static void ReportUnrecoverable(AuthService auth, PendingRecordingStore store, PendingRecording lost)
       {
          PendingRecordingManifest manifest = lost.Manifest;
-         // Skipped when not signed in; the manifest stays unreported and is not retried, since it
-         // is no longer in Recording state.
+         // Skipped when not signed in; the caller waits for sign-in first, since the manifest is no
+         // longer in Recording state and would not be found again.
          if (manifest.FailureReported || !auth.IsSignedIn)
          {
             return;
