@@ -231,21 +231,21 @@ namespace Gartetix.Services.Recording
         }
 
         /// <summary>
-        /// The payload and each of its entries are dereferenced without a null check, so a response
-        /// lacking any companion URL throws here.
+        /// A missing payload or entry does not throw: each slot comes back as an object, empty if the
+        /// response had none, as V2CompanionUploadUrls.IsValid reads every slot.
         /// </summary>
         private static V2CompanionUploadUrls MapV2CompanionUrls(RecordingApiService.V2CompanionUploadUrlsPayload payload)
         {
             return new V2CompanionUploadUrls
             {
-                Audio = MapCoreUploadUrl(payload.Audio),
-                MicrophoneAudio = MapCoreUploadUrl(payload.MicrophoneAudio),
-                SystemAudio = MapCoreUploadUrl(payload.SystemAudio),
-                AiInferenceVideo = MapCoreUploadUrl(payload.AiInferenceVideo),
-                Events = MapCoreUploadUrl(payload.Events),
-                NormalizedEvents = MapCoreUploadUrl(payload.NormalizedEvents),
-                SegmentsManifest = MapCoreUploadUrl(payload.SegmentsManifest),
-                Thumbnail = MapCoreUploadUrl(payload.Thumbnail)
+                Audio = CloneRequiredUploadUrl(payload?.Audio),
+                MicrophoneAudio = CloneRequiredUploadUrl(payload?.MicrophoneAudio),
+                SystemAudio = CloneRequiredUploadUrl(payload?.SystemAudio),
+                AiInferenceVideo = CloneRequiredUploadUrl(payload?.AiInferenceVideo),
+                Events = CloneRequiredUploadUrl(payload?.Events),
+                NormalizedEvents = CloneRequiredUploadUrl(payload?.NormalizedEvents),
+                SegmentsManifest = CloneRequiredUploadUrl(payload?.SegmentsManifest),
+                Thumbnail = CloneRequiredUploadUrl(payload?.Thumbnail)
             };
         }
 
@@ -262,7 +262,7 @@ namespace Gartetix.Services.Recording
         /// <summary>
         /// Turns a missing source into an empty UploadUrlInfo, so callers never see null.
         /// </summary>
-        private static UploadUrlInfo CloneRequiredUploadUrl(RecordingApiService.UploadUrlInfo source)
+        private static UploadUrlInfo CloneRequiredUploadUrl(RecordingApiService.UploadUrlInfo? source)
         {
             return CloneUploadUrl(source) ?? new UploadUrlInfo();
         }
