@@ -49,6 +49,8 @@ public class ScreenCaptureService : IDisposable
     // Pre-allocated texture pool for crop operations (avoids per-frame allocation)
     private readonly List<PooledCaptureTexture> _captureTexturePool = [];
     private readonly object _texturePoolLock = new();
+    // Textures from a rebuilt pool that a consumer still holds; disposed when released
+    private readonly List<Texture2D> _retiredCaptureTextures = [];
 
     private RecordingConfiguration Config => ConfigurationManager.Instance.Configuration;
 
@@ -832,8 +834,8 @@ public class ScreenCaptureService : IDisposable
             // Recreate texture pool with new target dimensions
             int texWidth = _cropArea.HasValue ? _cropArea.Value.Width : newSize.Width;
             int texHeight = _cropArea.HasValue ? _cropArea.Value.Height : newSize.Height;
-            // Rebuilding disposes every pooled texture, including ones the encoder may still hold
-            // from earlier frames.
+            // Rebuilding disposes free pooled textures; ones the encoder still holds from earlier
+            // frames are disposed when released.
             CreateCaptureTexturePool(texWidth, texHeight, Math.Max(2, Config.Capture.TexturePoolSize));
 
             Logger.Info($"[SCREEN_CAPTURE] Frame pool recreated for size change: {newSize.Width}x{newSize.Height} (output {_captureWidth}x{_captureHeight})");
@@ -851,7 +853,8 @@ public class ScreenCaptureService : IDisposable
             // Clear old pool
             foreach (PooledCaptureTexture pooled in _captureTexturePool)
             {
-                pooled.Texture?.Dispose();
+                if (pooled.InUse) _retiredCaptureTextures.Add(pooled.Texture);
+                else pooled.Texture?.Dispose();
             }
             _captureTexturePool.Clear();
 
@@ -916,11 +919,15 @@ public class ScreenCaptureService : IDisposable
         lock (_texturePoolLock)
         {
             // Textures are matched by reference. A texture from a pool that has since been rebuilt
-            // matches nothing and is ignored.
+            // is disposed here if it was retired while in use, and ignored otherwise.
             PooledCaptureTexture? pooled = _captureTexturePool.FirstOrDefault(t => t.Texture == texture);
             if (pooled != null)
             {
                 pooled.InUse = false;
+            }
+            else if (_retiredCaptureTextures.Remove(texture))
+            {
+                texture.Dispose();
             }
         }
     }
