@@ -335,28 +335,34 @@ public sealed class SystemAudioRecorder : IDisposable
     {
         await Task.Run(() =>
         {
+            WasapiLoopbackCapture? capture;
             lock (_lock)
             {
-                if (_capture != null)
-                {
-                    try
-                    {
-                        // Unsubscribing before StopRecording stops late callbacks from writing
-                        // into a writer that is about to be disposed.
-                        _capture.DataAvailable -= OnDataAvailable;
-                        _capture.StopRecording();
-                    }
-                    catch (Exception ex)
-                    {
-                        Logger.Warning("[SYSTEM_AUDIO] StopRecording: {Message}", ex.Message);
-                    }
-                    finally
-                    {
-                        _capture.Dispose();
-                        _capture = null;
-                    }
-                }
+                capture = _capture;
+                _capture = null;
+            }
 
+            if (capture != null)
+            {
+                try
+                {
+                    // Unsubscribing before StopRecording stops late callbacks from writing
+                    // into a writer that is about to be disposed.
+                    capture.DataAvailable -= OnDataAvailable;
+                    capture.StopRecording();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Warning("[SYSTEM_AUDIO] StopRecording: {Message}", ex.Message);
+                }
+                finally
+                {
+                    capture.Dispose();
+                }
+            }
+
+            lock (_lock)
+            {
                 StopSilenceKeepAlive();
 
                 // Stopping while paused closes out the open pause so the logged elapsed time
