@@ -448,9 +448,8 @@ public static class LightControls
         // The button's Padding is applied as the presenter's margin. A replacement template drops
         // the default chrome, so Padding has no effect unless it is bound here.
         content.SetBinding(FrameworkElement.MarginProperty, new System.Windows.Data.Binding("Padding") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
-        // Content is always centred. Any HorizontalContentAlignment set on the button is not
-        // honoured by this template.
-        content.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        // Content follows the button's HorizontalContentAlignment and is always centred vertically.
+        content.SetBinding(FrameworkElement.HorizontalAlignmentProperty, new System.Windows.Data.Binding("HorizontalContentAlignment") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
         content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
         border.AppendChild(content);
 
