@@ -59,12 +59,17 @@ public partial class RecordingControlViewModel : ObservableObject
         {
             StartTimer();
         }
+        else if (state == RecordingState.Paused)
+        {
+            // Halt ticking but keep the elapsed count so resuming continues from it.
+            _timer?.Stop();
+            _timer = null;
+        }
         else if (state == RecordingState.Idle || 
                  state == RecordingState.Completing || 
                  state == RecordingState.Uploading)
         {
-            // Paused is not listed, so pausing leaves the timer and elapsed count untouched here;
-            // only these terminal states reset them.
+            // Only these terminal states reset the timer and elapsed count.
             StopTimer();
         }
     }
