@@ -992,6 +992,16 @@ public class RecordingControlBarWPF : Window
             HideLoadingIndicator(_completeButton, Path.Combine(_iconsPath, "Complete.png"));
             _cancelButton.IsEnabled = true;
             _cancelButtonBorder.Opacity = 1.0;
+
+            // Make the bar usable again
+            IsHitTestVisible = true;
+            if (Content is UIElement restoredGrid)
+            {
+                restoredGrid.IsHitTestVisible = true;
+            }
+            _mainContainer.IsHitTestVisible = true;
+            Show();
+            _timer.Start();
         }
     }
     
@@ -1108,6 +1118,16 @@ public class RecordingControlBarWPF : Window
             HideLoadingIndicator(_cancelButton, Path.Combine(_iconsPath, "Delete.png"));
             _completeButton.IsEnabled = true;
             _completeButtonBorder.Opacity = 1.0;
+
+            // Make the bar usable again
+            IsHitTestVisible = true;
+            if (Content is UIElement restoredGrid)
+            {
+                restoredGrid.IsHitTestVisible = true;
+            }
+            _mainContainer.IsHitTestVisible = true;
+            Show();
+            _timer.Start();
         }
     }
     
