@@ -535,6 +535,7 @@ namespace Gartetix.Views.Settings
                     _statusText.FontSize = 13;
                     _statusText.FontWeight = FontWeights.Medium;
                     _statusText.VerticalAlignment = VerticalAlignment.Center;
+                    (_statusText.Parent as Panel)?.Children.Remove(_statusText);
                     contentPanel.Children.Add(_statusText);
                     
                     var statusBadge = new Border
