@@ -230,7 +230,7 @@ public sealed partial class GstCaptureTake : ICaptureTake, IAsyncDisposable
 
         // The AI branch is optional: when it breaks, it drops out and the take keeps going,
         // unless the spec says an AI error during the start fails the start.
-        if ((m.Element?.StartsWith("ai-", StringComparison.Ordinal) ?? false) || Volatile.Read(ref _ai->Drop) != 0)
+        if (m.Element?.StartsWith("ai-", StringComparison.Ordinal) ?? false)
         {
             Volatile.Write(ref _ai->Drop, 1);
             if (_starting && _spec.AiErrorFailsStart)
