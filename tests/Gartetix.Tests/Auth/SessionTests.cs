@@ -34,6 +34,8 @@ public class SessionTests(BackendStandIn backend) : IClassFixture<BackendStandIn
         Directory.CreateDirectory(logs);
         File.WriteAllText(Path.Combine(logs, $"gartetix-{DateTime.Now:yyyyMMdd}.log"),
             "2026-12-14 10:00:00.000 +00:00 [INF] [AUTH] refresh with Bearer abc.def for ann@example.com\n");
+        // A part that rotation has just begun is still empty, and it comes first.
+        File.WriteAllText(Path.Combine(logs, $"gartetix-{DateTime.Now:yyyyMMdd}_001.log"), "");
 
         var reference = await new ProblemReporter(auth, logs, Path.Combine(logs, "work")).SendAsync("It froze", includeLogs: true);
 

@@ -53,7 +53,11 @@ public static class ProblemReportBundle
                     var whole = file.Length <= budget;
                     var text = await ReadTailAsync(file.FullName, budget, cancellationToken);
                     if (text is null) continue;      // concurrently removed; try the next segment
-                    if (text.Length == 0) break;     // whatever budget remains is under a line
+                    if (text.Length == 0)            // an empty log, or whatever budget remains is under a line
+                    {
+                        if (whole) continue;
+                        break;
+                    }
                     var contents = Logger.RedactSensitiveText(text);
 
                     var bundleEntry = archive.CreateEntry(file.Name, CompressionLevel.Optimal);
