@@ -36,8 +36,8 @@ public class EventSegmentationTests
             At(2500));
 
         var scroll = Assert.Single(segments);
-        // Starts 66 ms early, ends 66 ms late, and takes the moved "after" position as follow-up.
-        Assert.Equal("scroll 934 934 1766 1767", Times(scroll));
+        // Starts 66 ms early, ends 66 ms late, and as the last action keeps the rest.
+        Assert.Equal("scroll 934 934 1766 2500", Times(scroll));
         // Up 2 is under the 5 px that counts; the downs are summed.
         var moved = Assert.Single(scroll.Context!.ScrollContext!);
         Assert.Equal(("down", 30), (moved.ScrollOrientation, moved.ScrollDistance));
@@ -51,7 +51,7 @@ public class EventSegmentationTests
         var segments = Segments([.. letters, At(3000)]);
 
         var typed = Assert.Single(segments);
-        Assert.Equal("text_input 934 934 1466 1467", Times(typed));
+        Assert.Equal("text_input 934 934 1466 3000", Times(typed));
         var text = typed.Context!.TypedText!;
         // ceil(5 × 25%) = 2 letters hidden; the others stay in place.
         Assert.Equal(2, text.Count(c => c == '*'));

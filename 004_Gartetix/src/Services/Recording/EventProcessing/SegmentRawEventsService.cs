@@ -301,7 +301,7 @@ public static class SegmentRawEventsService
         var context = endEvent.Context;
         var nextIndex = endIndex.Value + 1;
 
-        var (postIntentTime, adjustedNextIndex) = CalculatePostIntentTime(events, nextIndex, eventCount, endEvent, isLastEvent);
+        var (postIntentTime, adjustedNextIndex) = CalculatePostIntentTime(events, nextIndex, eventCount, endEvent, IsLastActionEvent(events, endIndex.Value, eventCount));
         var segment = CreateSegment(segmentType, startTime, endTime, preIntentTime, postIntentTime, context);
 
         return new SegmentResult
