@@ -45,9 +45,13 @@ public static class PendingUploadResumer
         {
             try
             {
-                // Reported even with nothing to push.
+                // Reported even with nothing to push; signed out, the report waits for sign-in,
+                // as the folder is no longer recovered at a later launch.
                 foreach (var recovered in unrecoverable ?? RecoverAtLaunch(store, dataFolder))
+                {
+                    if (!recovered.Manifest.FailureReported && !auth.IsSignedIn) await WaitForSignInAsync(auth);
                     ReportUnrecoverable(auth, store, recovered);
+                }
 
                 // When nothing is waiting, there is no wait for sign-in at all.
                 if (store.Waiting().Count == 0) return;
@@ -131,7 +135,7 @@ public static class PendingUploadResumer
     private static void ReportUnrecoverable(AuthService auth, PendingRecordingStore store, PendingRecording lost)
     {
         var manifest = lost.Manifest;
-        // When signed out at this point, the report is skipped and FailureReported stays false.
+        // The caller waits for sign-in first; signed out, the report is skipped.
         if (manifest.FailureReported || !auth.IsSignedIn) return;
         // Marked before the POST: a network hiccup must not repeat the report at the next launch.
         store.Update(manifest.RecordingId, m => m.FailureReported = true);
