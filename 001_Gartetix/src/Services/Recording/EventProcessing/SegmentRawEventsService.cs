@@ -353,7 +353,7 @@ namespace Gartetix.Services.Recording.EventProcessing
             var context = endEvent.Context;
             
             int nextIndex = continuousEventEnd.Value + 1;
-            var (postIntentTime, nextIndexAfterPost) = CalculatePostIntentTime(events, nextIndex, eventCount, endEvent, isLastEvent);
+            var (postIntentTime, nextIndexAfterPost) = CalculatePostIntentTime(events, nextIndex, eventCount, endEvent, IsLastActionEvent(events, continuousEventEnd.Value, eventCount));
 
             var segment = CreateSegment(segmentType, startTime, endTime, preIntentTime, postIntentTime, context);
 
