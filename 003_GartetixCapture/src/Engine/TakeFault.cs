@@ -3,7 +3,7 @@ using Gartetix.Services.Recording;
 namespace Gartetix.Capture.Engine;
 
 /// <summary>
-/// A fault surfaced mid-recording by one pipeline (§6.7). The engine tears the take down on any
+/// A fault surfaced mid-recording by one pipeline. The engine tears the take down on any
 /// of these.
 /// </summary>
 public sealed record TakeFault(TakeFaultKind Kind, RecordingTrack? Track, string Detail);

@@ -2,5 +2,5 @@ using Gartetix.Services.Recording;
 
 namespace Gartetix.Capture.Engine;
 
-/// <summary>Observable start of a take (§6.7).</summary>
+/// <summary>Observable start of a take.</summary>
 public sealed record TakeStarted(long VideoStartTicks, IReadOnlyList<RecordingTrack> LostAtStart);

@@ -76,7 +76,7 @@ public sealed class EncodingPipeline : IEncodingPipeline
     public event EventHandler<RecordingManagerError>? DeviceLost;
 
     /// <summary>
-    /// Wall-clock stamp of the main encoder's first valid frame (VIDEO-140). A fallback for
+    /// Wall-clock stamp of the main encoder's first valid frame. A fallback for
     /// when no main-track audio clock exists — see <see cref="RecordingTimelineMath"/>.
     /// </summary>
     public DateTime FirstFrameReceivedTime =>
@@ -115,7 +115,7 @@ public sealed class EncodingPipeline : IEncodingPipeline
     // Is a microphone track being written — what actually gates the `MicAudioRetained`
     // artifact. Asks whether the track ITSELF started: gating on the microphone *id* once
     // reported a second recorder's output that could not have existed, and could label a run
-    // that stopped at its first toast as having two recorders. (VIDEO-140)
+    // that stopped at its first toast as having two recorders.
     public bool IsAudioRecording => _audioRecorder?.IsRecording == true;
     /// <summary>
     /// True once the microphone device vanished mid-recording (surprise unplug, driver fault).

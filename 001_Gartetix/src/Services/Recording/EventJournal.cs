@@ -6,8 +6,7 @@ using Gartetix.Utilities;
 namespace Gartetix.Services.Recording;
 
 /// <summary>
-/// The recording's cursor/click log, kept on disk while the recording is in flight
-/// (VIDEO-038).
+/// The recording's cursor/click log, kept on disk while the recording is in flight.
 ///
 /// The in-memory list grows with every tracking pass, and it was the only place the gestures
 /// lived: an OOM, a crash, or a bad end to the process meant the editor opened onto a

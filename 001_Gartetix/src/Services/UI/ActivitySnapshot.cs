@@ -6,7 +6,7 @@ namespace Gartetix.Services.UI;
 /// What the app is doing right now, as one small value.
 /// </summary>
 /// <remarks>
-/// The tray icon, menu and tooltip are a living reflection of the app (§20). Rather than
+/// The tray icon, menu and tooltip are a living reflection of the app. Rather than
 /// every one of them wiring its own subscriptions and getting its own corner case wrong,
 /// they all read one of these. <see cref="AppActivity"/> is what decides it, so the tray
 /// and the main window cannot disagree.

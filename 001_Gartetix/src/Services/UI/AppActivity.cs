@@ -149,7 +149,7 @@ public sealed class AppActivity
             needsAttention);
     }
 
-    /// <summary>§17.4: under an hour "M:SS"; from an hour "H:MM:SS". Never "1:01:05".</summary>
+    /// <summary>Under an hour "M:SS"; from an hour "H:MM:SS". Never "1:01:05".</summary>
     public static string Clock(TimeSpan t)
     {
         // Past the automatic stop TimeLeft goes negative; that shows as "0:00", not a minus sign.

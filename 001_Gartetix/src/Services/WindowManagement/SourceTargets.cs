@@ -6,7 +6,7 @@ using Gartetix.Localization;
 namespace Gartetix.Services.WindowManagement;
 
 /// <summary>
-/// What a hotkey passes through: which display/area/window to pick (§3.5 resolver).
+/// What a hotkey passes through: which display/area/window to pick.
 /// Records only — never captures, never shows UI (beyond native pickers).
 /// </summary>
 public sealed record ResolvedSource(
@@ -19,10 +19,10 @@ public sealed record ResolvedSource(
     /// <summary>Window restore beat: remembered instance highlighted.</summary>
     bool IsChosen = false);
 
-/// <summary>What a hotkey records: resolver + menu builders (§3.5).</summary>
+/// <summary>What a hotkey records: resolver + menu builders.</summary>
 public static class SourceTargets
 {
-    // -------- Display (§3.1) --------
+    // -------- Display --------
 
     /// <summary>Remembered → pointer → primary.</summary>
     public static ResolvedSource ResolveDisplay(IReadOnlyList<DisplayInfo>? displays = null)
@@ -44,7 +44,7 @@ public static class SourceTargets
         return new ResolvedSource(new RecordingTarget.Display(fallback), caption);
     }
 
-    // -------- Area (§3.2) --------
+    // -------- Area --------
 
     /// <summary>Remembered rect on remembered monitor (DPI re-read at pick time); else nothing.</summary>
     public static ResolvedSource ResolveArea(IReadOnlyList<DisplayInfo>? displays = null)
@@ -75,10 +75,10 @@ public static class SourceTargets
                             (int)Math.Round(area.Pixels.Height / scale));
     }
 
-    // -------- Window (§3.3) --------
+    // -------- Window --------
 
     /// <summary>
-    /// Restore tiers (§3.3 stage 2): match (exe+title, size preferred) → same-app fallback that
+    /// Restore tiers: match (exe+title, size preferred) → same-app fallback that
     /// INHERITS the vanished window's name — "that's the one that closed", not a new session.
     /// </summary>
     public static (RestoreKind Kind, PickerWindow? Window, string WindowName) Restore(
@@ -151,6 +151,6 @@ public static class SourceTargets
 
     // -------- Window restore --------
 
-    /// <summary>§3.3 restore tier.</summary>
+    /// <summary>A restore tier.</summary>
     public enum RestoreKind { Match, Fallback, None }
 }

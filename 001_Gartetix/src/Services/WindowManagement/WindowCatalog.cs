@@ -10,7 +10,7 @@ using Gartetix.Localization;
 
 namespace Gartetix.Services.WindowManagement;
 
-/// <summary>One row in the picker: an actual window, not an "instance" (§3.7 model note).</summary>
+/// <summary>One row in the picker: an actual window, not an "instance".</summary>
 public sealed record PickerWindow(
     nint Handle,
     int ProcessId,
@@ -24,7 +24,7 @@ public sealed record PickerWindow(
     /// <summary>Window title; may be blank.</summary>
     string Title,
 
-    /// <summary>Physical pixels, +1 inset (§3.3).</summary>
+    /// <summary>Physical pixels, +1 inset.</summary>
     Rectangle FramePixels,
 
     /// <summary>Client area in physical pixels.</summary>
@@ -52,7 +52,7 @@ public sealed record PickerWindow(
     public string SizeText => SizeTexts.Of(Width, Height);
     public string SpokenSize => S.A11y_SizeBy(Width, Height);
 
-    /// <summary>Minimised / other-desktop tags (§3.7 table).</summary>
+    /// <summary>Minimised / other-desktop tags.</summary>
     public string? PlacementTag => Placement switch
     {
         WindowPlacement.Minimised => S.Picker_Tag_Minimised,
@@ -74,10 +74,10 @@ public sealed record PickerWindow(
     };
 }
 
-/// <summary>Window language shared by the picker, hotkey path, and shutter (§3.7).</summary>
+/// <summary>Window language shared by the picker, hotkey path, and shutter.</summary>
 public static class SizeTexts
 {
-    /// <summary>"1280 × 720" with LRMs so RTL neighbours can't reorder the separator (§3.7: never bi-di).</summary>
+    /// <summary>"1280 × 720" with LRMs so RTL neighbours can't reorder the separator (never bi-di).</summary>
     public static string Of(int width, int height) => $"\u200E{width} × {height}\u200E";
 }
 

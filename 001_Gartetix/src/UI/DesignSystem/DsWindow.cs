@@ -19,7 +19,7 @@ namespace Gartetix.UI.DesignSystem;
 public enum DsWindowSurface { Standard, Hud }
 
 /// <summary>
-/// A DESIGN.md window: the right ground and ink, system theming built in (the window
+/// A themed window: the right ground and ink, system theming built in (the window
 /// chrome follows the app theme), <c>Ctrl+W</c> / <c>Esc</c> closing, and a remembered,
 /// screen-clamped size. Every window in the app derives from this.
 /// </summary>
@@ -138,7 +138,7 @@ public class DsWindow : Window
     SetResourceReference(ForegroundProperty, hud ? TokenKeys.BrushHudFg : TokenKeys.BrushForeground);
     SetResourceReference(TextElement.ForegroundProperty, hud ? TokenKeys.BrushHudFg : TokenKeys.BrushForeground);
 
-    // drop the code-hex scrollbar so it is the themed one (DESIGN.md §6). The app resources are
+    // drop the code-hex scrollbar so it is the themed one. The app resources are
     // keyed by type, so a style of the matching base kind lands on every ScrollBar in this window.
     if ((Application.Current?.TryFindResource(hud ? "Gartetix.Hud.ScrollBar" : "Gartetix.ScrollBar") as Style) is { } scrollBar)
       Resources[typeof(System.Windows.Controls.Primitives.ScrollBar)] = scrollBar;
