@@ -235,7 +235,7 @@ namespace Gartetix.Services.Permissions
             // change notifications from this method are raised on a pool thread.
             await Task.Run(() =>
             {
-                bool isWindows10 = OperatingSystem.IsWindowsVersionAtLeast(10, 0, 20348, 0);
+                bool isBuild20348OrLater = OperatingSystem.IsWindowsVersionAtLeast(10, 0, 20348, 0);
                 bool previousGrantedState = IsScreenRecordingPermissionGranted;
 
                 // Check if Graphics Capture is supported on this system
@@ -265,7 +265,7 @@ namespace Gartetix.Services.Permissions
 
                 // On build 20348 and newer try AppCapability first; if it can
                 // be queried, its answer is final
-                if (isWindows10 && TryCheckPermissionViaAppCapability(previousGrantedState))
+                if (isBuild20348OrLater && TryCheckPermissionViaAppCapability(previousGrantedState))
                 {
                     return;
                 }
@@ -482,14 +482,14 @@ namespace Gartetix.Services.Permissions
                         Logger.Warning($"[PERMISSIONS] Microphone permission: Not granted (UnauthorizedAccessException)");
                     }
                 }
-                catch (Exception loopEx)
+                catch (Exception ex)
                 {
                     // Other exceptions (device not available, etc.) - assume permission not available
                     currentMicrophonePermission = false;
                     IsMicrophonePermissionGranted = currentMicrophonePermission;
                     if (previousState)
                     {
-                        Logger.Warning($"[PERMISSIONS] Microphone permission: Not granted - {loopEx.Message}");
+                        Logger.Warning($"[PERMISSIONS] Microphone permission: Not granted - {ex.Message}");
                     }
                 }
             }

@@ -84,10 +84,10 @@ namespace Gartetix.Services.Recording
          {
             // The workspace refused the request: the access prompt is shown instead of an error.
             Logger.Warning($"[ERROR_HANDLER] Workspace refused the request at {Path.GetFileName(file)}:{line} - {forbidden.ErrorCode ?? forbidden.Reason ?? "forbidden"}");
-            System.Windows.Threading.Dispatcher fromServer = Application.Current?.Dispatcher;
-            if (fromServer != null)
+            System.Windows.Threading.Dispatcher ui = Application.Current?.Dispatcher;
+            if (ui != null)
             {
-               await fromServer.InvokeAsync(() =>
+               await ui.InvokeAsync(() =>
                {
                   try
                   {
@@ -141,12 +141,12 @@ namespace Gartetix.Services.Recording
          Logger.Error($"[ERROR_HANDLER] {recordingError.Message} at {Path.GetFileName(file)}:{line}");
 
          // Show the failure in the countdown when it can take it
-         System.Windows.Threading.Dispatcher ui2 = Application.Current?.Dispatcher;
-         if (ui2 != null)
+         System.Windows.Threading.Dispatcher dispatcher = Application.Current?.Dispatcher;
+         if (dispatcher != null)
          {
             // The async lambda makes InvokeAsync finish at its first await, so the dialog may
             // still be showing when ShowErrorAsync returns.
-            await ui2.InvokeAsync(async () =>
+            await dispatcher.InvokeAsync(async () =>
             {
                try
                {

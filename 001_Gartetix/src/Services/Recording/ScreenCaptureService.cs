@@ -622,11 +622,9 @@ public class ScreenCaptureService : IDisposable
 
             // The first frame's SystemRelativeTime becomes the start point. Frame rates and
             // startup offsets are measured from it, not from the StartCapture call.
-            var currentQpc = _captureStartQpc;
-            if (currentQpc == TimeSpan.Zero)
+            if (_captureStartQpc == TimeSpan.Zero)
             {
-                currentQpc = frameSystemRelativeTime;
-                _captureStartQpc = currentQpc;
+                _captureStartQpc = frameSystemRelativeTime;
             }
 
             // Increment frame counter first so performance monitoring works
@@ -937,11 +935,11 @@ public class ScreenCaptureService : IDisposable
         try
         {
             // Query IDirect3DDxgiInterfaceAccess
-            if (surface is not IWinRTObject surfacePtr)
+            if (surface is not IWinRTObject winRtSurface)
                 return null;
 
             // Use NativeObject instead of inspectable for WinRT objects
-            IntPtr ptr = surfacePtr.NativeObject.ThisPtr;
+            IntPtr ptr = winRtSurface.NativeObject.ThisPtr;
             
             // Query the DXGI interface access from the native pointer
             var iid = typeof(IDirect3DDxgiInterfaceAccess).GUID;

@@ -212,8 +212,8 @@ namespace Gartetix.Services.Recording
 
             // The video device and context come from the same D3D device as the capture textures,
             // so the conversion needs no copy between devices.
-            _videoDevice = ((ComObject)_d3dDevice).QueryInterface<VideoDevice>();
-            _videoContext = ((ComObject)_deviceContext).QueryInterface<VideoContext>();
+            _videoDevice = _d3dDevice.QueryInterface<VideoDevice>();
+            _videoContext = _deviceContext.QueryInterface<VideoContext>();
 
             // Configure for progressive BGRA→NV12 conversion
             VideoProcessorContentDescription videoProcessorDesc = new VideoProcessorContentDescription
@@ -388,7 +388,7 @@ namespace Gartetix.Services.Recording
 
         private void AddH264Stream(bool highProfile, int avgBitrate, int peakBitrate, int gopFrames)
         {
-            MediaType h264Type;
+            MediaType nv12InputType;
             using (var outMediaType = new SharpDX.MediaFoundation.MediaType())
             {
                 outMediaType.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.MajorType.Guid, SharpDX.MediaFoundation.MediaTypeGuids.Video);
@@ -422,15 +422,15 @@ namespace Gartetix.Services.Recording
 
             Logger.Debug($"[VIDEO_ENCODER:{_streamName}] Output configured - H.264 {(highProfile ? "High" : "default profile")} {_width}x{_height} @ {TargetFps}fps, avg {avgBitrate/1_000_000}Mbps");
 
-            h264Type = new SharpDX.MediaFoundation.MediaType();
+            nv12InputType = new SharpDX.MediaFoundation.MediaType();
             try
             {
-                h264Type.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.MajorType.Guid, SharpDX.MediaFoundation.MediaTypeGuids.Video);
-                h264Type.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.Subtype.Guid, SharpDX.MediaFoundation.VideoFormatGuids.NV12);
-                h264Type.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.InterlaceMode.Guid, (int)SharpDX.MediaFoundation.VideoInterlaceMode.Progressive);
-                h264Type.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.FrameSize.Guid, ((long)_width << 32) | (uint)_height);
-                h264Type.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.FrameRate.Guid, ((long)TargetFps << 32) | 1L);
-                h264Type.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.PixelAspectRatio.Guid, (1L << 32) | 1L);
+                nv12InputType.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.MajorType.Guid, SharpDX.MediaFoundation.MediaTypeGuids.Video);
+                nv12InputType.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.Subtype.Guid, SharpDX.MediaFoundation.VideoFormatGuids.NV12);
+                nv12InputType.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.InterlaceMode.Guid, (int)SharpDX.MediaFoundation.VideoInterlaceMode.Progressive);
+                nv12InputType.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.FrameSize.Guid, ((long)_width << 32) | (uint)_height);
+                nv12InputType.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.FrameRate.Guid, ((long)TargetFps << 32) | 1L);
+                nv12InputType.Set(SharpDX.MediaFoundation.MediaTypeAttributeKeys.PixelAspectRatio.Guid, (1L << 32) | 1L);
 
                 // Encoding parameters (GOP, bitrates) passed with the input type
                 using (var encParams = EncoderPropertiesManager.CreateEncodingParameters(
@@ -442,19 +442,19 @@ namespace Gartetix.Services.Recording
                     {
                         // Encoding parameters go with the input type. If the encoder rejects them,
                         // a second attempt without them keeps the stream usable.
-                        _sinkWriter.SetInputMediaType(_videoStreamIndex, h264Type, encParams);
+                        _sinkWriter.SetInputMediaType(_videoStreamIndex, nv12InputType, encParams);
                     }
                     catch (SharpDX.SharpDXException encEx)
                     {
                         Logger.Warning("[VIDEO_ENCODER:{Stream}] Encoder refused the encoding parameters (0x{Hr:X8}); creating it with its defaults", _streamName, encEx.ResultCode.Code);
-                        _sinkWriter.SetInputMediaType(_videoStreamIndex, h264Type, null);
+                        _sinkWriter.SetInputMediaType(_videoStreamIndex, nv12InputType, null);
                     }
                 }
 
                 Logger.Debug("[VIDEO_ENCODER] Input type configured - NV12 (GPU-accelerated path)");
             }
             finally {
-                h264Type?.Dispose();
+                nv12InputType?.Dispose();
             }
         }
 
@@ -1244,7 +1244,7 @@ namespace Gartetix.Services.Recording
                                 {
                                     Logger.Error($"[VIDEO_ENCODER] Invalid sampleTime: {videoTime} (negative)");
                                 }
-                                if (sampleDuration <= 0 || sampleDuration > 10_000_000) // Sanity check: duration should be reasonable
+                                if (sampleDuration <= 0 || sampleDuration > TimeSpan.TicksPerSecond) // Sanity check: duration should be reasonable
                                 {
                                     Logger.Error($"[VIDEO_ENCODER] Suspicious sampleDuration: {sampleDuration} (expected ~166,667 for 60fps)");
                                 }
@@ -1381,11 +1381,7 @@ namespace Gartetix.Services.Recording
             // The source rectangle comes from the captured texture and the destination from the
             // NV12 texture. A frame of a different size is scaled by the processor instead of
             // clipped.
-            Texture2D processTexture = bgraTexture;
-
-            // Source rectangle covers the input, destination covers the output (the processor scales)
-            var fixedInputDesc = processTexture.Description;
-            var sourceRect = new RawRectangle(0, 0, fixedInputDesc.Width, fixedInputDesc.Height);
+            var sourceRect = new RawRectangle(0, 0, inputDesc.Width, inputDesc.Height);
             var destRect = new RawRectangle(0, 0, outputDesc.Width, outputDesc.Height);
 
             try
@@ -1405,7 +1401,7 @@ namespace Gartetix.Services.Recording
             VideoProcessorInputView inputView;
             try
             {
-                inputView = GetOrCreateInputView(processTexture);
+                inputView = GetOrCreateInputView(bgraTexture);
             }
             catch (SharpDXException ex)
             {
@@ -1470,11 +1466,11 @@ namespace Gartetix.Services.Recording
                 var sample = SharpDX.MediaFoundation.MediaFactory.CreateSample();
 
                 // Create DXGI surface buffer from NV12 texture
-                Guid dxgiBufferGuid = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c");
+                Guid texture2DIid = new Guid("6f15aaf2-d208-4e89-9ab4-489535d34f9c");
 
                 SharpDX.MediaFoundation.MediaBuffer mfBuffer;
                 SharpDX.MediaFoundation.MediaFactory.CreateDXGISurfaceBuffer(
-                    dxgiBufferGuid,           // IID of ID3D11Texture2D
+                    texture2DIid,           // IID of ID3D11Texture2D
                     nv12Texture,              // The NV12 texture
                     0,                        // Subresource index
                     false,                    // bottomUpWhenLinear
@@ -1599,8 +1595,8 @@ namespace Gartetix.Services.Recording
                                         // last row of the output.
                                         int dstRow = _height - 1 - row;
                                         byte* srcRow = src + (row * dataBox.RowPitch);
-                                        byte* dstRow2 = dst + (dstRow * pitch);
-                                        System.Buffer.MemoryCopy(srcRow, dstRow2, rowBytes, rowBytes);
+                                        byte* dstRowStart = dst + (dstRow * pitch);
+                                        System.Buffer.MemoryCopy(srcRow, dstRowStart, rowBytes, rowBytes);
                                     });
                             }
                         }
@@ -1847,14 +1843,14 @@ namespace Gartetix.Services.Recording
                 Logger.Info("[VIDEO_ENCODER] Resuming video encoding");
 
                 // Calculate how long we were paused from the QPC clock
-                TimeSpan pausedTicks =
+                TimeSpan pausedDuration =
                     TimeSpan.FromTicks(Math.Max(0L, QpcNowTicks() - _pauseStartQpcTicks));
 
                 // Add paused time to total
-                _totalPausedDuration += pausedTicks;
+                _totalPausedDuration += pausedDuration;
 
                 _isPaused = false;
-                Logger.Info($"[VIDEO_ENCODER] Resumed with pause duration: {pausedTicks.TotalMilliseconds}ms");
+                Logger.Info($"[VIDEO_ENCODER] Resumed with pause duration: {pausedDuration.TotalMilliseconds}ms");
             }
         }
 

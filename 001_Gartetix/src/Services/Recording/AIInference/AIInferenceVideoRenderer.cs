@@ -38,12 +38,11 @@ public class AIInferenceVideoRenderer
             return null;
         }
 
-        List<SequenceFrameRender> orderedFrames = frames;
-        var targetSize = ResolveTargetSize(orderedFrames);
-        var decoratedFramePaths = new List<string>(orderedFrames.Count);
+        var targetSize = ResolveTargetSize(frames);
+        var decoratedFramePaths = new List<string>(frames.Count);
         Logger.Info(
             "AIInferenceVideoRenderer: rendering {Count} frames at target size {Width}x{Height}",
-            orderedFrames.Count,
+            frames.Count,
             targetSize.Width,
             targetSize.Height);
 
@@ -51,10 +50,10 @@ public class AIInferenceVideoRenderer
         {
             // Each worker writes only to its own index, so the array keeps frame order even though
             // frames finish out of order.
-            string[] framePathResults = new string[orderedFrames.Count];
+            string[] framePathResults = new string[frames.Count];
             int maxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount);
             await Parallel.ForEachAsync(
-                Enumerable.Range(0, orderedFrames.Count),
+                Enumerable.Range(0, frames.Count),
                 new ParallelOptions
                 {
                     MaxDegreeOfParallelism = maxDegreeOfParallelism,
@@ -62,7 +61,7 @@ public class AIInferenceVideoRenderer
                 },
                 async (i, token) =>
                 {
-                    byte[] decorated = DecorateFrame(orderedFrames[i], i, targetSize.Width, targetSize.Height);
+                    byte[] decorated = DecorateFrame(frames[i], i, targetSize.Width, targetSize.Height);
                     string framePath = TempFileManager.Instance.CreateTempFile(
                         $"ai-sequence-frame-{i:D5}",
                         "jpg",
@@ -81,10 +80,10 @@ public class AIInferenceVideoRenderer
             foreach (string decoratedFramePath in decoratedFramePaths)
             {
                 ct.ThrowIfCancellationRequested();
-                StorageFile framePath = await StorageFile.GetFileFromPathAsync(decoratedFramePath);
+                StorageFile frameFile = await StorageFile.GetFileFromPathAsync(decoratedFramePath);
                 // Each image lasts one second to match the 1 fps encoding, so the frame index
                 // equals the playback second used in the caption.
-                MediaClip imageClip = await MediaClip.CreateFromImageFileAsync(framePath, TimeSpan.FromSeconds(1));
+                MediaClip imageClip = await MediaClip.CreateFromImageFileAsync(frameFile, TimeSpan.FromSeconds(1));
                 composition.Clips.Add(imageClip);
             }
 
@@ -393,7 +392,7 @@ public class AIInferenceVideoRenderer
             int validSamples = await VideoContentHealthValidator.CountNonBlackFramesAsync(
                 source,
                 timestamps,
-                blackFrameLumaThreshold: 8d,
+                blackFrameLumaThreshold: VideoContentHealthValidator.DefaultBlackFrameLumaThreshold,
                 ct);
 
             // A single non-black sample out of the three probes is enough to accept the video.

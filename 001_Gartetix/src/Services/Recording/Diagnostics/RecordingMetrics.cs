@@ -113,10 +113,10 @@ public class RecordingMetrics
                 var avgInterval = intervals.Average();
                 // This is the standard deviation of frame intervals, not the variance, despite the
                 // property name.
-                var variance = Math.Sqrt(intervals.Select(i => Math.Pow(i - avgInterval, 2)).Average());
+                var standardDeviation = Math.Sqrt(intervals.Select(i => Math.Pow(i - avgInterval, 2)).Average());
                 // Assumes 100ns ticks, 10,000 per millisecond: a standard deviation of 50,000
                 // ticks becomes 5ms.
-                FrameTimingVarianceMs = variance / 10000.0; // Convert ticks to ms
+                FrameTimingVarianceMs = standardDeviation / 10000.0; // Convert ticks to ms
             }
         }
 

@@ -434,8 +434,8 @@ namespace Gartetix.Services.Recording.EventProcessing
             // For the final action, every remaining event is absorbed so that the main loop stops.
             if (isLastEvent)
             {
-                var (_, lastInde) = CalculatePostIntentTime(events, nextIndex, eventCount, pauseEnd, isLastEvent);
-                nextIndex = lastInde;
+                var (_, lastIndex) = CalculatePostIntentTime(events, nextIndex, eventCount, pauseEnd, isLastEvent);
+                nextIndex = lastIndex;
             }
 
             return new SegmentResult
@@ -508,14 +508,14 @@ namespace Gartetix.Services.Recording.EventProcessing
             TrackedEventData currentEvent,
             bool isLastEvent)
         {
-            int clickTime = currentEvent.Timestamp;
+            int initialPostIntentTime = currentEvent.Timestamp;
             
             if (isLastEvent)
             {
                 return CalculateLastEventPostIntentTime(events, nextIndex, eventCount, currentEvent);
             }
 
-            return CalculateRegularPostIntentTime(events, nextIndex, eventCount, clickTime);
+            return CalculateRegularPostIntentTime(events, nextIndex, eventCount, initialPostIntentTime);
         }
 
         /// <summary>
@@ -549,7 +549,7 @@ namespace Gartetix.Services.Recording.EventProcessing
             int currentPostIntentTime = eventTime;
             int nextIndex = startIndex;
 
-            int presegmentationMovementGapMs = eventTime + MinPostEventMovementTimeMs;
+            int maxEventTime = eventTime + MinPostEventMovementTimeMs;
             for (int i = startIndex; i < eventCount; i++)
             {
                 var nextEvent = events[i];
@@ -563,7 +563,7 @@ namespace Gartetix.Services.Recording.EventProcessing
                 int movementEventTime = nextEvent.Timestamp;
                 // The window is measured from the original event time, not from the last absorbed
                 // movement, so a chain of movements cannot stretch it.
-                if (movementEventTime > presegmentationMovementGapMs)
+                if (movementEventTime > maxEventTime)
                 {
                     break;
                 }

@@ -152,14 +152,14 @@ namespace Gartetix.Services.Recording.Management
             {
                 // Marshal.QueryInterface adds a reference to the returned IMFSinkWriter, which is
                 // released after use.
-                var bytes = ((CppObject)sinkWriter).NativePointer;
-                var swUnknown = new Guid("3137f1cd-fe5e-4805-a5d8-fb477448cb3d");
-                Marshal.QueryInterface(bytes, in swUnknown, out var imfSinkWriter);
+                var sinkWriterPointer = sinkWriter.NativePointer;
+                var sinkWriterIid = new Guid("3137f1cd-fe5e-4805-a5d8-fb477448cb3d");
+                Marshal.QueryInterface(sinkWriterPointer, in sinkWriterIid, out var imfSinkWriter);
                 if (imfSinkWriter == IntPtr.Zero)
                     return null;
 
-                var serviceGuid = typeof(ICodecAPI).GUID;
-                var hr = GetEncoderService(imfSinkWriter, streamIndex, serviceGuid, out var encoderCodecApi);
+                var codecApiIid = typeof(ICodecAPI).GUID;
+                var hr = GetEncoderService(imfSinkWriter, streamIndex, codecApiIid, out var encoderCodecApi);
                 // Released before the result is checked so both return paths drop the reference.
                 Marshal.Release(imfSinkWriter);
                 if (hr != 0 || encoderCodecApi == IntPtr.Zero)
