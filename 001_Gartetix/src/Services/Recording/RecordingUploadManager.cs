@@ -634,14 +634,14 @@ public sealed class RecordingUploadManager : IUploadManager
         var webApp = Gartetix.Utilities.Configuration.WebAppUrl;
         // The server's edit link is used only when it passes the web-app check, and then it takes
         // priority as the card's Open target.
-        var edited = UploadCardText.TrustedWebAppUrl(response?.EditUrl, webApp);
-        if (response?.EditUrl is { Length: > 0 } && edited == null)
+        var editUrl = UploadCardText.TrustedWebAppUrl(response?.EditUrl, webApp);
+        if (response?.EditUrl is { Length: > 0 } && editUrl == null)
         {
             Logger.Warning("[UPLOAD] Not opening the edit link the server sent (not https on {Host})", new Uri(webApp).Host);
         }
 
-        var watching = UploadCardText.WatchUrl(webApp, manifest.TeamId, manifest.RecordingId);
-        job.OpenUrl = edited ?? watching;
+        var watchUrl = UploadCardText.WatchUrl(webApp, manifest.TeamId, manifest.RecordingId);
+        job.OpenUrl = editUrl ?? watchUrl;
 
         await OnUiAsync(() =>
         {
@@ -649,7 +649,7 @@ public sealed class RecordingUploadManager : IUploadManager
 
             // Remembered whether or not the browser opens. Added on the UI dispatcher because that
             // is the one thread the store and the card share.
-            if ((watching ?? edited) is { } watchAddress)
+            if ((watchUrl ?? editUrl) is { } watchAddress)
             {
                 RecentRecordingsStore.Shared.Add(
                     manifest.RecordingId,

@@ -244,8 +244,7 @@ namespace Gartetix.Services.SystemIntegration
                     if (!string.IsNullOrEmpty(command))
                     {
                         // Extract executable path from command (remove quotes and arguments)
-                        var path = command.Replace("\"", "").Replace(" %1", "").Trim();
-                        return path;
+                        return command.Replace("\"", "").Replace(" %1", "").Trim();
                     }
                 }
             }

@@ -280,8 +280,8 @@ namespace Gartetix.Services.UI
         // handle destroyed.
         private static Icon ToIcon(BitmapSource bgra)
         {
-            int width = (int)bgra.PixelWidth;
-            int height = (int)bgra.PixelHeight;
+            int width = bgra.PixelWidth;
+            int height = bgra.PixelHeight;
             byte[] pixels = new byte[width * height * 4];
             bgra.CopyPixels(pixels, width * 4, 0);
 

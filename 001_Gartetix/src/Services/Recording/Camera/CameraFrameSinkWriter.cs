@@ -414,11 +414,10 @@ internal sealed class CameraFrameSinkWriter : IDisposable
         var bitsPerPixelPerFrame = 0.07;
         // Uses about 0.07 bits per pixel per frame, clamped to 1.5–12 Mbps. At 1280x720 and 30 fps
         // that is about 1.94 Mbps.
-        var bitrate = (int)Math.Clamp(
+        return (int)Math.Clamp(
             (long)((double)(_width * _height) * _fps * bitsPerPixelPerFrame),
             1_500_000L,
             12_000_000L);
-        return bitrate;
     }
 
     private static int AlignTo2(int value) => value & ~1;
