@@ -342,8 +342,8 @@ namespace Gartetix.Views.FloatingToolbar.WPF
             // "2048 x 1152".
             if (dpiScale >= 2.0)
             {
-                logicalWidth = (int)_display.Bounds.Width / 2;
-                logicalHeight = (int)_display.Bounds.Height / 2;
+                logicalWidth = _display.Bounds.Width / 2;
+                logicalHeight = _display.Bounds.Height / 2;
                 Logger.Info($"[DISPLAY_OVERLAY_WPF] High DPI display ({dpiScale}x) - showing actual size: {logicalWidth}x{logicalHeight}");
             }
             else
@@ -702,11 +702,11 @@ namespace Gartetix.Views.FloatingToolbar.WPF
                     // Remove topmost z-order status
                     Topmost = false;
                     
-                    // Push to bottom of Z-order to be safe
-                    IntPtr HWND_BOTTOM = new IntPtr(-2);
-                    // This changes only the z-order, to below other windows, so the window is
-                    // neither activated nor moved.
-                    SetWindowPos(hwnd, HWND_BOTTOM, 0, 0, 0, 0, 
+                    // Place behind every topmost window to be safe
+                    IntPtr HWND_NOTOPMOST = new IntPtr(-2);
+                    // This changes only the z-order, to behind the topmost windows, so the window
+                    // is neither activated nor moved.
+                    SetWindowPos(hwnd, HWND_NOTOPMOST, 0, 0, 0, 0, 
                         SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
                     
                     // Remove the noactivate flag so the window can be properly closed
