@@ -152,10 +152,10 @@ public class DsWindow : Window
     ThemeManager.ApplyTitleBar(this);
     if (_surface != DsWindowSurface.Hud) return;
     // In High Contrast the caption colours are passed as null and not as the HUD tint.
-    var airspace = ThemeManager.Current == GartetixTheme.Contrast;
+    var highContrast = ThemeManager.Current == GartetixTheme.Contrast;
     ThemeManager.ApplyCaptionColor(this,
-      airspace ? null : TryFindResource("Gartetix.Color.Hud.Panel") as System.Windows.Media.Color?,
-      airspace ? null : TryFindResource("Gartetix.Color.Hud.Fg") as System.Windows.Media.Color?);
+      highContrast ? null : TryFindResource("Gartetix.Color.Hud.Panel") as System.Windows.Media.Color?,
+      highContrast ? null : TryFindResource("Gartetix.Color.Hud.Fg") as System.Windows.Media.Color?);
   }
 
   /// <summary>Centre a window being opened as a dialog on the work area of the monitor the

@@ -120,8 +120,7 @@ public sealed class LauncherWorkspaceLabel : ContentControl
             }
             else
             {
-                var captured = workspace;
-                item.Click += async (_, _) => await PickAsync(captured, current);
+                item.Click += async (_, _) => await PickAsync(workspace, current);
             }
             menu.Items.Add(item);
         }

@@ -58,13 +58,12 @@ public sealed class ReportProblemSection : ContentControl
         _hint = Ui.HudCaption(null, "Gartetix.Brush.Hud.Muted");
         _result = new ContentControl { Focusable = false };
 
-        var included = _included;
         var disclosure = new ToggleButton { Style = Ui.Find("Gartetix.Hud.Button.Link") };
         var chevron = new Glyph { Icon = DsIcon.ChevronRight, Size = 14, StrokeWidth = 2 };
         disclosure.Content = Ui.HStack(4, chevron, new TextBlock { Text = S.Settings_Report_WhatsIncluded });
         AutomationProperties.SetName(disclosure, S.Settings_Report_WhatsIncluded);
-        disclosure.Checked += (_, _) => { included.Visibility = Visibility.Visible; chevron.Icon = DsIcon.ChevronDown; };
-        disclosure.Unchecked += (_, _) => { included.Visibility = Visibility.Collapsed; chevron.Icon = DsIcon.ChevronRight; };
+        disclosure.Checked += (_, _) => { _included.Visibility = Visibility.Visible; chevron.Icon = DsIcon.ChevronDown; };
+        disclosure.Unchecked += (_, _) => { _included.Visibility = Visibility.Collapsed; chevron.Icon = DsIcon.ChevronRight; };
 
         _send = Ui.HudButton(S.Settings_Report_Send, () => _ = SendAsync(), "Gartetix.Hud.Button.Primary");
 
@@ -78,7 +77,7 @@ public sealed class ReportProblemSection : ContentControl
         Content = Ui.HudSection(S.Settings_Report_Title, rows: new UIElement[] { Ui.Padded(Ui.VStack(12,
             Ui.VStack(6, Ui.HudText(S.Settings_Report_Field, "Gartetix.Text.Label", "Gartetix.Brush.Hud.Fg"), _text, _error),
             _includeLogs,
-            Ui.VStack(0, disclosure, included),
+            Ui.VStack(0, disclosure, _included),
             _result,
             actions), 12) });
 
@@ -88,7 +87,7 @@ public sealed class ReportProblemSection : ContentControl
     public void Refresh()
     {
         // Sending needs both a signed-in user and a network connection.
-        var online = AuthService.Instance.IsSignedIn && NetworkStatus.IsOnline;
+        var canSend = AuthService.Instance.IsSignedIn && NetworkStatus.IsOnline;
 
         _included.Text = _includeLogs.IsChecked == true
             ? S.Settings_Report_IncludedWithLogs
@@ -99,7 +98,7 @@ public sealed class ReportProblemSection : ContentControl
         _hint.Text = AuthService.Instance.IsSignedIn
             ? NetworkStatus.IsOnline ? string.Empty : S.Launcher_BannerOffline_Title
             : S.Settings_Report_SignInToSend;
-        _send.IsEnabled = online && !_sending && !string.IsNullOrWhiteSpace(_text.Text);
+        _send.IsEnabled = canSend && !_sending && !string.IsNullOrWhiteSpace(_text.Text);
 
         // The spinner replaces the label while a send is running, and Refresh disables the button
         // so it cannot be pressed twice.

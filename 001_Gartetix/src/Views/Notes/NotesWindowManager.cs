@@ -95,8 +95,8 @@ public sealed class NotesWindowManager
         var scale = HudScreens.Scale(monitor);
         // At a scale of 1.5 the default panel is 480 by 570 pixels, 36 from the right edge and 180
         // below the top of the work area.
-        var width = (int)Math.Round(320 * scale);
-        var height = (int)Math.Round(380 * scale);
+        var width = (int)Math.Round(NotesWindow.DefaultSurfaceWidth * scale);
+        var height = (int)Math.Round(NotesWindow.DefaultSurfaceHeight * scale);
         var inset = (int)Math.Round(24 * scale);
         var titleBand = (int)Math.Round(120 * scale);
 

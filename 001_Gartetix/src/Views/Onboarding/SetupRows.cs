@@ -141,13 +141,13 @@ public static class SetupRows
         content.Children.Add(well);
         content.Children.Add(middle);
 
-        // The indents of 38 equal the 28-pixel well plus its 10-pixel right margin, so text stays
+        // The indents equal the 28-pixel well plus its 10-pixel right margin, so text stays
         // aligned with the title when the accessory stacks below.
         return Ui.HudRowChrome(new AccessoryRow(titleLine, content, accessory)
         {
             Spacing = 12,
-            StackedIndent = 38,
-            TitleIndent = 38,
+            StackedIndent = Ui.HudTextIndent,
+            TitleIndent = Ui.HudTextIndent,
         });
     }
 }

@@ -401,9 +401,9 @@ public sealed class CameraPreviewWindow : Window
     {
         // A theme without the resource falls back to 0.35; a theme value of 0 hides the plate
         // altogether.
-        var k = TryFindResource("Gartetix.Hud.Shadow.Opacity") is double v ? v : 0.35;
-        _shadow.Opacity = Math.Min(k, 0.45);
-        _plate.Visibility = k > 0 && !CaptureSafeHost.UseOpaqueWindows
+        var opacity = TryFindResource("Gartetix.Hud.Shadow.Opacity") is double v ? v : 0.35;
+        _shadow.Opacity = Math.Min(opacity, 0.45);
+        _plate.Visibility = opacity > 0 && !CaptureSafeHost.UseOpaqueWindows
             ? Visibility.Visible
             : Visibility.Collapsed;
     }
@@ -506,10 +506,10 @@ public sealed class CameraPreviewWindow : Window
             return;
         // The monitor is chosen by the disc's centre, so a bubble straddling two screens snaps to
         // the one holding most of it.
-        var handle = HudScreens.MonitorFromPixel(
+        var monitor = HudScreens.MonitorFromPixel(
             bounds.Left + bounds.Width / 2, bounds.Top + bounds.Height / 2);
-        var work = HudScreens.WorkArea(handle);
-        var scale = HudScreens.Scale(handle);
+        var work = HudScreens.WorkArea(monitor);
+        var scale = HudScreens.Scale(monitor);
         var margin = Px(16.0, scale);
         var snap = Px(40.0, scale);
         var x = bounds.Left;

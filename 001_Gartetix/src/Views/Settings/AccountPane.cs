@@ -81,15 +81,15 @@ public sealed class AccountPane : SettingsPane
 
     protected override UIElement Build()
     {
-        var state = AuthService.Instance;
-        var email = state.UserEmail;
+        var auth = AuthService.Instance;
+        var email = auth.UserEmail;
         // The signed-out state gets its own card and none of the account rows or actions.
-        if (!state.IsSignedIn) return SignedOut();
+        if (!auth.IsSignedIn) return SignedOut();
 
-        var pair = WorkspaceTargetStore.Instance.LastTarget;
+        var lastTarget = WorkspaceTargetStore.Instance.LastTarget;
         // The stored target's team name wins over the auth service's current team, and the meta
         // line is left out when both are empty.
-        var workspace = pair?.TeamName ?? state.CurrentTeam?.Name;
+        var workspace = lastTarget?.TeamName ?? auth.CurrentTeam?.Name;
 
         // IDENTITY HEADER: the accent mark on the left (gap 12), the email at Control weight and the
         // workspace as a meta line.
@@ -115,10 +115,8 @@ public sealed class AccountPane : SettingsPane
         identity.Children.Add(emailText);
         if (!string.IsNullOrEmpty(workspace))
         {
-            // The pattern always matches a non-null caption, so this just applies the 2-unit top
-            // gap under the email.
-            identity.Children.Add(Ui.HudCaption(workspace, "Gartetix.Brush.Hud.Muted") is var wm
-                ? WithTop(wm, 2) : wm);
+            // The caption sits 2 units under the email.
+            identity.Children.Add(WithTop(Ui.HudCaption(workspace, "Gartetix.Brush.Hud.Muted"), 2));
         }
 
         var header = new DockPanel { Margin = new Thickness(12) };
@@ -132,7 +130,7 @@ public sealed class AccountPane : SettingsPane
         var rows = new List<UIElement> { header };
 
         // Default workspace picker — only recordable workspaces are listed.
-        var workspaces = pair?.Workspaces?.Where(w => w.IsRecordable).ToList() ?? new List<Windows.Core.Models.API.UserWorkspace>();
+        var workspaces = lastTarget?.Workspaces?.Where(w => w.IsRecordable).ToList() ?? new List<Windows.Core.Models.API.UserWorkspace>();
         if (workspaces.Count > 0)
         {
             var combo = Ui.HudComboBox(S.Settings_Account_DefaultWorkspace);
@@ -142,7 +140,7 @@ public sealed class AccountPane : SettingsPane
             {
                 combo.Items.Add(Ui.HudComboBoxItem(workspaceItem.Name, workspaceItem.PublicId));
             }
-            var currentId = workspaces.FirstOrDefault(w => w.IsCurrent)?.PublicId ?? pair?.TeamId;
+            var currentId = workspaces.FirstOrDefault(w => w.IsCurrent)?.PublicId ?? lastTarget?.TeamId;
             // Math.Max clamps a -1 from FindIndex to 0, so when the current team isn't among the
             // recordable workspaces, or currentId is null, the picker shows the first workspace
             // instead of no selection.
@@ -259,16 +257,16 @@ public sealed class AccountPane : SettingsPane
     private static UIElement SignedOut()
     {
         // Width and height share one constant so the well stays a 44x44 square.
-        const double target = 44;
-        var bookmark = new HudWell
+        const double size = 44;
+        var avatar = new HudWell
         {
             Icon = DsIcon.User,
-            Width = target,
-            Height = target,
+            Width = size,
+            Height = size,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        Ds.SetCornerRadius(bookmark, new CornerRadius(12));
-        Ds.SetIconSize(bookmark, 20);
+        Ds.SetCornerRadius(avatar, new CornerRadius(12));
+        Ds.SetIconSize(avatar, 20);
 
         var title = Ui.HudText(S.Settings_Account_SignedOut_Title, "Gartetix.Text.Headline",
             "Gartetix.Brush.Hud.Fg");
@@ -289,7 +287,7 @@ public sealed class AccountPane : SettingsPane
         signIn.Margin = new Thickness(0, 16, 0, 0);
 
         var empty = new StackPanel { Margin = new Thickness(24, 40, 24, 40) };
-        empty.Children.Add(bookmark);
+        empty.Children.Add(avatar);
         empty.Children.Add(title);
         empty.Children.Add(body);
         empty.Children.Add(signIn);

@@ -78,8 +78,8 @@ public sealed class UpdatesPane : SettingsPane
         if (Utilities.StorePackageHelper.IsPackaged) return S.Settings_Updates_Store;
         if (!Services.Updates.UpdateService.IsAvailable) return S.Settings_Updates_Unavailable;
 
-        var state = Services.Updates.UpdateService.Instance;
-        switch (state.CurrentState)
+        var updater = Services.Updates.UpdateService.Instance;
+        switch (updater.CurrentState)
         {
             case Core.Enums.UpdateState.Checking: return S.Settings_Updates_Checking;
             // UpdateAvailable reads as downloading, since a found update moves straight into its
@@ -88,7 +88,7 @@ public sealed class UpdatesPane : SettingsPane
             case Core.Enums.UpdateState.Downloading:
                 // Progress is clamped to 0–1 before formatting; 0.42 shows as "42 %" per the
                 // current culture, and 0 shows the plain downloading text.
-                var progress = Math.Clamp(state.DownloadProgress, 0d, 1d);
+                var progress = Math.Clamp(updater.DownloadProgress, 0d, 1d);
                 return progress > 0 ? S.Settings_Updates_DownloadingPercent(progress.ToString("P0", CultureInfo.CurrentCulture)) : S.Settings_Updates_Downloading;
             case Core.Enums.UpdateState.ReadyToInstall: return S.Settings_Updates_Ready;
             case Core.Enums.UpdateState.Installing: return S.Settings_Updates_Installing;

@@ -219,8 +219,8 @@ public sealed class ShortcutsPane : SettingsPane
         return Ui.HudRowChrome(new AccessoryRow(label, inner, controls)
         {
             Spacing = 12,
-            StackedIndent = 38,
-            TitleIndent = 38
+            StackedIndent = Ui.HudTextIndent,
+            TitleIndent = Ui.HudTextIndent
         });
     }
 

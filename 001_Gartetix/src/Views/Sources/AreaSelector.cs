@@ -62,8 +62,8 @@ public sealed class AreaSelector {
         foreach (var display in displays) {
             // The display under the pointer gets the activated, focused overlay so keyboard
             // shortcuts work at once.
-            var primary = ReferenceEquals(display, pointer);
-            var window = new SourceOverlayWindow(display.Handle, display.Bounds, false, primary);
+            var underPointer = ReferenceEquals(display, pointer);
+            var window = new SourceOverlayWindow(display.Handle, display.Bounds, false, underPointer);
             var canvas = new AreaCanvas(this, window, display);
             window.Content = canvas;
             window.Cursor = Cursors.Cross;
@@ -71,7 +71,7 @@ public sealed class AreaSelector {
             window.PreviewKeyDown += OnKey;
             window.Show();
             _overlays.Add((window, canvas, display));
-            if (primary) {
+            if (underPointer) {
                 window.Activate();
                 canvas.Focus(); Keyboard.Focus(canvas);
             }
@@ -222,7 +222,7 @@ public sealed class AreaSelector {
 
     private void OnKey(object? sender, KeyEventArgs e) {
         // Shift moves ten DIPs per arrow press instead of one.
-        var fine = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? 10 : 1;
+        var step = (Keyboard.Modifiers & ModifierKeys.Shift) != 0 ? 10 : 1;
         switch (e.Key) {
             case Key.Escape:
                 Cancel();
@@ -231,16 +231,16 @@ public sealed class AreaSelector {
                 _ = StartAsync();  // explicit fire-and-forget; the recording starter owns its own errors
                 break;
             case Key.Left:
-                Nudge(-fine, 0);
+                Nudge(-step, 0);
                 break;
             case Key.Right:
-                Nudge(fine, 0);
+                Nudge(step, 0);
                 break;
             case Key.Up:
-                Nudge(0, -fine);
+                Nudge(0, -step);
                 break;
             case Key.Down:
-                Nudge(0, fine);
+                Nudge(0, step);
                 break;
             case Key.A when (Keyboard.Modifiers & ModifierKeys.Control) != 0:
                 // Ctrl+A fills the selection's display, else the active overlay's, else the first
@@ -270,10 +270,10 @@ public sealed class AreaSelector {
     private void Apply(Size preset) {
         // A preset goes to the display that holds the selection, or to the one under the pointer
         // if nothing is selected yet.
-        var pointer = _display ?? Displays.AtPointer(_overlays.Select(o => o.Display).ToList());
-        if (pointer is null) return;
-        var rect = AreaPresets.Place(preset, pointer, _selection);
-        SetSelection(rect, pointer);
+        var display = _display ?? Displays.AtPointer(_overlays.Select(o => o.Display).ToList());
+        if (display is null) return;
+        var rect = AreaPresets.Place(preset, display, _selection);
+        SetSelection(rect, display);
         // The announcement reports the preset's DIP size, not the possibly capped pixel size.
         Announcer.Say(_toolbarView, S.Area_A11y_Selected(preset.Width, preset.Height));
     }

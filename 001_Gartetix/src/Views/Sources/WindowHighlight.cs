@@ -84,11 +84,11 @@ public sealed class WindowHighlight
             // كل شاشة إلها طبقة تظليل خاصة فيها.
             foreach (var (mon, bounds) in SourceOverlayWindow.Monitors())
             {
-                var pipe = new SourceOverlayWindow(mon, bounds, true, false);
-                var canvas = new HighlightCanvas(pipe);
-                pipe.Content = canvas;
-                pipe.Show();
-                _scrims.Add((pipe, canvas));
+                var scrim = new SourceOverlayWindow(mon, bounds, true, false);
+                var canvas = new HighlightCanvas(scrim);
+                scrim.Content = canvas;
+                scrim.Show();
+                _scrims.Add((scrim, canvas));
             }
         }
         if (_label is null)
@@ -104,7 +104,7 @@ public sealed class WindowHighlight
         Place(w);
         // Scrims are raised first, then the card, then keepAbove, so the last one raised ends up
         // on top.
-        foreach (var (pipe, _) in _scrims) pipe.BringToTop();
+        foreach (var (scrim, _) in _scrims) scrim.BringToTop();
         SourceOverlayWindow.RaiseTopmost(_label.Handle);
         SourceOverlayWindow.RaiseTopmost(_keepAbove);
         StartFollowing();

@@ -185,8 +185,7 @@ public class RecordingControlBarWPF : Window
         // Check if we're dragging the window (not clicking on a button)
         if (e.ClickCount == 1)
         {
-            var clickPoint = e.GetPosition(null);
-            _dragStartPoint = clickPoint;
+            _dragStartPoint = e.GetPosition(null);
             
             // Use DragMove for smooth dragging
             try
@@ -397,10 +396,10 @@ public class RecordingControlBarWPF : Window
         var template = new ControlTemplate(typeof(Button));
         // This replaces the default button chrome with just a centered presenter. Without it the
         // system hover and pressed visuals would cover the rounded border.
-        var templateGrid = new FrameworkElementFactory(typeof(ContentPresenter));
-        templateGrid.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-        templateGrid.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
-        template.VisualTree = templateGrid;
+        var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
+        presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+        presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+        template.VisualTree = presenter;
         
         button.Template = template;
 
@@ -411,7 +410,6 @@ public class RecordingControlBarWPF : Window
         button.Click += async (s, e) => await onClick();
 
         // Add hover effects
-        var originalBackground = background;
         var hoverBackground = new SolidColorBrush(Color.FromArgb(51, 255, 255, 255)); // 0.2 opacity white (match WinForms HOVER_BACKGROUND)
         
         // Each hover closes any open tooltip before opening this button's, so two tooltips never
@@ -428,7 +426,7 @@ public class RecordingControlBarWPF : Window
         { 
             // This restores the exact brush passed in, so the transparent and tinted buttons each
             // keep their own resting color.
-            outerBorder.Background = originalBackground;
+            outerBorder.Background = background;
             HideAllTooltips();
         };
         
