@@ -322,7 +322,7 @@ public class UploadProgressWindow : Window
     /// <summary>
     /// Updates the progress bar and status text.
     /// </summary>
-    public void UpdateProgress(double percent, string status)
+    public void UpdateProgress(double fraction, string status)
     {
         // Invoke runs synchronously on the UI thread, so an upload worker can call this from any
         // thread, but it blocks until the UI has applied the update.
@@ -331,9 +331,9 @@ public class UploadProgressWindow : Window
             // Null checks for when called during window construction
             if (_progressBar != null)
             {
-                // The bar's range is 0 to 1, so despite its name percent must be a fraction. For
-                // example, 0.25 fills a quarter of the track, and 25 is clamped to a full bar.
-                _progressBar.Value = percent;
+                // The bar's range is 0 to 1. For example, 0.25 fills a quarter of the track, and 25
+                // is clamped to a full bar.
+                _progressBar.Value = fraction;
             }
 
             if (_statusText != null)

@@ -21,7 +21,7 @@ public static class LightControls
             Foreground = Brushes.White,
             BorderBrush = GartetixLightTheme.Accent,
             BorderThickness = new Thickness(0),
-            FontSize = 13,
+            FontSize = GartetixLightTheme.FontSizeBody,
             FontWeight = FontWeights.SemiBold,
             Cursor = Cursors.Hand,
             FocusVisualStyle = null,
@@ -46,7 +46,7 @@ public static class LightControls
             Foreground = GartetixLightTheme.TextPrimary,
             BorderBrush = GartetixLightTheme.Border,
             BorderThickness = new Thickness(1),
-            FontSize = 13,
+            FontSize = GartetixLightTheme.FontSizeBody,
             FontWeight = FontWeights.SemiBold,
             Cursor = Cursors.Hand,
             FocusVisualStyle = null,
@@ -69,7 +69,7 @@ public static class LightControls
             Foreground = GartetixLightTheme.Accent,
             BorderBrush = Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            FontSize = 13,
+            FontSize = GartetixLightTheme.FontSizeBody,
             FontWeight = FontWeights.SemiBold,
             Cursor = Cursors.Hand,
             FocusVisualStyle = null,
@@ -187,7 +187,7 @@ public static class LightControls
         var titleText = new TextBlock
         {
             Text = title,
-            FontSize = 13,
+            FontSize = GartetixLightTheme.FontSizeBody,
             FontWeight = FontWeights.Medium,
             Foreground = GartetixLightTheme.TextPrimary,
             VerticalAlignment = VerticalAlignment.Center,
@@ -203,7 +203,7 @@ public static class LightControls
             trailingPanel.Children.Add(new TextBlock
             {
                 Text = trailing,
-                FontSize = 13,
+                FontSize = GartetixLightTheme.FontSizeBody,
                 Foreground = GartetixLightTheme.TextSecondary,
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
@@ -212,7 +212,7 @@ public static class LightControls
             trailingPanel.Children.Add(new TextBlock
             {
                 Text = "⌃",
-                FontSize = 12,
+                FontSize = GartetixLightTheme.FontSizeCaption,
                 Margin = new Thickness(6, 0, 0, 0),
                 Foreground = GartetixLightTheme.TextTertiary,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -251,7 +251,7 @@ public static class LightControls
         textPanel.Children.Add(new TextBlock
         {
             Text = title,
-            FontSize = 13,
+            FontSize = GartetixLightTheme.FontSizeBody,
             Foreground = disabled ? GartetixLightTheme.TextTertiary : GartetixLightTheme.TextPrimary,
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 240,
@@ -263,7 +263,7 @@ public static class LightControls
             {
                 Text = subtitle,
                 Margin = new Thickness(0, 2, 0, 0),
-                FontSize = 11,
+                FontSize = GartetixLightTheme.FontSizeSmall,
                 Foreground = GartetixLightTheme.TextTertiary,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 MaxWidth = 240,
@@ -279,7 +279,7 @@ public static class LightControls
             var check = new TextBlock
             {
                 Text = "✓",
-                FontSize = 13,
+                FontSize = GartetixLightTheme.FontSizeBody,
                 Foreground = GartetixLightTheme.Accent,
                 FontWeight = FontWeights.Bold,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -313,7 +313,7 @@ public static class LightControls
     public static TextBlock CreateSectionLabel(string text) => new()
     {
         Text = text,
-        FontSize = 11,
+        FontSize = GartetixLightTheme.FontSizeSmall,
         FontWeight = FontWeights.SemiBold,
         Foreground = GartetixLightTheme.TextTertiary,
         Margin = new Thickness(0, 8, 0, 4),
@@ -363,7 +363,7 @@ public static class LightControls
         texts.Children.Add(new TextBlock
         {
             Text = title,
-            FontSize = 15,
+            FontSize = GartetixLightTheme.FontSizeSubtitle,
             FontWeight = FontWeights.SemiBold,
             Foreground = GartetixLightTheme.TextPrimary,
         });
@@ -371,7 +371,7 @@ public static class LightControls
         {
             Text = description,
             Margin = new Thickness(0, 6, 0, 0),
-            FontSize = 13,
+            FontSize = GartetixLightTheme.FontSizeBody,
             Foreground = GartetixLightTheme.TextSecondary,
             TextWrapping = TextWrapping.Wrap,
             LineHeight = 20,
@@ -404,7 +404,7 @@ public static class LightControls
         Child = new TextBlock
         {
             Text = text,
-            FontSize = 12,
+            FontSize = GartetixLightTheme.FontSizeCaption,
             FontWeight = FontWeights.SemiBold,
             Foreground = foreground,
         },

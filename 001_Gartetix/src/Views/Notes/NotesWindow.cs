@@ -34,7 +34,7 @@ public sealed class NotesWindow : HudWindow
     private readonly TextBox _editor = new();
     private readonly TextBlock _placeholder;
     private readonly ButtonBase _smaller, _larger;
-    private readonly DispatcherTimer _saveText;
+    private readonly DispatcherTimer _saveTextTimer;
     private double _fontSize;
 
     public NotesWindow()
@@ -82,11 +82,11 @@ public sealed class NotesWindow : HudWindow
 
         // Debounces saving: each keystroke restarts a 500 ms timer, so configuration is written
         // only once typing pauses.
-        _saveText = new(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background, (_, _) => SaveText(), Dispatcher);
+        _saveTextTimer = new(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background, (_, _) => SaveText(), Dispatcher);
         // The constructor form of the timer starts it at once; stopping here keeps an unedited
         // window from saving on open.
-        _saveText.Stop();
-        _editor.TextChanged += (_, _) => { UpdatePlaceholder(); _saveText.Stop(); _saveText.Start(); };
+        _saveTextTimer.Stop();
+        _editor.TextChanged += (_, _) => { UpdatePlaceholder(); _saveTextTimer.Stop(); _saveTextTimer.Start(); };
         ApplyFontSize();
         UpdatePlaceholder();
         PreviewKeyDown += OnKey;
@@ -156,7 +156,7 @@ public sealed class NotesWindow : HudWindow
     private void SaveText()
     {
         // Also stopped here so a direct call from Closing cancels any pending tick.
-        _saveText.Stop();
+        _saveTextTimer.Stop();
         if (Configuration.NotesBody != _editor.Text) Configuration.NotesBody = _editor.Text;
     }
 

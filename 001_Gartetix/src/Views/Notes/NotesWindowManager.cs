@@ -16,7 +16,7 @@ public sealed class NotesWindowManager
     public static NotesWindowManager Shared { get; } = new();
 
     private NotesWindow? _window;
-    private DispatcherTimer? _saveFrame;
+    private DispatcherTimer? _saveFrameTimer;
 
     private NotesWindowManager() { }
 
@@ -114,15 +114,15 @@ public sealed class NotesWindowManager
 
         // One timer is shared by all moves. Each move restarts it, so the frame is written once,
         // 350 ms after the last move.
-        _saveFrame ??= new DispatcherTimer(TimeSpan.FromMilliseconds(350), DispatcherPriority.Background, delegate
+        _saveFrameTimer ??= new DispatcherTimer(TimeSpan.FromMilliseconds(350), DispatcherPriority.Background, delegate
         {
-            _saveFrame?.Stop();
+            _saveFrameTimer?.Stop();
             // Saves whichever window is current when the timer fires, not the one that started it.
             if (_window is not null) SaveFrame(_window);
         }, window.Dispatcher);
 
-        _saveFrame.Stop();
-        _saveFrame.Start();
+        _saveFrameTimer.Stop();
+        _saveFrameTimer.Start();
     }
 
     private static void SaveFrame(NotesWindow window)

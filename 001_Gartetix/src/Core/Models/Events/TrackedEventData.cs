@@ -45,12 +45,12 @@ public class TrackedEventData
     }
 
     /// <summary>
-    /// With ManuallySet (the default) this is an edit: a copy whose given fields are replaced and
+    /// With keepUnsetValues (the default) this is an edit: a copy whose given fields are replaced and
     /// whose null arguments keep the current values; a null pauseType clears it only with
-    /// includePauseType. With ManuallySet false it is a new event at this one's place: position and
+    /// includePauseType. With keepUnsetValues false it is a new event at this one's place: position and
     /// time are kept unless given, every other field is only what is given. The normalizer adds its
     /// end markers and its untyped "after" positions that way.
-    /// HasMeaningfulChange sets UiChange and CropStartTimeMsRelative sets LastChangedFrame.
+    /// uiChange sets UiChange and lastChangedFrame sets LastChangedFrame.
     /// </summary>
     public TrackedEventData With(
         int? x = null,
@@ -59,14 +59,14 @@ public class TrackedEventData
         string? eventType = null,
         bool? isMovement = null,
         EventContext? context = null,
-        int? HasMeaningfulChange = null,
-        int? CropStartTimeMsRelative = null,
+        int? uiChange = null,
+        int? lastChangedFrame = null,
         string? pauseType = null,
         string? pauseContext = null,
         bool? includePauseType = null,
-        bool ManuallySet = true)
+        bool keepUnsetValues = true)
     {
-        if (!ManuallySet)
+        if (!keepUnsetValues)
         {
             return new TrackedEventData
             {
@@ -76,8 +76,8 @@ public class TrackedEventData
                 EventType = eventType,
                 IsMovement = isMovement,
                 Context = context,
-                UiChange = HasMeaningfulChange,
-                LastChangedFrame = CropStartTimeMsRelative,
+                UiChange = uiChange,
+                LastChangedFrame = lastChangedFrame,
                 PauseType = pauseType,
                 PauseContext = pauseContext
             };
@@ -90,8 +90,8 @@ public class TrackedEventData
         copy.EventType = eventType ?? EventType;
         copy.IsMovement = isMovement ?? IsMovement;
         copy.Context = context ?? Context;
-        copy.UiChange = HasMeaningfulChange ?? UiChange;
-        copy.LastChangedFrame = CropStartTimeMsRelative ?? LastChangedFrame;
+        copy.UiChange = uiChange ?? UiChange;
+        copy.LastChangedFrame = lastChangedFrame ?? LastChangedFrame;
         copy.PauseType = includePauseType == true ? pauseType : pauseType ?? PauseType;
         copy.PauseContext = pauseContext ?? PauseContext;
         return copy;

@@ -340,11 +340,11 @@ public sealed class PauseUiChangeDetectionService
             // Always set the end index to detected state
             // 100 = meaningful change found, 0 = no meaningful change detected
             eventDataList[result.EndIndex] = eventDataList[result.EndIndex].With(
-                HasMeaningfulChange: result.HasChange ? 100 : 0,
-                ManuallySet: true);
+                uiChange: result.HasChange ? 100 : 0,
+                keepUnsetValues: true);
 
             // PauseType is compared as an exact string; any type other than these three only gets
-            // HasMeaningfulChange set.
+            // uiChange set.
             if (result.PauseType == "action_sequence")
             {
                 var pauseDurationMs = result.EndTimeMs - result.StartTimeMs;
@@ -353,16 +353,16 @@ public sealed class PauseUiChangeDetectionService
                 if (result.HasChange && result.LastChangeTimeMs.HasValue)
                 {
                     eventDataList[result.StartIndex] = eventDataList[result.StartIndex].With(
-                        CropStartTimeMsRelative: result.LastChangeTimeMs.Value,
-                        ManuallySet: true);
+                        lastChangedFrame: result.LastChangeTimeMs.Value,
+                        keepUnsetValues: true);
                 }
                 else if (result.HasChange || pauseDurationMs >= ShortActionSequencePauseThresholdMs)
                 {
                     // Default 250ms after pause_start for long/changed pauses
                     // Short non-change pauses (< 600ms) are left without a CropStart override
                     eventDataList[result.StartIndex] = eventDataList[result.StartIndex].With(
-                        CropStartTimeMsRelative: result.StartTimeMs + MinimalPauseDurationMs,
-                        ManuallySet: true);
+                        lastChangedFrame: result.StartTimeMs + MinimalPauseDurationMs,
+                        keepUnsetValues: true);
                 }
             }
             else if (result.PauseType == "within_event" && result.HasChange)
@@ -371,8 +371,8 @@ public sealed class PauseUiChangeDetectionService
                 if (result.LastChangeTimeMs.HasValue)
                 {
                     eventDataList[result.StartIndex] = eventDataList[result.StartIndex].With(
-                        CropStartTimeMsRelative: result.LastChangeTimeMs.Value,
-                        ManuallySet: true);
+                        lastChangedFrame: result.LastChangeTimeMs.Value,
+                        keepUnsetValues: true);
                 }
             }
             else if (result.PauseType == "isolated")
@@ -387,8 +387,8 @@ public sealed class PauseUiChangeDetectionService
                     if (lastChangeMs > result.StartTimeMs && lastChangeMs < result.EndTimeMs)
                     {
                         eventDataList[result.StartIndex] = eventDataList[result.StartIndex].With(
-                            CropStartTimeMsRelative: result.LastChangeTimeMs.Value,
-                            ManuallySet: true);
+                            lastChangedFrame: result.LastChangeTimeMs.Value,
+                            keepUnsetValues: true);
                     }
                 }
                 else
@@ -398,8 +398,8 @@ public sealed class PauseUiChangeDetectionService
                     if ((eventDataList[result.EndIndex].Words?.Count ?? 0) > MinWordsForPauseReduction)
                     {
                         eventDataList[result.StartIndex] = eventDataList[result.StartIndex].With(
-                            CropStartTimeMsRelative: result.StartTimeMs + MinimalPauseDurationMs,
-                            ManuallySet: true);
+                            lastChangedFrame: result.StartTimeMs + MinimalPauseDurationMs,
+                            keepUnsetValues: true);
                     }
                 }
             }
