@@ -251,8 +251,8 @@ public sealed class PendingRecordingStore
     {
         // This list holds only folders marked Unrecoverable here. Recordings recovered
         // successfully turn up later through Waiting, as Kept.
-        var recovered = new List<PendingRecording>();
-        if (!Directory.Exists(Root)) return recovered;
+        var lost = new List<PendingRecording>();
+        if (!Directory.Exists(Root)) return lost;
 
         // Purge runs first, so an expired crash folder is deleted rather than recovered and
         // reported.
@@ -306,7 +306,7 @@ public sealed class PendingRecordingStore
                     else
                     {
                         manifest.State = PendingRecordingState.Unrecoverable;
-                        recovered.Add(entry);
+                        lost.Add(entry);
                         Logger.Error("[PENDING] {RecordingId} was interrupted and its video can't be read", manifest.RecordingId);
                     }
                     // Saved in both branches: as Kept with its repaired files, or as
@@ -320,7 +320,7 @@ public sealed class PendingRecordingStore
             }
         }
 
-        return recovered;
+        return lost;
     }
 
     /// <summary>
@@ -528,9 +528,9 @@ public sealed class PendingRecordingStore
     {
         try
         {
-            var manifest = Path.Combine(dir, ManifestFileName);
+            var manifestPath = Path.Combine(dir, ManifestFileName);
             // A publish that died between writing and renaming leaves the next one in its place.
-            return ReadManifest(dir, manifest) ?? ReadManifest(dir, manifest + ".tmp");
+            return ReadManifest(dir, manifestPath) ?? ReadManifest(dir, manifestPath + ".tmp");
         }
         catch (Exception e)
         {

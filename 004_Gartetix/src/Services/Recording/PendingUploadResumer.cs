@@ -47,10 +47,10 @@ public static class PendingUploadResumer
             {
                 // Reported even with nothing to push; signed out, the report waits for sign-in,
                 // as the folder is no longer recovered at a later launch.
-                foreach (var recovered in unrecoverable ?? RecoverAtLaunch(store, dataFolder))
+                foreach (var lost in unrecoverable ?? RecoverAtLaunch(store, dataFolder))
                 {
-                    if (!recovered.Manifest.FailureReported && !auth.IsSignedIn) await WaitForSignInAsync(auth);
-                    ReportUnrecoverable(auth, store, recovered);
+                    if (!lost.Manifest.FailureReported && !auth.IsSignedIn) await WaitForSignInAsync(auth);
+                    ReportUnrecoverable(auth, store, lost);
                 }
 
                 // When nothing is waiting, there is no wait for sign-in at all.

@@ -83,8 +83,7 @@ namespace Gartetix.Core.Models.Updates
                 return true;
 
             // Compare versions
-            var current = CompareVersions(Version, currentVersion);
-            return current > 0;
+            return CompareVersions(Version, currentVersion) > 0;
         }
 
         /// <summary>
@@ -132,16 +131,15 @@ namespace Gartetix.Core.Models.Updates
             {
                 // Keep only the leading digits of the part (drops suffixes like -beta, -alpha)
                 var cleanPart = parts[i];
-                // Despite the name, this ends as the count of leading digits.
-                var lastNonDigit = 0;
-                while (lastNonDigit < cleanPart.Length && char.IsDigit(cleanPart[lastNonDigit]))
+                var leadingDigits = 0;
+                while (leadingDigits < cleanPart.Length && char.IsDigit(cleanPart[leadingDigits]))
                 {
-                    lastNonDigit++;
+                    leadingDigits++;
                 }
 
-                if (lastNonDigit > 0)
+                if (leadingDigits > 0)
                 {
-                    cleanPart = cleanPart.Substring(0, lastNonDigit);
+                    cleanPart = cleanPart.Substring(0, leadingDigits);
                 }
 
                 if (int.TryParse(cleanPart, out int part))

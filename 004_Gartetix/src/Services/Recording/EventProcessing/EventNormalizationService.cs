@@ -1239,7 +1239,7 @@ public static class EventNormalizationService
             if (curr.EventType is not null)
             {
                 int timeDiff = startTime - curr.Timestamp;
-                return timeDiff < 200;
+                return timeDiff < MaxQuickActionBeforeScrollMs;
             }
         }
 

@@ -168,15 +168,15 @@ public static class SegmentRawEventsService
         if (eventType is null or "pause_start" or "pause_end")
             return null;
 
-        var eventCode = EventTypeMap.GetValueOrDefault(eventType, "unknown_event");
+        var segmentType = EventTypeMap.GetValueOrDefault(eventType, "unknown_event");
         // This is true when nothing after this index is a regular event or an isolated
         // pause_start. Such a segment then absorbs every remaining event.
         var isLastActionEvent = IsLastActionEvent(events, currentIndex, eventCount);
 
         if (IsContinuousEvent(eventType))
-            return ProcessContinuousEvent(events, currentIndex, eventCount, eventType, eventCode, lastValidSegmentEnd, isLastActionEvent);
+            return ProcessContinuousEvent(events, currentIndex, eventCount, eventType, segmentType, lastValidSegmentEnd, isLastActionEvent);
 
-        return ProcessSingleEvent(events, currentIndex, eventCount, currentEvent, eventCode, lastValidSegmentEnd, isLastActionEvent);
+        return ProcessSingleEvent(events, currentIndex, eventCount, currentEvent, segmentType, lastValidSegmentEnd, isLastActionEvent);
     }
 
     private static SegmentResult ProcessSingleEvent(
@@ -365,9 +365,8 @@ public static class SegmentRawEventsService
 
         // Only create standalone pause segments that last at least MinStandalonePauseSegmentDurationMs
         var pauseDuration = pauseEnd.Timestamp - pauseStart.Timestamp;
-        const int minStandalonePauseSegmentDurationMs = 1;
         // Pairs with equal or reversed timestamps are dropped.
-        if (pauseDuration < minStandalonePauseSegmentDurationMs)
+        if (pauseDuration < MinStandalonePauseSegmentDurationMs)
         {
             return new SegmentResult
             {
@@ -500,7 +499,7 @@ public static class SegmentRawEventsService
     /// <summary>
     /// Absorbs only consecutive movements and stops at the first non-movement.
     /// </summary>
-    private static (int eventTime, int nextIndex) ExtendPostIntentTimeWithMovements(
+    private static (int postIntentTime, int nextIndex) ExtendPostIntentTimeWithMovements(
         List<TrackedEventData> events,
         int startIndex,
         int eventCount,
