@@ -38,7 +38,7 @@ public sealed class GstDeviceMonitor : IDisposable
                     return CaptureDeviceList.Empty;
 
                 var raw = NativeGst.ReadDevices(_monitor)
-                    .Select(d => new MonitoredDevice(d.Item1, d.Item2, d.Item3, d.Item4));
+                    .Select(d => new MonitoredDevice(d.Class, d.DisplayName, d.Properties, d.InternalName));
 
                 return CaptureDeviceRules.Select(raw);
             }

@@ -433,7 +433,7 @@ public sealed partial class GstCaptureTake : ICaptureTake, IAsyncDisposable
         }
     }
 
-    private void StopPreview() => (Interlocked.Exchange(ref _preview, null) as GstCameraPreviewTap)?.Dispose();
+    private void StopPreview() => Interlocked.Exchange(ref _preview, null)?.Dispose();
 
     private unsafe void DisposeRunners()
     {
