@@ -991,16 +991,24 @@ public class RecordingControlBarWPF : Window
             _cancelButton.IsEnabled = true;
             _cancelButtonBorder.Opacity = 1.0;
 
-            // Make the bar usable again
-            IsHitTestVisible = true;
-            if (Content is UIElement restoredGrid)
-            {
-                restoredGrid.IsHitTestVisible = true;
-            }
-            _mainContainer.IsHitTestVisible = true;
-            Show();
-            _timer.Start();
+            RestoreAfterFailedFinish();
         }
+    }
+    
+    /// <summary>
+    /// Shows the bar again, clickable and ticking, after complete or cancel hid it and the
+    /// manager's call threw, so the user can try again.
+    /// </summary>
+    private void RestoreAfterFailedFinish()
+    {
+        IsHitTestVisible = true;
+        if (Content is UIElement restoredGrid)
+        {
+            restoredGrid.IsHitTestVisible = true;
+        }
+        _mainContainer.IsHitTestVisible = true;
+        Show();
+        _timer.Start();
     }
     
     private async Task OnTogglePauseAsync()
@@ -1117,15 +1125,7 @@ public class RecordingControlBarWPF : Window
             _completeButton.IsEnabled = true;
             _completeButtonBorder.Opacity = 1.0;
 
-            // Make the bar usable again
-            IsHitTestVisible = true;
-            if (Content is UIElement restoredGrid)
-            {
-                restoredGrid.IsHitTestVisible = true;
-            }
-            _mainContainer.IsHitTestVisible = true;
-            Show();
-            _timer.Start();
+            RestoreAfterFailedFinish();
         }
     }
     
