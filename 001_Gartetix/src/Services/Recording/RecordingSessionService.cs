@@ -249,16 +249,6 @@ namespace Gartetix.Services.Recording
             };
         }
 
-        private static UploadUrlInfo MapCoreUploadUrl(RecordingApiService.UploadUrlInfo source)
-        {
-            return new UploadUrlInfo
-            {
-                UploadUrl = source.UploadUrl,
-                FilePath = source.FilePath,
-                ExpiresAt = source.ExpiresAt
-            };
-        }
-
         /// <summary>
         /// Turns a missing source into an empty UploadUrlInfo, so callers never see null.
         /// </summary>
