@@ -312,7 +312,6 @@ public sealed class WindowHighlight
             // inflate.
             var hole = new RectangleGeometry(frame, 8, 8);
             var whole = new CombinedGeometry(GeometryCombineMode.Exclude, new RectangleGeometry(full), hole);
-            dc.DrawGeometry(scrim, null, whole);
 
             // لو في شبابيك تطلع فوق الهدف نطرحها من كمان، والا التظليل بيلبسها وبيخفي
             // الشباك اللي اختارها المستخدم.
@@ -321,14 +320,13 @@ public sealed class WindowHighlight
                 holes.Children.Add(new RectangleGeometry(_window.ToLocal(other)));
             if (holes.Children.Count > 0)
             {
-                // The scrim is painted again on the parts of the hole covered by occluders. The
-                // clip below then keeps the frame from being drawn over those windows. This is why
-                // clip and Pop must stay paired on the same count check.
-                dc.DrawGeometry(scrim, null,
-                    new CombinedGeometry(GeometryCombineMode.Intersect, hole, holes));
+                // The clip leaves the occluding windows out of both the scrim and the frame, so
+                // they stay unshaded above the target. This is why clip and Pop must stay paired
+                // on the same count check.
                 dc.PushClip(new CombinedGeometry(GeometryCombineMode.Exclude,
                     new RectangleGeometry(full), holes));
             }
+            dc.DrawGeometry(scrim, null, whole);
 
             var ring = frame;
             // Inflating by half the 3 px pen width puts the stroke fully outside the hole instead
