@@ -83,5 +83,7 @@ public sealed class UploadCardModel : INotifyPropertyChanged
 			return;
 		field = value;
 		PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+		if (name == nameof(Phase))
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanDelete)));
 	}
 }
